@@ -218,7 +218,7 @@ namespace App.Controllers
                         }
                         if (!string.IsNullOrEmpty(_type))
                         {
-                            _express = _express.And(c => c.type == Convert.ToInt32(_type));
+                            _express = _express.And(c => c.type == System.Convert.ToInt32(_type));
                         }
                         if (!string.IsNullOrEmpty(_key))
                         {

@@ -15,7 +15,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Wlniao;
 using Wlniao.Text;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {

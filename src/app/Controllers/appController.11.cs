@@ -12,8 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
-using iServer.School;
-using iServer.School.WeAPP;
 using Microsoft.EntityFrameworkCore;
 using Models;
 

@@ -126,13 +126,13 @@ namespace App.Controllers
                     catch
                     { }
                     model.name = name;
-                    model.sex = Convert.ToInt32(sex);
+                    model.sex = System.Convert.ToInt32(sex);
                     model.idnumber = Idnumber;
                     if (Idnumber.Length == 18 && StringUtil.IsNumber(Idnumber.Substring(0, 17)))
                     {
-                        model.birthdayyear = Convert.ToInt32(Idnumber.Substring(6, 4));
-                        model.birthdaymonth = Convert.ToInt32(Idnumber.Substring(10, 2));
-                        model.birthdayday = Convert.ToInt32(Idnumber.Substring(12, 2));
+                        model.birthdayyear = System.Convert.ToInt32(Idnumber.Substring(6, 4));
+                        model.birthdaymonth = System.Convert.ToInt32(Idnumber.Substring(10, 2));
+                        model.birthdayday = System.Convert.ToInt32(Idnumber.Substring(12, 2));
                     }
                     model.relationship1 = relationship1;
                     model.parentname1 = parentname1;

@@ -9,7 +9,7 @@ using Wlniao.Data;
 using Wlniao.i;
 using Wlniao.Log;
 using Wlniao.WeAPP;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {

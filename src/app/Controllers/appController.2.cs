@@ -213,4 +213,30 @@ namespace App.Controllers
         }
 
     }
+    /// <summary>
+    /// 支付方式
+    /// </summary>
+    public enum PaywayEnum
+    {
+        /// <summary>
+        /// 现金
+        /// </summary>
+        manual = 1,
+        /// <summary>
+        /// 刷卡
+        /// </summary>
+        manual_bank = 2,
+        /// <summary>
+        /// 微信支付
+        /// </summary>
+        weixin = 3,
+        /// <summary>
+        /// 转账
+        /// </summary>
+        bank = 5,
+        /// <summary>
+        /// 预缴抵扣
+        /// </summary>
+        retainer = 6
+    }
 }

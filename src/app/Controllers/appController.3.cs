@@ -10,13 +10,12 @@ using Wlniao.WeAPP;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using System.Security.Claims;
-using Microsoft.AspNetCore.Http.Authentication;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;
 using Wlniao.i;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {

@@ -180,7 +180,7 @@ namespace App.Controllers
                 model.feenumber = feenumber;
                 model.name = name;
                 model.product = product;
-                model.price = Convert.ToDouble(price);
+                model.price = System.Convert.ToDouble(price);
                 model.organ = organ;
                 if (string.IsNullOrEmpty(model.id))
                 {

@@ -14,16 +14,15 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using System.Linq;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {
 	/// <summary>
 	/// 控制器类
 	/// </summary>
-    public class appController : iController
+    public partial class appController : iController
     {
-        protected MyContext db;
         /// <summary>
         /// 退费管理
         /// </summary>

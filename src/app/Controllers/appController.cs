@@ -470,7 +470,7 @@ namespace App.Controllers
                 row.name = name;
                 row.position = position;
                 row.avatar = avatar;
-                row.sex = Convert.ToInt32(sex);
+                row.sex = System.Convert.ToInt32(sex);
                 row.type = type;
                 row.organ = organ;
                 if (String.IsNullOrEmpty(row.id))

@@ -29,7 +29,7 @@ namespace App.Controllers
 
             // The organ's full name is HTML-encoded because the table is assembled as HTML text
             // and the name goes straight into it.
-            var title = WebUtility.HtmlEncode(Convert.ToString(Wlniao.i.Organ.GetFullName(icommon, organ))) + "收款明细表";
+            var title = WebUtility.HtmlEncode(System.Convert.ToString(Wlniao.i.Organ.GetFullName(icommon, organ))) + "收款明细表";
             table += "<tr><td colspan=\"" + imax + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             // Default label for a single day; it is replaced below when start and end fall on
             // different days.
@@ -133,10 +133,10 @@ namespace App.Controllers
                 }
                 var line = "<tr>";
                 line += "<td style=\"border:" + borderStyle + "\">" + (++num) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(Convert.ToString(s2.feenumber)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(Convert.ToString(s2.name)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(Convert.ToString(s1.name)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(Convert.ToString(s1.studentid)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s2.feenumber)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s2.name)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1.name)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1.studentid)) + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(item.begintime + " - " + item.endtime) + "</td>";
                 // Price is printed only when it is positive.
                 line += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (s2.price > 0 ? s2.price.ToString("F2") : "") + "</td>";

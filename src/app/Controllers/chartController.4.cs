@@ -182,7 +182,7 @@ namespace App.Controllers
 
         private static string HtmlText(object value)
         {
-            return System.Net.WebUtility.HtmlEncode(Convert.ToString(value));
+            return System.Net.WebUtility.HtmlEncode(System.Convert.ToString(value));
         }
     }
 }

@@ -14,7 +14,7 @@ using Microsoft.EntityFrameworkCore;
 using Wlniao;
 using Wlniao.XCore;
 using Wlniao.WeAPP;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {

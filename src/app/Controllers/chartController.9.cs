@@ -16,13 +16,6 @@ namespace App.Controllers
     public partial class chartController : iController
     {
         /// <summary>
-        /// 显示图表的页面
-        /// </summary>
-        public IActionResult Index(string id)
-        {
-            return View();
-        }
-        /// <summary>
         /// 获取图表数据
         /// </summary>
         public JsonResult Data(string id, int? field)

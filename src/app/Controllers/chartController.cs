@@ -3,7 +3,7 @@ using Wlniao;
 using System.Linq;
 using Wlniao.i;
 using Wlniao.Text;
-using App.Models;
+using Models;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -16,7 +16,7 @@ using Wlniao.Text;
 using Wlniao.Cache;
 using Wlniao.Serialization;
 
-using App.Models;
+using Models;
 using Newtonsoft.Json;
 
 namespace App.Controllers

@@ -1,0 +1,100 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace App.Tests
+{
+    /// <summary>
+    /// 在回环地址上以进程启动 iCenter 替身与应用（新建的 MariaDB 库），并按用户的方式完成安装
+    /// </summary>
+    public class Site : IDisposable
+    {
+        public const string Token = "icenter-demo-token";
+        public const string Super = "a1000000000000001", Staff = "a1000000000000002";
+        public string ICenter { get; }
+        public string App { get; }
+        public string FirstCheck { get; }
+        public string FirstEnroll { get; }
+        private readonly List<Process> processes = new List<Process>();
+
+        public Site()
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "src", "app", "app.csproj"))) root = Path.GetDirectoryName(root);
+            var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+            ICenter = Start(Path.Combine(root, "stubs", "iCenter"), "iCenter.dll", config, null);
+            var db = Environment.GetEnvironmentVariable("TEST_DB") ?? "Server=127.0.0.1;Port=3306;User=root;Password=;CharSet=utf8mb4";
+            App = Start(Path.Combine(root, "src", "app"), "app.dll", config, db + ";Database=school_test_" + DateTime.Now.ToString("MMddHHmmss"));
+            FirstCheck = Get(Browser(), "/install?do=check&ihost=" + Uri.EscapeDataString(ICenter) + "&token=" + Token);
+            FirstEnroll = Get(Browser(), "/enroll?ihost=" + Uri.EscapeDataString(ICenter) + "&token=" + Token);
+        }
+
+        private string Start(string dir, string dll, string config, string connection)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(dir, "bin", config, "net10.0", dll));
+            info.ArgumentList.Add("--urls");
+            info.ArgumentList.Add(url);
+            if (connection != null) info.Environment["ConnectionStrings__MyContext"] = connection;
+            var process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine(dll + ": " + e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            processes.Add(process);
+            using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            for (var i = 0; i < 120; i++)
+            {
+                try { client.GetAsync(url + "/").GetAwaiter().GetResult(); return url; }
+                catch (HttpRequestException) { Assert.False(process.HasExited, dll + " exited"); Thread.Sleep(500); }
+            }
+            throw new TimeoutException(dll + " did not start");
+        }
+
+        /// <summary>
+        /// 一个浏览器：保存 Cookie，不自动跟随跳转
+        /// </summary>
+        public HttpClient Browser()
+        {
+            return new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(App) };
+        }
+        /// <summary>
+        /// 打开一个需登录的页面：跳到 iCenter 登录，选账号后带 session 跳回并打开该页
+        /// </summary>
+        public HttpClient SignIn(string sid, string path = "/")
+        {
+            var browser = Browser();
+            var login = browser.GetAsync(path).Result.Headers.Location;
+            Assert.StartsWith(ICenter + "/login?back=", login.ToString());
+            using var icenter = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            var page = icenter.GetStringAsync(login).Result;
+            var link = Regex.Match(page, "href=\"(/login/" + sid + "[^\"]*)\"").Groups[1].Value;
+            var back = icenter.GetAsync(ICenter + WebUtility.HtmlDecode(link)).Result.Headers.Location;
+            Assert.StartsWith(App + path, back.ToString());
+            var opened = browser.GetAsync(back).Result;
+            Assert.DoesNotContain("/login", opened.Headers.Location?.ToString() ?? "");
+            return browser;
+        }
+        public string Get(HttpClient browser, string path) => browser.GetStringAsync(path).Result;
+        public JObject Json(HttpClient browser, string path, params (string, string)[] form)
+        {
+            var response = browser.PostAsync(path, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in processes) { try { process.Kill(true); } catch { } }
+        }
+    }
+
+    [CollectionDefinition("site")]
+    public class SiteCollection : ICollectionFixture<Site> { }
+}
