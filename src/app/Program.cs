@@ -19,7 +19,7 @@ namespace App
             var builder = WebApplication.CreateBuilder(args);
             iAppUrl = builder.Configuration["iAppUrl"];
             Models.MyContext.ConnectionString = builder.Configuration.GetConnectionString("MyContext");
-            builder.Services.AddControllersWithViews().AddNewtonsoftJson(options => options.SerializerSettings.ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver());
+            builder.Services.AddControllersWithViews().AddNewtonsoftJson();
             var app = builder.Build();
             using (var db = new Models.MyContext())
             {
