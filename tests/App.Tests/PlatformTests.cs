@@ -54,6 +54,7 @@ namespace App.Tests
             Assert.Equal("您没有权限执行此操作", (string)refused["message"]);
 
             var admin = site.SignIn(Site.Super);
+            Assert.Contains("<a href=\"/term\">学期管理</a>", site.Get(admin, "/control"));
             Assert.Equal("提交成功，数据已更新", (string)site.Json(admin, "/term?do=set", ("year", "2031"), ("term", "2"), ("remarks", "平台测试学期"))["message"]);
             var pager = site.Json(admin, "/term?do=pager&page=1&rows=10&key=平台测试学期");
             Assert.Equal(1, (int)pager["total"]);

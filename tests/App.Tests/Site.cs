@@ -68,7 +68,7 @@ namespace App.Tests
         /// <summary>
         /// 打开一个需登录的页面：跳到 iCenter 登录，选账号后带 session 跳回并打开该页
         /// </summary>
-        public HttpClient SignIn(string sid, string path = "/")
+        public HttpClient SignIn(string sid, string path = "/control")
         {
             var browser = Browser();
             var login = browser.GetAsync(path).Result.Headers.Location;
@@ -78,8 +78,7 @@ namespace App.Tests
             var link = Regex.Match(page, "href=\"(/login/" + sid + "[^\"]*)\"").Groups[1].Value;
             var back = icenter.GetAsync(ICenter + WebUtility.HtmlDecode(link)).Result.Headers.Location;
             Assert.StartsWith(App + path, back.ToString());
-            var opened = browser.GetAsync(back).Result;
-            Assert.DoesNotContain("/login", opened.Headers.Location?.ToString() ?? "");
+            Assert.Equal(HttpStatusCode.OK, browser.GetAsync(back).Result.StatusCode);
             return browser;
         }
         public string Get(HttpClient browser, string path) => browser.GetStringAsync(path).Result;
