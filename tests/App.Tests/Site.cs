@@ -88,6 +88,32 @@ namespace App.Tests
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
+        public class School { public string Term, Classes, FeeScale; public string[] Students; }
+        /// <summary>
+        /// 经应用自己的接口建一套数据：设为当前的新学期、阳光幼儿园的一个班（本学期年级）、两名报到该班的在读学员（家长电话 mobile）、一个单价 100 的缴费项目
+        /// </summary>
+        public School Seed(HttpClient admin, string mobile = "13900000000")
+        {
+            var name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            void ok(JObject result) => Assert.True((bool)result["success"], (string)result["message"]);
+            string find(string path, string key) => (string)Json(admin, path + "&page=1&rows=10&key=" + key)["rows"][0][path.StartsWith("/feescale") ? "Id" : "id"];
+            ok(Json(admin, "/term?do=set", ("year", "2030"), ("term", "1"), ("remarks", name)));
+            var school = new School { Term = find("/term?do=pager", name) };
+            ok(Json(admin, "/term?do=use&id=" + school.Term));
+            ok(Json(admin, "/classes?do=set", ("name", name), ("organ", "organ1"), ("state", "1")));
+            school.Classes = find("/classes?do=pager&school=organ1", name);
+            ok(Json(admin, "/grade?do=set", ("term", school.Term), ("classes", school.Classes), ("grade", "Grade-1")));
+            school.Students = new[] { "甲", "乙" }.Select(child =>
+            {
+                ok(Json(admin, "/student?do=set", ("name", name + child), ("sex", "1"), ("organ", "organ1"), ("idnumber", name + child), ("studentid", name + child), ("parentname1", "李爸爸"), ("telnumber1", mobile)));
+                return find("/student?do=pager&school=organ1&state=-1&sex=-1", name + child);
+            }).ToArray();
+            ok(Json(admin, "/student?do=entrance", ("ids", string.Join(",", school.Students)), ("classes", school.Classes), ("entertime", "2030-09-01 - 2031-01-31")));
+            ok(Json(admin, "/feescale?do=set", ("name", name + "保育费"), ("organ", "organ1"), ("price", "100")));
+            school.FeeScale = find("/feescale?do=pager&school=organ1", name);
+            return school;
+        }
+
         public void Dispose()
         {
             foreach (var process in processes) { try { process.Kill(true); } catch { } }
