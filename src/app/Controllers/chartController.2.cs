@@ -134,19 +134,19 @@ namespace App.Controllers
                     row += "<td style=\"border:" + borderStyle + "\">" + _list.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
                     if (isPay1)
                     {
-                        sumamountcash = _list.Where(a => a.payway == 0).Sum(a => a.payamount);
+                        sumamountcash = _list.Where(a => a.payway == 1).Sum(a => a.payamount);
                         row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountcash.ToString("F2") + "</td>";
                     }
                     if (isPay2)
                     {
-                        sumamountwx = _list.Where(a => a.payway == 1).Sum(a => a.payamount);
+                        sumamountwx = _list.Where(a => a.payway == 2).Sum(a => a.payamount);
                         row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountwx.ToString("F2") + "</td>";
                     }
-                    var sumamountzf = _list.Where(a => a.payway == 9).Sum(a => a.payamount);
+                    var sumamountzf = _list.Where(a => a.payway == 3).Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountzf.ToString("F2") + "</td>";
-                    var sumamountbalance = _list.Where(a => a.payway == 10).Sum(a => a.payamount);
+                    var sumamountbalance = _list.Where(a => a.payway == 6).Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountbalance.ToString("F2") + "</td>";
-                    var sumamounttrans = _list.Where(a => a.payway == 11).Sum(a => a.payamount);
+                    var sumamounttrans = _list.Where(a => a.payway == 5).Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamounttrans.ToString("F2") + "</td>";
                     var sumamount = _list.Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamount.ToString("F2") + "</td>";
@@ -192,9 +192,9 @@ namespace App.Controllers
                 foreach (var price in pricelist)
                 {
                     var _list = refundlist.Where(a => a.feescale == _item && a.price == price).ToList();
-                    var sumExit = (-(_list.Sum(a => a.amount)));
-                    var sumSave = (-(_list.Where(a => a.payway == 9).Sum(a => a.amount)));
-                    var sumOut = (-(_list.Where(a => a.payway == 10).Sum(a => a.amount)));
+                    var sumExit = (0 - _list.Sum(a => a.count));
+                    var sumSave = (0 - _list.Where(a => a.payway == 0).Sum(a => a.amount));
+                    var sumOut = (0 - _list.Where(a => a.payway == 1).Sum(a => a.amount));
                     refundSumExit += sumExit;
                     refundSumSave += sumSave;
                     refundSumOut += sumOut;
@@ -245,18 +245,18 @@ namespace App.Controllers
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + (datalist.Sum(a => a.payamount) + refundSumExit).ToString("F2").Replace(".00", "") + "</td>";
+                summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + (datalist.Sum(a => a.count) + refundSumExit).ToString("F2").Replace(".00", "") + "</td>";
                 if (isPay1)
-                {
-                    summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 0).Sum(a => a.payamount).ToString("F2") + "</td>";
-                }
-                if (isPay2)
                 {
                     summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 1).Sum(a => a.payamount).ToString("F2") + "</td>";
                 }
-                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 9).Sum(a => a.payamount).ToString("F2") + "</td>";
-                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == 10).Sum(a => a.payamount) + refundSumSave).ToString("F2") + "</td>";
-                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == 11).Sum(a => a.payamount) + refundSumOut).ToString("F2") + "</td>";
+                if (isPay2)
+                {
+                    summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 2).Sum(a => a.payamount).ToString("F2") + "</td>";
+                }
+                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 3).Sum(a => a.payamount).ToString("F2") + "</td>";
+                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == 6).Sum(a => a.payamount) + refundSumSave).ToString("F2") + "</td>";
+                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == 5).Sum(a => a.payamount) + refundSumOut).ToString("F2") + "</td>";
                 summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Sum(a => a.payamount) + refundSumSave + refundSumOut).ToString("F2") + "</td>";
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 summartr += "</tr>";
