@@ -65,7 +65,7 @@ namespace App.Controllers
                 details = details.Where(a => a.organ == organ);
             }
             int idx = 0;
-            var list = details.OrderBy(o => o.create).OrderBy(o => o.month).OrderBy(o => o.year).ToList();
+            var list = details.OrderBy(o => o.year).ThenBy(o => o.month).ThenBy(o => o.create).ToList();
             var fss = db.FeeScale.Where(a => a.wkey == _wkey)
                 .ToList();
             string[] payids = list

@@ -139,7 +139,7 @@ namespace App.Controllers
             thead += "</tr>";
             _html += thead;
 
-            System.Linq.Expressions.Expression<Func<RetainerFee, bool>> where = c => c.wkey == this._wkey && c.type > 1 && c.type < 4;
+            System.Linq.Expressions.Expression<Func<RetainerFee, bool>> where = c => c.wkey == this._wkey && c.type >= 0 && c.type < 3;
             if (!string.IsNullOrEmpty(organ))
             {
                 where = where.And(a => a.organ == organ);
