@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -56,23 +57,7 @@ namespace App.Controllers
             }
             if (result.success)
             {
-                var data = new List<ChartItem>();
-                for(var i = 1; i < 10; i++)
-                {
-                    var item = new List<object> { };
-
-                    item.Add("标签"+ i);
-                    if (fields.Count == 2)
-                    {
-                        item.Add(i * 100);
-                    }
-                    else
-                    {
-                        item.Add(i * 100);
-                        item.Add(i * 10);
-                    }
-                    data.Add(new ChartItem(item));
-                }
+                var data = Series(id);
                 result.data = new { 
                     fields = fields,
                     data = data
@@ -93,19 +78,16 @@ namespace App.Controllers
             var fields = new List<string>();
             if (id == "feeClassChart")
             {
-                //未实现
                 fields.Add("班级");
                 fields.Add("缴费金额");
             }
             else if (id == "feePurposeChart")
             {
-                //未实现
                 fields.Add("类型");
                 fields.Add("金额");
             }
             else if (id == "feePayTypeChart")
             {
-                //未实现
                 fields.Add("方式");
                 fields.Add("金额");
             }
@@ -116,15 +98,7 @@ namespace App.Controllers
             }
             if (result.success)
             {
-                var data = new List<ChartItem>();
-                for (var i = 1; i < 10; i++)
-                {
-                    var item = new List<object> { };
-
-                    item.Add("标签" + i);
-                    item.Add(i * 100);
-                    data.Add(new ChartItem(item));
-                }
+                var data = Series(id);
                 result.data = new
                 {
                     fields = fields,
@@ -146,7 +120,6 @@ namespace App.Controllers
             var fields = new List<string>();
             if (id == "feeGradeChart")
             {
-                //未实现
                 fields.Add("年级");
                 fields.Add("缴费金额");
             }
@@ -157,19 +130,7 @@ namespace App.Controllers
             }
             if (result.success)
             {
-                var data = new List<ChartItem>();
-                var item1 = new List<object> { };
-                item1.Add("小班");
-                item1.Add(7000);
-                data.Add(new ChartItem(item1));
-                var item2 = new List<object> { };
-                item2.Add("中班");
-                item2.Add(12000);
-                data.Add(new ChartItem(item2));
-                var item3 = new List<object> { };
-                item3.Add("大班");
-                item3.Add(28000);
-                data.Add(new ChartItem(item3));
+                var data = Series(id);
                 result.data = new
                 {
                     fields = fields,
@@ -177,6 +138,58 @@ namespace App.Controllers
                 };
             }
             return Json(result);
+        }
+
+        /// <summary>
+        /// 按校园与报表期间统计图表数据：趋势按实收金额（支付时间）与已审退费（退费时间），班级实缴按缴费单创建时间，其余按已付单据金额
+        /// </summary>
+        private List<ChartItem> Series(string id)
+        {
+            long t0 = DateTools.GetUnix(start), t1 = DateTools.GetUnix(end);
+            var pays = db.Pay.Where(a => a.wkey == _wkey && a.paytime >= t0 && a.paytime <= t1 && (organ == "" || a.organ == organ));
+            var orders = db.FeeOrder.Where(a => a.wkey == _wkey && (organ == "" || a.organ == organ));
+            var paid = orders.Join(pays, o => o.payid, p => p.id, (o, p) => new { o.id, o.classes, o.term, p.amount }).ToList();
+            var classes = db.Classes.Where(a => a.wkey == _wkey).ToDictionary(a => a.id, a => a.name);
+            string className(string c) => classes.ContainsKey(c ?? "") ? classes[c] : "其他";
+            string[] payways = { "其他", "现金", "刷卡", "微信", "支付宝", "银行转账", "现金余额" };
+            IEnumerable<(string, double)> pairs = null;
+            if (id == "zlqs")
+            {
+                var fmt = (end - start).TotalDays > 31 ? "yyyy-MM" : "yyyy-MM-dd";
+                var fees = pays.Select(a => new { a.paytime, a.payamount }).ToList().GroupBy(a => DateTools.FormatUnix(a.paytime, fmt)).ToDictionary(g => g.Key, g => g.Sum(a => a.payamount));
+                var refunds = db.Refund.Where(a => a.wkey == _wkey && a.state == 3 && a.create >= t0 && a.create <= t1 && (organ == "" || a.organ == organ)).Select(a => new { a.create, a.amount }).ToList()
+                    .GroupBy(a => DateTools.FormatUnix(a.create, fmt)).ToDictionary(g => g.Key, g => g.Sum(a => a.amount));
+                return fees.Keys.Union(refunds.Keys).OrderBy(k => k).Select(k => new ChartItem(new List<object> { k, Math.Round(fees.GetValueOrDefault(k), 2), Math.Round(refunds.GetValueOrDefault(k), 2) })).ToList();
+            }
+            else if (id == "bflb")
+            {
+                return orders.Where(a => a.create >= t0 && a.create <= t1).Select(a => new { a.classes, a.student, a.ispay }).ToList().GroupBy(a => a.classes)
+                    .Select(g => new ChartItem(new List<object> { className(g.Key), g.Select(a => a.student).Distinct().Count(), g.Where(a => a.ispay == 1).Select(a => a.student).Distinct().Count() })).ToList();
+            }
+            else if (id == "fllb")
+            {
+                var ids = paid.Select(a => a.id).ToArray();
+                pairs = db.FeeOrderDetail.Where(a => a.wkey == _wkey && ids.Contains(a.feeorder)).Select(a => new { a.feescalename, a.amount, a.discount }).ToList().Select(a => (a.feescalename, a.amount - a.discount));
+            }
+            else if (id == "zflb" || id == "feePayTypeChart")
+            {
+                pairs = pays.Select(a => new { a.payway, a.amount }).ToList().Select(a => (payways[a.payway > 0 && a.payway < 7 ? a.payway : 0], a.amount));
+            }
+            else if (id == "feeClassChart")
+            {
+                pairs = paid.Select(a => (className(a.classes), a.amount));
+            }
+            else if (id == "feePurposeChart")
+            {
+                pairs = db.RetainerFee.Where(a => a.wkey == _wkey && a.ispay == 1 && a.amount > 0 && a.paytime >= t0 && a.paytime <= t1 && (organ == "" || a.organ == organ)).Select(a => new { a.purpose, a.amount }).ToList().Select(a => (a.purpose, a.amount));
+            }
+            else if (id == "feeGradeChart")
+            {
+                var names = Wlniao.i.Enum.GetList(icommon, "Grade").ToDictionary(e => e.key, e => e.label);
+                var grades = db.Grade.Where(a => a.wkey == _wkey).Select(a => new { a.classes, a.term, a.grade }).ToList();
+                pairs = paid.Select(a => (grades.Where(g => g.classes == a.classes && g.term == a.term).Select(g => names.GetValueOrDefault(g.grade)).FirstOrDefault() ?? "其他", a.amount));
+            }
+            return pairs.GroupBy(a => a.Item1).Select(g => new ChartItem(new List<object> { g.Key, Math.Round(g.Sum(a => a.Item2), 2) })).ToList();
         }
 
         public class ChartItem
