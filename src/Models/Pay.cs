@@ -103,9 +103,9 @@ namespace Models
                 newdb = true;
                 db = new MyContext();
             }
-            if (this.from == "feeorder")
+            if (this.from == "feeorder" && db.FeeOrder.Any(a => a.wkey == this.wkey && a.id == this.fromid && a.ispay == 0))
             {
-                //处理优惠券信息
+                //处理优惠券信息（仅在缴费单转为已缴费时扣减一次）
                 var discountIds = db.FeeOrderDetail.Where(a => a.wkey == this.wkey && a.feeorder == this.fromid && !string.IsNullOrEmpty(a.discountid)).Select(a => a.discountid).ToArray();
                 if (discountIds.Length > 0)
                 {
