@@ -53,7 +53,7 @@ namespace App.Controllers
                     {
                         row.fullprice = 0;
                         row.discount = 0;
-                        foreach (var detail in details)
+                        foreach (var detail in details.ToList())
                         {
                             // Each item is reset to undiscounted before the rule is applied, so an
                             // item whose discount no longer matches ends with discount 0 and an
@@ -307,6 +307,9 @@ namespace App.Controllers
                     row.discount = row.discount - row_detail.discount;
                     row_detail.count = count;
                     row_detail.amount = row_detail.price * count;
+                    row_detail.discountid = "";
+                    row_detail.discount = 0;
+                    row_detail.remark = "";
                     //获取当前学员的优惠设置
                     Discount d = db.Discount.Where(a => a.wkey == _wkey && a.student == row.student && a.state == 3 && a.times > 0 && a.feescale == row_detail.feescale).FirstOrDefault();
                     if (d != null)
@@ -412,9 +415,9 @@ namespace App.Controllers
                     ViewBag.Classes = row.classes;
                     ViewBag.StudentId = student.studentid;
                     ViewBag.StudentName = student.name;
-                    // Looks up Entrance by an id equal to the bill's classes, taking the latest
+                    // Looks up the student's Entrance in the bill's classes, taking the latest
                     // entertime first.
-                    Entrance ent = db.Entrance.Where(a => a.wkey == _wkey && a.id == row.classes).OrderByDescending(c => c.entertime).FirstOrDefault();
+                    Entrance ent = db.Entrance.Where(a => a.wkey == _wkey && a.classes == row.classes && a.student == row.student).OrderByDescending(c => c.entertime).FirstOrDefault();
                     if (ent != null && !string.IsNullOrEmpty(ent.entertime))
                     {
                         // entertime holds a range split on either separator. The first part
