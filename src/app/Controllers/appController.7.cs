@@ -25,7 +25,7 @@ namespace App.Controllers
             {
                 if (Permission("School_FeeOrder_Create", ""))
                 {
-                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.year).OrderByDescending(c => c.term).FirstOrDefault();
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.term).ThenByDescending(c => c.year).FirstOrDefault();
                     if (term == null || string.IsNullOrEmpty(term.name))
                     {
                         return Json(new { message = "暂未设置当前学期，请先设置" });
@@ -112,6 +112,8 @@ namespace App.Controllers
                             detail.discountid = "";
                             detail.discount = 0;
                             detail.remark = "";
+                            detail.begintime = "";
+                            detail.endtime = "";
                             if (StringExtend.IsNotNullAndEmpty(scale.date))
                             {
                                 var dates = scale.date.SplitBy(" - ");
@@ -190,7 +192,7 @@ namespace App.Controllers
             {
                 if (Permission("School_FeeOrder_Create", ""))
                 {
-                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.year).OrderByDescending(c => c.term).FirstOrDefault();
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.term).ThenByDescending(c => c.year).FirstOrDefault();
                     if (term == null || string.IsNullOrEmpty(term.name))
                     {
                         errorMsg = "暂未设置当前学期 <a href=\"/term\" style=\"color:#03A9F4;text-decoration:none\">立即设置</a>";
