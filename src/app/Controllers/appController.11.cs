@@ -39,7 +39,7 @@ namespace App.Controllers
             else if (method == "list")
             {
                 var list = new List<object>();
-                var monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.month).OrderBy(a => a.year).OrderBy(a => a.create).ToList();
+                var monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.create).ThenBy(a => a.year).ThenBy(a => a.month).ToList();
                 var orders = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new { a.id, a.feescale, a.feescalename, a.amount, a.discount }).ToList();
                 var ops = new Dictionary<string, double>();
                 // Maps each fee item id to its net amount (amount minus discount), which is then

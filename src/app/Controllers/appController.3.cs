@@ -53,7 +53,7 @@ namespace App.Controllers
                 {
                     rt.wkey = "del|" + rt.wkey;
                     db.Update(rt);
-                    db.SaveChangesAsync();
+                    db.SaveChanges();
                     errorMsg = "要查看的单据无效，系统已为您自动清理";
                 }
                 else
@@ -131,7 +131,7 @@ namespace App.Controllers
                 {
                     Models.Student student = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).FirstOrDefault();
                     username = student.name;
-                    foreach (Models.FeeOrderDetail item in db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderBy(a => a.feescale).OrderByDescending(a => a.count))
+                    foreach (Models.FeeOrderDetail item in db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderByDescending(a => a.count).ThenBy(a => a.feescale))
                     {
                         var time = "";
                         if (item.begintime.Length == 10 && item.endtime.Length == 10)

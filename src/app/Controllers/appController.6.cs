@@ -72,7 +72,7 @@ namespace App.Controllers
                         }
                         pager.total = query.Count(where);
                         pager.rows = new List<Object>();
-                        foreach (var row in query.OrderByDescending(c => c.create).OrderBy(c=>c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                        foreach (var row in query.OrderBy(c=>c.ispay).ThenByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             var item = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
                             var retainer = row.ispay > 0 && row.monthly > 0 ? db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id).Sum(a => a.amount) : 0;

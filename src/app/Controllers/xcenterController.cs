@@ -227,7 +227,7 @@ namespace App.Controllers
             if (!string.IsNullOrEmpty(id))
             {
                 var ctx = new Models.MyContext();
-                var pay = ctx.Pay.Where(m => m.id == id).LastOrDefault();
+                var pay = ctx.Pay.Where(m => m.id == id).FirstOrDefault();
                 if (pay != null)
                 {
                     var r = pay.PayCheck(iCommon.Create(Models.Token.GetHost(pay.wkey, ctx), true));
