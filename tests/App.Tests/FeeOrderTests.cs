@@ -1,0 +1,184 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace App.Tests
+{
+    /// <summary>
+    /// 缴费：生成与编辑缴费单、推送、柜台与微信扫码收款、收据与作废、按月扣费
+    /// </summary>
+    [Collection("site")]
+    public class FeeOrderTests
+    {
+        private readonly Site site;
+        private readonly HttpClient admin;
+        public FeeOrderTests(Site site) { this.site = site; admin = site.SignIn(Site.Super); }
+
+        /// <summary>共享数据；Seed 按 "Id" 找缴费项目而接口输出 "id"（驼峰），取不到时按学员姓名前缀补查</summary>
+        private Site.School Seed(string mobile = "13900000000")
+        {
+            var s = site.Seed(admin, mobile);
+            var name = ((string)Post("/charge?do=pager&page=1&rows=1&classes=" + s.Classes)["rows"][0]["name"]).TrimEnd('甲', '乙');
+            s.FeeScale ??= (string)Post("/feescale?do=pager&school=organ1&page=1&rows=1&key=" + name)["rows"][0]["id"];
+            return s;
+        }
+        private JToken Post(string path, params (string, string)[] form) => Post(admin, path, form);
+        private JToken Post(HttpClient browser, string path, params (string, string)[] form) =>
+            JToken.Parse(browser.PostAsync(path, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result);
+        private string Page(string path) => WebUtility.HtmlDecode(site.Get(admin, path));
+        /// <summary>申请并（免审）通过学员某收费项目的折扣</summary>
+        private string Discount(string student, string feescale, string quotiety)
+        {
+            Assert.True((bool)Post("/discount?do=set", ("student", student), ("feescale", feescale), ("mode", "0"), ("quotiety", quotiety), ("reasons", "测试"))["success"]);
+            var id = (string)Post("/discount?do=pager&page=1&rows=10&student=" + student)["rows"][0]["id"];
+            Assert.Equal("送审成功，申请已自动审核", (string)Post("/discount?do=sendto&id=" + id)["message"]);
+            return id;
+        }
+        private int Times(string student) => (int)Post("/discount?do=pager&page=1&rows=10&student=" + student)["rows"][0]["times"];
+        /// <summary>为一名学员生成缴费单，返回缴费单编号</summary>
+        private string Order(Site.School school, string student, string data)
+        {
+            var made = Post("/newfeeorder?do=create&student=" + student, ("organ", "organ1"), ("classes", school.Classes), ("students", student), ("data", data));
+            Assert.True((bool)made["success"], made.ToString());
+            return (string)made["data"];
+        }
+        private string ToPay(string from, string id) => (string)Post("/topay?from=" + from + "&fromid=" + id)["id"];
+        private string PayCash(string order, string amount)
+        {
+            var pay = ToPay("feeorder", order);
+            Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "1"), ("payamount", amount))["message"]);
+            return pay;
+        }
+
+        [Fact]
+        public void OrdersForAClassTakeTheApprovedDiscountAndArePushedToParents()
+        {
+            var s = Seed("13800000001");
+            Discount(s.Students[0], s.FeeScale, "0.8");
+            Assert.Contains("name=\"students\"", Page("/newfeeorder?classes=" + s.Classes));
+            Assert.Equal("您填写的缴费数量格式错误，请返回修改", (string)Post("/newfeeorder?do=create", ("organ", "organ1"), ("classes", s.Classes), ("students", s.Students[0]), ("data", s.FeeScale + "#两#"))["message"]);
+            Assert.True((bool)Post("/newfeeorder?do=create", ("organ", "organ1"), ("classes", s.Classes), ("students", string.Join(",", s.Students)), ("data", s.FeeScale + "#2#2031-09-01 - 2031-12-31"))["success"]);
+
+            Assert.Contains("/feeorder?do=pager", Page("/feeorder?organ=organ1"));
+            var rows = Post("/feeorder?do=pager&page=1&rows=10&classes=" + s.Classes)["rows"];
+            Assert.Equal(new[] { "160.00", "200.00" }, rows.Select(r => (string)r["need"]).OrderBy(n => n));
+            var order = (string)rows.First(r => (string)r["student"] == s.Students[0])["id"];
+            Assert.Equal("缴费单推送成功", (string)Post("/feeorder?do=wxpush&id=" + order)["message"]);
+            Assert.Equal(1, (int)Post("/feeorder?do=pager&page=1&rows=10&student=" + s.Students[0])["rows"][0]["pushstate"]);
+
+            Assert.Contains("/charge?do=pager", Page("/charge"));
+            Assert.Equal(2, (int)Post("/charge?do=pager&page=1&rows=10&classes=" + s.Classes)["total"]);
+        }
+
+        [Fact]
+        public void EditingALineRecomputesItsDiscountSoTheReceiptStillAddsUp()
+        {
+            var s = Seed();
+            var discount = Discount(s.Students[0], s.FeeScale, "0.8");
+            var order = Order(s, s.Students[0], s.FeeScale + "#2#");
+            Assert.Contains("value=\"2030-09-01\"", Page("/viewer?id=" + order));
+            var line = Post("/viewer?do=list&first=true&id=" + order)[0];
+            Assert.Equal(("40.00", "160.00"), ((string)line["discount"], (string)line["amount"]));
+            var rowid = (string)line["rowid"];
+            Assert.True((bool)Post("/viewer?do=count&id=" + order, ("rowid", rowid), ("count", "3"))["success"]);
+            Assert.Equal("60.00", (string)Post("/viewer?do=list&id=" + order)[0]["discount"]);
+            Assert.Equal("收费项目已存在，请直接编辑数量", (string)Post("/viewer?do=append&id=" + order, ("feescale", s.FeeScale))["message"]);
+            Assert.Equal("最后一项收费标准禁止移除，请直接删除缴费单", (string)Post("/viewer?do=remove&id=" + order, ("rowid", rowid))["message"]);
+            Assert.True((bool)Post("/viewer?do=picker&id=" + order, ("rowid", rowid), ("begintime", "2031-09-01"), ("endtime", "2031-12-31"))["success"]);
+
+            // 优惠撤销后改数量：明细的旧优惠一并清除，缴费单与明细合计一致，收据才能生成
+            Assert.True((bool)Post("/discount?do=delete&id=" + discount)["success"]);
+            Assert.True((bool)Post("/viewer?do=count&id=" + order, ("rowid", rowid), ("count", "2"))["success"]);
+            line = Post("/viewer?do=list&id=" + order)[0];
+            Assert.Equal(("0.00", "200.00", ""), ((string)line["discount"], (string)line["amount"], (string)line["remark"]));
+            Assert.Contains("￥<span id=\"total\">200.00</span>", Page("/ticket?id=" + PayCash(order, "200")));
+        }
+
+        [Fact]
+        public void CounterTakesCashOrThePrepaidBalanceAndPrintsTheReceipt()
+        {
+            var s = Seed();
+            var cash = ToPay("feeorder", Order(s, s.Students[0], s.FeeScale + "#1.5#"));
+            var staff = site.SignIn(Site.Staff);
+            Assert.Equal("您没有权限执行此操作", (string)Post(staff, "/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
+            Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
+            var ticket = Page("/ticket?id=" + cash);
+            Assert.Contains("￥<span id=\"total\">150.00</span>", ticket);
+            Assert.Contains("壹佰伍拾元整", ticket);
+            Assert.Contains("现金", ticket);
+
+            var order = Order(s, s.Students[1], s.FeeScale + "#1#");
+            var pay = ToPay("feeorder", order);
+            Assert.Contains("余额 0.00 元", Page("/pay?id=" + pay));
+            Assert.Equal("预缴余额不足，请先充值或使用其它支付方式", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
+            var topup = (string)Post("/retainer?do=set", ("student", s.Students[1]), ("amount", "120"), ("type", "1"), ("purpose", "学费"))["data"];
+            Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + ToPay("retainer", topup), ("payway", "1"), ("payamount", "120"))["message"]);
+            Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
+            Assert.Contains("预缴抵扣", Page("/ticket?id=" + pay));
+            Assert.Contains("余额 20.00 元", Page("/pay?id=" + ToPay("feeorder", Order(s, s.Students[1], s.FeeScale + "#1#"))));
+        }
+
+        [Fact]
+        public void OnlyTheSuperAdminVoidsAReceipt()
+        {
+            var s = Seed();
+            var order = Order(s, s.Students[0], s.FeeScale + "#1#");
+            var pay = PayCash(order, "100");
+            Assert.Equal("身份验证失败，请使用管理员账号删除", (string)Post(site.SignIn(Site.Staff), "/ticket?do=delete&id=" + pay)["message"]);
+            Assert.True((bool)Post("/ticket?do=delete&id=" + pay)["success"]);
+            Assert.Contains("要查看的单据无效", Page("/ticket?id=" + pay));
+            Assert.Equal(0, (int)Post("/feeorder?do=pager&page=1&rows=10&ispay=-1&student=" + s.Students[0])["total"]);
+        }
+
+        [Fact]
+        public void WeChatQrPaymentSettlesTheOrderOnce()
+        {
+            var s = Seed();
+            Discount(s.Students[0], s.FeeScale, "0.8");
+            var order = Order(s, s.Students[0], s.FeeScale + "#1#");
+            var pay = ToPay("feeorder", order);
+            var url = (string)Post("/pay?do=wx_qrpay&id=" + pay)["data"]["code_url"];
+            Assert.Equal("订单暂未支付，请稍后再查询", (string)Post("/pay?do=check&id=" + pay)["message"]);
+
+            using var payer = new HttpClient();
+            Assert.Contains("80.00 元", payer.GetStringAsync(url).Result);
+            var paid = payer.PostAsync(site.ICenter + "/wxpay", new FormUrlEncodedContent(new Dictionary<string, string> { ["payid"] = url.Split("payid=")[1] })).Result;
+            Assert.Contains("通知结果：SUCCESS", paid.Content.ReadAsStringAsync().Result);
+            Assert.Equal("/ticket?id=" + pay, admin.PostAsync("/pay?do=check&id=" + pay, null).Result.Headers.Location.ToString());
+            var ticket = Page("/ticket?id=" + pay);
+            Assert.Contains("微信支付", ticket);
+            Assert.Contains("捌拾元整", ticket);
+            Assert.Equal(998, Times(s.Students[0]));
+
+            // 重复的支付通知与再次打开缴费单不再扣减优惠次数
+            Assert.Contains("SUCCESS", payer.PostAsync(site.App + "/wx_notice/" + pay, null).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("/ticket?id=" + pay, admin.GetAsync("/viewer?id=" + order).Result.Headers.Location.ToString());
+            Assert.Equal(998, Times(s.Students[0]));
+            Assert.Equal(ticket, Page("/ticket?id=" + pay));
+        }
+
+        [Fact]
+        public void MonthlyDeductionStaysInsideTheLinePeriodAndCount()
+        {
+            var s = Seed();
+            var order = Order(s, s.Students[0], s.FeeScale + "#3#2031-09-01 - 2031-11-30");
+            Assert.Equal("操作无效，缴费清单未支付", (string)Post("/monthly?do=list&id=" + order)["message"]);
+            PayCash(order, "300");
+            Assert.Contains("#scaleamount", Page("/monthly?id=" + order));
+            var line = (string)Post("/monthly?do=details&id=" + order)[0]["id"];
+            (string, string)[] month(string ym, string count) => new[] { ("yearmonth", ym), ("detail", line), ("scalecount", count), ("scaleamount", "100") };
+            Assert.Equal("当前项目缴费期间为：2031-09-01至2031-11-30，扣费月份必须在此之间", (string)Post("/monthly?do=append&id=" + order, month("2031-12", "1"))["msg"]);
+            Assert.True((bool)Post("/monthly?do=append&id=" + order, month("2031-09", "1"))["result"]);
+            Assert.Equal("您填写的扣费数量过大，可扣上限为：2.00", (string)Post("/monthly?do=append&id=" + order, month("2031-10", "3"))["msg"]);
+            var list = Post("/monthly?do=list&id=" + order);
+            Assert.Equal(("300.00", "200.00"), ((string)list[0]["amount"], (string)list[1]["amount"]));
+            var charge = Post("/charge?do=pager&page=1&rows=10&classes=" + s.Classes)["rows"].First(r => (string)r["_id"] == s.Students[0]);
+            Assert.Equal(("100.00", "200.00"), ((string)charge["realy"], (string)charge["diaoy"]));
+
+            var rowid = (string)list[1]["id"];
+            Assert.True((bool)Post("/monthly?do=lock&id=" + order, ("rowid", rowid))["result"]);
+            Assert.Equal("操作失败，禁止已审核的记录", (string)Post("/monthly?do=remove&id=" + order, ("rowid", rowid))["msg"]);
+            Assert.True((bool)Post("/monthly?do=monthly&id=" + order)["result"]);
+        }
+    }
+}
