@@ -14,14 +14,6 @@ namespace App.Tests
         private readonly HttpClient admin;
         public FeeOrderTests(Site site) { this.site = site; admin = site.SignIn(Site.Super); }
 
-        /// <summary>共享数据；Seed 按 "Id" 找缴费项目而接口输出 "id"（驼峰），取不到时按学员姓名前缀补查</summary>
-        private Site.School Seed(string mobile = "13900000000")
-        {
-            var s = site.Seed(admin, mobile);
-            var name = ((string)Post("/charge?do=pager&page=1&rows=1&classes=" + s.Classes)["rows"][0]["name"]).TrimEnd('甲', '乙');
-            s.FeeScale ??= (string)Post("/feescale?do=pager&school=organ1&page=1&rows=1&key=" + name)["rows"][0]["id"];
-            return s;
-        }
         private JToken Post(string path, params (string, string)[] form) => Post(admin, path, form);
         private JToken Post(HttpClient browser, string path, params (string, string)[] form) =>
             JToken.Parse(browser.PostAsync(path, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result);
@@ -53,7 +45,7 @@ namespace App.Tests
         [Fact]
         public void OrdersForAClassTakeTheApprovedDiscountAndArePushedToParents()
         {
-            var s = Seed("13800000001");
+            var s = site.Seed(admin, "13800000001");
             Discount(s.Students[0], s.FeeScale, "0.8");
             Assert.Contains("name=\"students\"", Page("/newfeeorder?classes=" + s.Classes));
             Assert.Equal("您填写的缴费数量格式错误，请返回修改", (string)Post("/newfeeorder?do=create", ("organ", "organ1"), ("classes", s.Classes), ("students", s.Students[0]), ("data", s.FeeScale + "#两#"))["message"]);
@@ -73,7 +65,7 @@ namespace App.Tests
         [Fact]
         public void EditingALineRecomputesItsDiscountSoTheReceiptStillAddsUp()
         {
-            var s = Seed();
+            var s = site.Seed(admin);
             var discount = Discount(s.Students[0], s.FeeScale, "0.8");
             var order = Order(s, s.Students[0], s.FeeScale + "#2#");
             Assert.Contains("value=\"2030-09-01\"", Page("/viewer?id=" + order));
@@ -97,7 +89,7 @@ namespace App.Tests
         [Fact]
         public void CounterTakesCashOrThePrepaidBalanceAndPrintsTheReceipt()
         {
-            var s = Seed();
+            var s = site.Seed(admin);
             var cash = ToPay("feeorder", Order(s, s.Students[0], s.FeeScale + "#1.5#"));
             var staff = site.SignIn(Site.Staff);
             Assert.Equal("您没有权限执行此操作", (string)Post(staff, "/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
@@ -121,7 +113,7 @@ namespace App.Tests
         [Fact]
         public void OnlyTheSuperAdminVoidsAReceipt()
         {
-            var s = Seed();
+            var s = site.Seed(admin);
             var order = Order(s, s.Students[0], s.FeeScale + "#1#");
             var pay = PayCash(order, "100");
             Assert.Equal("身份验证失败，请使用管理员账号删除", (string)Post(site.SignIn(Site.Staff), "/ticket?do=delete&id=" + pay)["message"]);
@@ -133,7 +125,7 @@ namespace App.Tests
         [Fact]
         public void WeChatQrPaymentSettlesTheOrderOnce()
         {
-            var s = Seed();
+            var s = site.Seed(admin);
             Discount(s.Students[0], s.FeeScale, "0.8");
             var order = Order(s, s.Students[0], s.FeeScale + "#1#");
             var pay = ToPay("feeorder", order);
@@ -160,7 +152,7 @@ namespace App.Tests
         [Fact]
         public void MonthlyDeductionStaysInsideTheLinePeriodAndCount()
         {
-            var s = Seed();
+            var s = site.Seed(admin);
             var order = Order(s, s.Students[0], s.FeeScale + "#3#2031-09-01 - 2031-11-30");
             Assert.Equal("操作无效，缴费清单未支付", (string)Post("/monthly?do=list&id=" + order)["message"]);
             PayCash(order, "300");
