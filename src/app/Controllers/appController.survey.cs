@@ -143,7 +143,7 @@ namespace App.Controllers
                 pager.size = GetRequestInt("rows");
                 var ToDos = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary);
                 pager.total = ToDos.Count();
-                var listm = ToDos.OrderBy(c => c.index).OrderBy(c => c.index.ToInt()).ToList();
+                var listm = ToDos.OrderBy(c => c.index).ToList().OrderBy(c => c.index.ToInt()).ToList();
                 foreach (var row in listm)
                 {
                     var typename = "";

@@ -108,7 +108,7 @@ namespace App.Controllers
                         return Json(new { message = "您的调查问卷已提交，请勿重复操作" });
                     }
                     var questionids = data["questions"].SplitBy();
-                    var questions = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary.id).OrderBy(c => c.index).OrderBy(c => Wlniao.Convert.ToInt(c.index)).ToList();
+                    var questions = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary.id).OrderBy(c => c.index).ToList().OrderBy(c => Wlniao.Convert.ToInt(c.index)).ToList();
                     foreach (var questionid in questionids)
                     {
                         var question = questions.Where(a => a.id == questionid).FirstOrDefault();
@@ -232,7 +232,7 @@ namespace App.Controllers
                     List<int> select = new List<int>();
                     int num = 0;
                     string cards = "";
-                    var questions = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary.id).OrderBy(c => c.index).OrderBy(c => Wlniao.Convert.ToInt(c.index)).ToList();
+                    var questions = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary.id).OrderBy(c => c.index).ToList().OrderBy(c => Wlniao.Convert.ToInt(c.index)).ToList();
                     foreach (var row in questions)
                     {
                         num++;
@@ -493,7 +493,8 @@ namespace App.Controllers
                             ViewBag.StudentName = sm.name;
                             ViewBag.StudentId = studentid + "：" + sm.studentid;
                             ViewBag.SchoolName = Wlniao.i.Organ.GetName(icommon, sm.organ);
-                            ViewBag.GradeName = cm == null || string.IsNullOrEmpty(cm.grade) ? "" : Wlniao.i.Enum.GetName(icommon, cm.grade);
+                            var grade = db.Grade.Where(a => a.wkey == sm.wkey && a.classes == sm.classes && db.Term.Any(t => t.wkey == a.wkey && t.id == a.term && t.state == 1)).Select(a => a.grade).FirstOrDefault();
+                            ViewBag.GradeName = string.IsNullOrEmpty(grade) ? "" : Wlniao.i.Enum.GetName(icommon, grade);
                             ViewBag.ClassName = cm == null || string.IsNullOrEmpty(cm.name) ? "" : cm.name;
                             ViewBag.Balance = db.RetainerFee.Where(a => a.wkey == _wkey && a.student == sm.id && a.ispay == 1).Sum(a => a.amount).ToString("F2");
                         }
@@ -608,7 +609,7 @@ namespace App.Controllers
                             expression = expression.And(c => c.ispay == state);
                         }
                         Pager.total = db.FeeOrder.Where(expression).Count();
-                        foreach (var row in db.FeeOrder.Where(expression).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((Pager.index - 1) * Pager.size).Take(Pager.size))
+                        foreach (var row in db.FeeOrder.Where(expression).OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((Pager.index - 1) * Pager.size).Take(Pager.size).ToList())
                         {
                             string statetext = ""; 
                             string stateclolr = "";
@@ -739,7 +740,7 @@ namespace App.Controllers
             ViewBag.OrganName = Wlniao.i.Organ.GetFullName(icommon, Model.organ);
             ViewBag.Create = DateTools.FormatUnix(Model.create, "yyyy-MM-dd HH:mm:ss");
             string html = ""; 
-            var rows = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderBy(a => a.feescale).OrderByDescending(a => a.count).ToList();
+            var rows = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderByDescending(a => a.count).ThenBy(a => a.feescale).ToList();
             if(rows.Count > 0)
             {
                 foreach(var row in rows)
