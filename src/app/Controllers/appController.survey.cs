@@ -338,5 +338,134 @@ namespace App.Controllers
                 return View("~/Views/survey/questionoption.cshtml");
             }
         }
+
+        /// <summary>
+        /// 调查发布管理（问卷发布到校园或班级）
+        /// </summary>
+        /// <returns></returns>
+        public IActionResult surveys()
+        {
+            if (method == "set")
+            {
+                var organ = GetRequest("organ");
+                if (PermissionOrgan(organ, "School_Survey"))
+                {
+                    var id = GetRequest("id");
+                    var title = GetRequest("title");
+                    var questionary = GetRequest("questionary");
+                    if (string.IsNullOrEmpty(title))
+                    {
+                        return Json(new { message = "调查标题不能为空，请填写" });
+                    }
+                    if (string.IsNullOrEmpty(organ))
+                    {
+                        return Json(new { message = "所属校园未选择，请选择" });
+                    }
+                    if (db.Questionary.Where(a => a.wkey == _wkey && a.isdel == 0 && a.id == questionary).FirstOrDefault() == null)
+                    {
+                        return Json(new { message = "请先选择要发布的问卷" });
+                    }
+                    var model = string.IsNullOrEmpty(id) ? null : db.Surveys.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                    if (model == null)
+                    {
+                        if (string.IsNullOrEmpty(id))
+                        {
+                            model = new Models.Surveys()
+                            {
+                                wkey = _wkey,
+                                isdel = 0,
+                                student = "",
+                                create = DateTools.GetUnix(),
+                            };
+                        }
+                        else
+                        {
+                            return Json(new { message = "提交失败，要编辑的记录无效" });
+                        }
+                    }
+                    model.title = title;
+                    model.questionary = questionary;
+                    model.organ = organ;
+                    model.classes = GetRequest("classes");
+                    model.state = GetRequestInt("state");
+                    if (string.IsNullOrEmpty(model.id))
+                    {
+                        model.id = Models.MyContext.NewId();
+                        db.Add(model);
+                    }
+                    else
+                    {
+                        db.Update(model);
+                    }
+                    if (db.SaveChanges() > 0)
+                    {
+                        return Json(new { success = true, message = "提交成功，操作已保存" });
+                    }
+                    else
+                    {
+                        return Json(new { message = "提交失败，您的操作未保存" });
+                    }
+                }
+                return NoPermission(fullscreen: false);
+            }
+            else if (method == "del")
+            {
+                if (Permission("School_Survey"))
+                {
+                    var id = GetRequest("id");
+                    var model = db.Surveys.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                    if (model == null)
+                    {
+                        return Json(new { success = true, message = "要删除的记录无效" });
+                    }
+                    model.isdel = 1;
+                    db.Update(model);
+                    if (db.SaveChanges() > 0)
+                    {
+                        return Json(new { success = true, message = "提交成功，记录已删除" });
+                    }
+                    else
+                    {
+                        return Json(new { message = "提交失败，记录未删除" });
+                    }
+                }
+                return NoPermission(fullscreen: false);
+            }
+            else if (method == "get")
+            {
+                var id = GetRequest("id");
+                var model = db.Surveys.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                if (model == null)
+                {
+                    return JsonStr("");
+                }
+                return Json(new { id = model.id, title = model.title, questionary = model.questionary, organ = model.organ, classes = model.classes, state = model.state });
+            }
+            else if (method == "pager")
+            {
+                var pager = new Pager<object>
+                {
+                    page = GetRequestInt("page"),
+                    size = GetRequestInt("rows")
+                };
+                var query = db.Surveys.Where(a => a.wkey == _wkey && a.isdel == 0);
+                pager.total = query.Count();
+                foreach (var m in query.OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
+                {
+                    pager.rows.Add(new
+                    {
+                        id = m.id,
+                        title = m.title,
+                        questionary = db.Questionary.Where(a => a.id == m.questionary).Select(a => a.name).FirstOrDefault(),
+                        organ = Organ.GetName(icommon, m.organ),
+                        classes = db.Classes.Where(a => a.id == m.classes).Select(a => a.name).FirstOrDefault(),
+                        state = m.state,
+                        create = DateTools.FormatUnix(m.create, "yyyy-MM-dd"),
+                    });
+                }
+                return Json(pager);
+            }
+            return View("~/Views/survey/surveys.cshtml");
+        }
     }
 }
