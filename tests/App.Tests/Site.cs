@@ -96,7 +96,7 @@ namespace App.Tests
         {
             var name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
             void ok(JObject result) => Assert.True((bool)result["success"], (string)result["message"]);
-            string find(string path, string key) => (string)Json(admin, path + "&page=1&rows=10&key=" + key)["rows"][0][path.StartsWith("/feescale") ? "Id" : "id"];
+            string find(string path, string key) => (string)Json(admin, path + "&page=1&rows=10&key=" + key)["rows"][0]["id"];
             ok(Json(admin, "/term?do=set", ("year", "2030"), ("term", "1"), ("remarks", name)));
             var school = new School { Term = find("/term?do=pager", name) };
             ok(Json(admin, "/term?do=use&id=" + school.Term));
