@@ -18,6 +18,8 @@ namespace App.Tests
         public string App { get; }
         public string FirstCheck { get; }
         public string FirstEnroll { get; }
+        /// <summary>应用所用测试库的连接串</summary>
+        public string Database { get; }
         private readonly List<Process> processes = new List<Process>();
 
         public Site()
@@ -27,7 +29,8 @@ namespace App.Tests
             var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
             ICenter = Start(Path.Combine(root, "stubs", "iCenter"), "iCenter.dll", config, null);
             var db = Environment.GetEnvironmentVariable("TEST_DB") ?? "Server=127.0.0.1;Port=3306;User=root;Password=;CharSet=utf8mb4";
-            App = Start(Path.Combine(root, "src", "app"), "app.dll", config, db + ";Database=school_test_" + DateTime.Now.ToString("MMddHHmmss") + Random.Shared.Next(1000));
+            Database = db + ";Database=school_test_" + DateTime.Now.ToString("MMddHHmmss") + Random.Shared.Next(1000);
+            App = Start(Path.Combine(root, "src", "app"), "app.dll", config, Database);
             FirstCheck = Get(Browser(), "/install?do=check&ihost=" + Uri.EscapeDataString(ICenter) + "&token=" + Token);
             FirstEnroll = Get(Browser(), "/enroll?ihost=" + Uri.EscapeDataString(ICenter) + "&token=" + Token);
         }

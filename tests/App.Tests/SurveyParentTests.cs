@@ -78,23 +78,17 @@ namespace App.Tests
         }
 
         /// <summary>
-        /// 已保存的答案（序号 → 选项标志或填写内容）。应用不再显示已提交的答案，故按调查编号在测试库中读回
+        /// 已保存的答案（序号 → 选项标志或填写内容）。应用不再显示已提交的答案，故在测试库中读回
         /// </summary>
-        private static Dictionary<string, string> Answers(string survey)
+        private Dictionary<string, string> Answers(string survey)
         {
-            using var db = new MySqlConnection(Environment.GetEnvironmentVariable("TEST_DB") ?? "Server=127.0.0.1;Port=3306;User=root;Password=");
+            using var db = new MySqlConnection(site.Database);
             db.Open();
-            var schemas = new List<string>();
-            using (var reader = new MySqlCommand("SELECT TABLE_SCHEMA FROM information_schema.TABLES WHERE TABLE_NAME = 'SurveySubmitDetails'", db).ExecuteReader())
-                while (reader.Read()) schemas.Add(reader.GetString(0));
+            var command = new MySqlCommand("SELECT `index`, CONCAT(flags, input) FROM SurveySubmitDetails WHERE surveys = @survey", db);
+            command.Parameters.AddWithValue("@survey", survey);
+            using var reader = command.ExecuteReader();
             var answers = new Dictionary<string, string>();
-            foreach (var schema in schemas)
-            {
-                var command = new MySqlCommand("SELECT `index`, CONCAT(flags, input) FROM `" + schema + "`.SurveySubmitDetails WHERE surveys = @survey", db);
-                command.Parameters.AddWithValue("@survey", survey);
-                using var reader = command.ExecuteReader();
-                while (reader.Read()) answers[reader.GetString(0)] = reader.GetString(1);
-            }
+            while (reader.Read()) answers[reader.GetString(0)] = reader.GetString(1);
             return answers;
         }
 
