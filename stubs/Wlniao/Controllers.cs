@@ -262,6 +262,10 @@ namespace Wlniao.i
                 {
                     _sid = SignIn(context, icommon, "wxsid", _ucenter)?.sid ?? "";
                 }
+                else if (Request.Query.ContainsKey("session"))
+                {
+                    Response.Cookies.Append("wxsid", GetRequest("session"), new CookieOptions { HttpOnly = true });
+                }
             }
         }
     }

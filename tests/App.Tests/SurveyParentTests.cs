@@ -21,16 +21,16 @@ namespace App.Tests
         private static void Ok(JObject result) => Assert.True((bool?)result["success"] == true, (string)result["message"]);
 
         /// <summary>
-        /// 家长打开需登录的页面：跳到 iCenter 用户中心，选家长账号后带 session 跳回
+        /// 家长在首页点“用户中心登录”：到 iCenter 用户中心选家长账号，带 session 回到首页
         /// </summary>
         private HttpClient Parent()
         {
             var browser = site.Browser();
-            var ucenter = browser.GetAsync("/wx/student").Result.Headers.Location;
-            Assert.StartsWith(site.ICenter + "/ucenter?back=", ucenter.ToString());
+            var ucenter = Regex.Match(Page(browser, "/wx"), "href=\"(" + Regex.Escape(site.ICenter) + "/ucenter\\?back=clear[^\"]*)\"").Groups[1].Value;
             using var icenter = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             var link = Regex.Match(icenter.GetStringAsync(ucenter).Result, "href=\"(/login/" + ParentSid + "[^\"]*)\"").Groups[1].Value;
             var back = icenter.GetAsync(site.ICenter + WebUtility.HtmlDecode(link)).Result.Headers.Location;
+            Assert.StartsWith(site.App + "/wx?session=", back.ToString());
             Assert.Equal(HttpStatusCode.OK, browser.GetAsync(back).Result.StatusCode);
             return browser;
         }
@@ -142,7 +142,6 @@ namespace App.Tests
         [Fact]
         public void ParentSeesBothChildrenTheirOrdersAndBalance()
         {
-            Assert.Contains("href=\"" + site.ICenter + "/ucenter?back=clear", site.Get(site.Browser(), "/wx"));
             var admin = site.SignIn(Site.Super);
             var school = site.Seed(admin, Mobile);
             var parent = Parent();
