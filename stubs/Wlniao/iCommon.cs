@@ -122,6 +122,13 @@ namespace Wlniao.i
             return Get<string>("setting", ("key", key)) ?? defaultValue;
         }
         /// <summary>
+        /// 保存机构设置
+        /// </summary>
+        public bool SetSetting(string key, string value)
+        {
+            return Call<string>(HttpMethod.Post, "setting", null, ("key", key), ("value", value))?.success == true;
+        }
+        /// <summary>
         /// 应用在 iCenter 登记的访问地址
         /// </summary>
         public string AppHost(string app)

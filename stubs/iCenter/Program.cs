@@ -1,7 +1,7 @@
 // iCenter 宿主平台的替身（stand-in）：不重建宿主平台，只为本模块提供它调用的接口——
 // token 校验与应用登记（菜单、枚举、权限）、登录与权限、用户中心（家长）、机构、设置、字段名称，
 // 以及微信支付的下单、查询和一个模拟付款页（付款后调用应用的通知地址）。
-// 固定数据取自 data.json；登记的应用、会话和支付订单只存于内存。
+// 固定数据取自 data.json；登记的应用、会话、保存的设置和支付订单只存于内存。
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -58,6 +58,7 @@ app.MapPost("/api/app/enroll", async (HttpRequest request) =>
 app.MapGet("/api/apphost", (string app) => Ok(apps.TryGetValue(app ?? "", out var a) ? "http://" + (string)a["host"] : ""));
 app.MapGet("/api/label", (string key) => Ok(data["labels"][key ?? ""]?.ToString()));
 app.MapGet("/api/setting", (string key) => Ok(data["settings"][key ?? ""]?.ToString()));
+app.MapPost("/api/setting", (string key, string value) => { data["settings"][key ?? ""] = value; return Ok(value); });
 app.MapGet("/api/organ", (string id) => data["organs"].AsArray().FirstOrDefault(o => (string)o["id"] == id) is JsonNode o ? Ok(o) : Fail("机构不存在"));
 app.MapGet("/api/enum", (string parent, string key) => Ok(apps.Values.SelectMany(a => a["enums"]?.AsArray() ?? new JsonArray())
     .Where(e => key != null ? (string)e["key"] == key : ((string)e["key"]).StartsWith(parent + "-")).ToArray()));

@@ -83,7 +83,7 @@ namespace App.Controllers
             {
                 if (icommon.Setting("SuperId", "") == _sid)
                 {
-                    icommon.Setting("DiscountVerify", "false");
+                    icommon.SetSetting("DiscountVerify", "false");
                     return Json(new { success = true });
                 }
                 else
@@ -95,7 +95,7 @@ namespace App.Controllers
             {
                 if (icommon.Setting("SuperId", "") == _sid)
                 {
-                    icommon.Setting("DiscountVerify", "true");
+                    icommon.SetSetting("DiscountVerify", "true");
                     return Json(new { success = true });
                 }
                 else
