@@ -67,7 +67,7 @@ namespace App.Controllers
 
                 if (PermissionOrgan(organ, "School_Refund_Editor", _sid))
                 {
-                    if (!Request.Query.ContainsKey("create"))
+                    if (Request.Query.ContainsKey("create"))
                     {
                         create = DateTools.Convert(GetRequest("create"));
                     }
@@ -278,6 +278,7 @@ namespace App.Controllers
                         rf.payid = "";
                         rf.purpose = "退费";
                         rf.remarks = row.reasons;
+                        rf.source = row.id;
                         db.Add(rf);
                     }
                     db.Update(row);

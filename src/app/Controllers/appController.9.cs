@@ -41,7 +41,7 @@ namespace App.Controllers
                     }
                     pager.total = db.Refund.Where(chk).Count();
                     pager.rows = new List<object>();
-                    foreach (var row in db.Refund.Where(chk).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                    foreach (var row in db.Refund.Where(chk).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                     {
                         var m = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         pager.rows.Add(new
@@ -138,6 +138,7 @@ namespace App.Controllers
                         fee.paytime = model.verify;
                         fee.purpose = "退费";
                         fee.remarks = model.reasons;
+                        fee.source = model.id;
                         db.Add(fee);
                     }
                     db.Update(model);
@@ -194,7 +195,7 @@ namespace App.Controllers
                         var fee = db.RetainerFee.Where(a => a.source == model.id && a.wkey == model.wkey && a.type == 3).FirstOrDefault();
                         if (fee == null)
                         {
-                            fee = db.RetainerFee.Where(a => a.wkey == model.wkey && a.type == 3 && a.amount.ToString("F2") == model.amount.ToString("F2") && string.IsNullOrEmpty(a.source)).OrderByDescending(a => a.create).FirstOrDefault();
+                            fee = db.RetainerFee.Where(a => a.wkey == model.wkey && a.type == 3 && a.student == model.student && Math.Round(a.amount, 2) == Math.Round(model.amount, 2) && string.IsNullOrEmpty(a.source)).OrderByDescending(a => a.create).FirstOrDefault();
                         }
                         if (fee != null && !fee.wkey.StartsWith("del"))
                         {
