@@ -226,7 +226,7 @@ namespace App.Controllers
                         }
                         pager.total = db.RetainerFee.Count(_express);
                         pager.rows = new List<object>();
-                        foreach (var row in db.RetainerFee.Where(_express).OrderByDescending(c=>c.create).OrderByDescending(c => c.paytime).OrderBy(c => c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                        foreach (var row in db.RetainerFee.Where(_express).OrderBy(c => c.ispay).ThenByDescending(c => c.paytime).ThenByDescending(c=>c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             string type = "";
                             if(row.type == -1){type = "余额";}
