@@ -14,23 +14,13 @@ namespace App.Tests
         public DiscountRefundTests(Site site) { this.site = site; }
         private string Message(HttpClient browser, string path, params (string, string)[] form) => (string)site.Json(browser, path, form)["message"];
         private JArray Rows(HttpClient browser, string path) => (JArray)site.Json(browser, path + "&page=1&rows=10")["rows"];
-        /// <summary>
-        /// 共享种子按 "Id" 读缴费项目编号，列表输出的是 "id"（已报告）；为空时按班级名（同一前缀）找回
-        /// </summary>
-        private Site.School Seed(HttpClient admin)
-        {
-            var school = site.Seed(admin);
-            var name = (string)site.Json(admin, "/classes?do=pager&school=organ1&page=1&rows=1000")["rows"].First(r => (string)r["id"] == school.Classes)["name"];
-            school.FeeScale ??= (string)Rows(admin, "/feescale?do=pager&school=organ1&key=" + name)[0]["id"];
-            return school;
-        }
         private double Balance(HttpClient admin) => double.Parse(Regex.Match(Message(admin, "/retainer?do=total", ("school", "organ1")), "总余额￥(-?[0-9.]+)").Groups[1].Value);
 
         [Fact]
         public void DiscountsByRateOrPriceAreCheckedListedAndDeleted()
         {
             var admin = site.SignIn(Site.Super);
-            var school = Seed(admin);
+            var school = site.Seed(admin);
             var student = school.Students[0];
             Assert.Contains("name=\"student\" value=\"" + student + "\"", site.Get(admin, "/discount?student=" + student));
             string set(string mode, string quotiety) => Message(admin, "/discount?do=set", ("student", student), ("feescale", school.FeeScale), ("mode", mode), ("quotiety", quotiety), ("reasons", "优惠测试"));
@@ -50,7 +40,7 @@ namespace App.Tests
         public void SubmittedDiscountsFollowTheVerificationSwitch()
         {
             var admin = site.SignIn(Site.Super);
-            var school = Seed(admin);
+            var school = site.Seed(admin);
             string add(string reasons)
             {
                 Message(admin, "/discount?do=set", ("student", school.Students[1]), ("feescale", school.FeeScale), ("mode", "2"), ("quotiety", "10"), ("reasons", reasons));
@@ -89,7 +79,7 @@ namespace App.Tests
         public void RefundsKeepTheirDateAndOnlyDraftsAreDeleted()
         {
             var admin = site.SignIn(Site.Super);
-            var school = Seed(admin);
+            var school = site.Seed(admin);
             Assert.Contains("name=\"student\" value=\"" + school.Students[0] + "\"", site.Get(admin, "/refund?student=" + school.Students[0]));
             Assert.Equal("退费金额必须大于零", Message(admin, "/refund?do=set", ("student", school.Students[0]), ("organ", "organ1"), ("feescale", school.FeeScale), ("price", "50"), ("count", "1"), ("amount", "0"), ("reasons", "零"), ("create", "2025-06-01")));
             var draft = Refund(admin, school, "表单日期", "3");
@@ -106,7 +96,7 @@ namespace App.Tests
         public void RefundToTheBalanceIsVoidedOnlyBySuper()
         {
             var admin = site.SignIn(Site.Super);
-            var school = Seed(admin);
+            var school = site.Seed(admin);
             var before = Balance(admin);
             var credit = Refund(admin, school, "转入余额", "0");
             Assert.Equal("送审成功，请等候相关人员审核", Message(admin, "/refundall?do=sendto", ("id", credit)));
@@ -128,7 +118,7 @@ namespace App.Tests
         public void PrepaymentPaidAtTheCounterRaisesTheBalanceAndStaysUndeletable()
         {
             var admin = site.SignIn(Site.Super);
-            var student = Seed(admin).Students[0];
+            var student = site.Seed(admin).Students[0];
             Assert.Contains("name=\"student\" value=\"" + student + "\"", site.Get(admin, "/retainer?student=" + student));
             var before = Balance(admin);
             string set(string type, string amount) => (string)site.Json(admin, "/retainer?do=set", ("student", student), ("type", type), ("amount", amount), ("purpose", "Purpose-BJF"))["data"];
@@ -150,7 +140,7 @@ namespace App.Tests
         public void WithdrawalLowersTheBalanceOnceVerified()
         {
             var admin = site.SignIn(Site.Super);
-            var student = Seed(admin).Students[0];
+            var student = site.Seed(admin).Students[0];
             var before = Balance(admin);
             var id = (string)site.Json(admin, "/retainer?do=refund", ("student", student), ("amount", "120"), ("remarks", "提现"))["data"];
             Assert.Equal(before, Balance(admin), 2);
