@@ -223,7 +223,7 @@ namespace App.Controllers
                             query = query.Where(a => a.name.Contains(key));
                         }
                         pager.total = query.Count();
-                        var list = query.OrderByDescending(c => c.entertime).OrderBy(c => c.state).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                        var list = query.OrderBy(c => c.state).ThenByDescending(c => c.entertime).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         foreach (var c in list)
                         {
                             pager.rows.Add(new
@@ -287,7 +287,7 @@ namespace App.Controllers
                         }
                         pager.total = db.Classes.Where(exp).Count();
                         pager.rows = new List<object>();
-                        var list = db.Classes.Where(exp).OrderBy(c => c.name).OrderByDescending(c => c.sort).OrderBy(c => c.state).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                        var list = db.Classes.Where(exp).OrderBy(c => c.state).ThenByDescending(c => c.sort).ThenBy(c => c.name).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         foreach (var c in list)
                         {
                             pager.rows.Add(new

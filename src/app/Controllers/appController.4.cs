@@ -285,7 +285,7 @@ namespace App.Controllers
                 db.Update(model);
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new q<string>("提交成功，缴费项目已删除"));
+                    return Json(new x<bool, string>(true, "提交成功，缴费项目已删除"));
                 }
                 return Json(new q<string>("提交失败，缴费项目未删除"));
             }

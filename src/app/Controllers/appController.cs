@@ -100,7 +100,7 @@ namespace App.Controllers
                     }
                     pager.total = db.Term.Where(filter).Count();
                     pager.rows = new List<object>();
-                    foreach (var row in db.Term.Where(filter).OrderByDescending(c => c.term).OrderByDescending(c => c.year).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                    foreach (var row in db.Term.Where(filter).OrderByDescending(c => c.year).ThenByDescending(c => c.term).Skip((pager.index - 1) * pager.size).Take(pager.size))
                     {
                         pager.rows.Add(new
                         {
@@ -207,7 +207,7 @@ namespace App.Controllers
             {
                 string organ = "";
                 List<object> list = new List<object>();
-                foreach (var row in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+                foreach (var row in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
                 {
                     if (row.state == 1)
                     {
@@ -324,7 +324,7 @@ namespace App.Controllers
                         }
                         else
                         {
-                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort))
+                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort).ToList())
                             {
                                 List<Hashtable> list = new List<Hashtable>();
                                 Hashtable item6 = new Hashtable();
@@ -348,8 +348,8 @@ namespace App.Controllers
                                     classes = row.name,
                                     entrance = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id).Count(),
                                     cid = row.id,
-                                    pentrance = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.id).Count().ToString(),
-                                    pcid = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : prev.id,
+                                    pentrance = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.classes && a.term == prev.term).Count().ToString(),
+                                    pcid = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : prev.classes,
                                     grades = list,
                                     remarks = row.remarks,
                                 });
