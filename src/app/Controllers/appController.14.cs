@@ -21,7 +21,7 @@ namespace App.Controllers
             {
                 if (PermissionOrgan("organs", "School_Student_Entrance"))
                 {
-                    var ids = GetRequest("ids", "").Split(',');
+                    var ids = GetRequest("ids", "").Split(',', StringSplitOptions.RemoveEmptyEntries);
                     var term = GetRequest("term", "");
                     var classes = GetRequest("classes", "");
                     var entertime = GetRequest("entertime", "");
