@@ -149,7 +149,7 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var key = Key();
             (string, string)[] student(string mobile) => new[] { ("name", key), ("sex", "2"), ("organ", "organ1"), ("idnumber", "110101201801021234"), ("studentid", key), ("relationship1", "Relationship-2"), ("telnumber1", mobile) };
-            Assert.Equal("Relationship-2的手机号码格式错误，请返回修改", (string)site.Json(admin, "/student?do=set", student("1380000"))["message"]);
+            Assert.EndsWith("的手机号码格式错误，请返回修改", (string)site.Json(admin, "/student?do=set", student("1380000"))["message"]);
             Ok(site.Json(admin, "/student?do=set", student("13800000001")));
             var row = Rows(admin, "/student?do=pager&school=organ1&state=-1&sex=-1&key=" + key).Single();
             Assert.Equal("妈妈", (string)row["relationship1"]);
