@@ -24,8 +24,7 @@ namespace App.Tests
             var s = site.Seed(admin);
             var day = DateTime.Now.AddDays(-back).ToString("yyyy-MM-dd");
             var year = (2010 + back).ToString();
-            // Seed 读 "Id" 而缴费项目列表给出 "id"，此时按班级名（与缴费项目同前缀）查出
-            var fee = s.FeeScale ?? (string)site.Json(admin, "/feescale?do=pager&school=organ1&page=1&rows=10&key=" + (string)site.Json(admin, "/classes?do=get&id=" + s.Classes)["name"] + "保育费")["rows"][0]["id"];
+            var fee = s.FeeScale;
             JObject ok(string path, params (string, string)[] form) { var r = site.Json(admin, path, form); Assert.True((bool?)(r["success"] ?? r["result"]) == true, path + " " + r.ToString()); return r; }
             string order(int student, int count, string period)
             {
