@@ -17,7 +17,6 @@ namespace App.Tests
         private JToken Post(string path, params (string, string)[] form) => Post(admin, path, form);
         private JToken Post(HttpClient browser, string path, params (string, string)[] form) =>
             JToken.Parse(browser.PostAsync(path, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result);
-        private string Page(string path) => WebUtility.HtmlDecode(site.Get(admin, path));
         /// <summary>申请并（免审）通过学员某收费项目的折扣</summary>
         private string Discount(string student, string feescale, string quotiety)
         {
@@ -47,18 +46,18 @@ namespace App.Tests
         {
             var s = site.Seed(admin, "13800000001");
             Discount(s.Students[0], s.FeeScale, "0.8");
-            Assert.Contains("name=\"students\"", Page("/newfeeorder?classes=" + s.Classes));
+            Assert.Contains("name=\"students\"", site.Page(admin, "/newfeeorder?classes=" + s.Classes));
             Assert.Equal("您填写的缴费数量格式错误，请返回修改", (string)Post("/newfeeorder?do=create", ("organ", "organ1"), ("classes", s.Classes), ("students", s.Students[0]), ("data", s.FeeScale + "#两#"))["message"]);
             Assert.True((bool)Post("/newfeeorder?do=create", ("organ", "organ1"), ("classes", s.Classes), ("students", string.Join(",", s.Students)), ("data", s.FeeScale + "#2#2031-09-01 - 2031-12-31"))["success"]);
 
-            Assert.Contains("/feeorder?do=pager", Page("/feeorder?organ=organ1"));
+            Assert.Contains("/feeorder?do=pager", site.Page(admin, "/feeorder?organ=organ1"));
             var rows = Post("/feeorder?do=pager&page=1&rows=10&classes=" + s.Classes)["rows"];
             Assert.Equal(new[] { "160.00", "200.00" }, rows.Select(r => (string)r["need"]).OrderBy(n => n));
             var order = (string)rows.First(r => (string)r["student"] == s.Students[0])["id"];
             Assert.Equal("缴费单推送成功", (string)Post("/feeorder?do=wxpush&id=" + order)["message"]);
             Assert.Equal(1, (int)Post("/feeorder?do=pager&page=1&rows=10&student=" + s.Students[0])["rows"][0]["pushstate"]);
 
-            Assert.Contains("/charge?do=pager", Page("/charge"));
+            Assert.Contains("/charge?do=pager", site.Page(admin, "/charge"));
             Assert.Equal(2, (int)Post("/charge?do=pager&page=1&rows=10&classes=" + s.Classes)["total"]);
         }
 
@@ -68,7 +67,7 @@ namespace App.Tests
             var s = site.Seed(admin);
             var discount = Discount(s.Students[0], s.FeeScale, "0.8");
             var order = Order(s, s.Students[0], s.FeeScale + "#2#");
-            Assert.Contains("value=\"2030-09-01\"", Page("/viewer?id=" + order));
+            Assert.Contains("value=\"2030-09-01\"", site.Page(admin, "/viewer?id=" + order));
             var line = Post("/viewer?do=list&first=true&id=" + order)[0];
             Assert.Equal(("40.00", "160.00"), ((string)line["discount"], (string)line["amount"]));
             var rowid = (string)line["rowid"];
@@ -83,7 +82,7 @@ namespace App.Tests
             Assert.True((bool)Post("/viewer?do=count&id=" + order, ("rowid", rowid), ("count", "2"))["success"]);
             line = Post("/viewer?do=list&id=" + order)[0];
             Assert.Equal(("0.00", "200.00", ""), ((string)line["discount"], (string)line["amount"], (string)line["remark"]));
-            Assert.Contains("￥<span id=\"total\">200.00</span>", Page("/ticket?id=" + PayCash(order, "200")));
+            Assert.Contains("￥<span id=\"total\">200.00</span>", site.Page(admin, "/ticket?id=" + PayCash(order, "200")));
         }
 
         [Fact]
@@ -94,20 +93,20 @@ namespace App.Tests
             var staff = site.SignIn(Site.Staff);
             Assert.Equal("您没有权限执行此操作", (string)Post(staff, "/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
             Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
-            var ticket = Page("/ticket?id=" + cash);
+            var ticket = site.Page(admin, "/ticket?id=" + cash);
             Assert.Contains("￥<span id=\"total\">150.00</span>", ticket);
             Assert.Contains("壹佰伍拾元整", ticket);
             Assert.Contains("现金", ticket);
 
             var order = Order(s, s.Students[1], s.FeeScale + "#1#");
             var pay = ToPay("feeorder", order);
-            Assert.Contains("余额 0.00 元", Page("/pay?id=" + pay));
+            Assert.Contains("余额 0.00 元", site.Page(admin, "/pay?id=" + pay));
             Assert.Equal("预缴余额不足，请先充值或使用其它支付方式", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
             var topup = (string)Post("/retainer?do=set", ("student", s.Students[1]), ("amount", "120"), ("type", "1"), ("purpose", "学费"))["data"];
             Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + ToPay("retainer", topup), ("payway", "1"), ("payamount", "120"))["message"]);
             Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
-            Assert.Contains("预缴抵扣", Page("/ticket?id=" + pay));
-            Assert.Contains("余额 20.00 元", Page("/pay?id=" + ToPay("feeorder", Order(s, s.Students[1], s.FeeScale + "#1#"))));
+            Assert.Contains("预缴抵扣", site.Page(admin, "/ticket?id=" + pay));
+            Assert.Contains("余额 20.00 元", site.Page(admin, "/pay?id=" + ToPay("feeorder", Order(s, s.Students[1], s.FeeScale + "#1#"))));
         }
 
         [Fact]
@@ -118,7 +117,7 @@ namespace App.Tests
             var pay = PayCash(order, "100");
             Assert.Equal("身份验证失败，请使用管理员账号删除", (string)Post(site.SignIn(Site.Staff), "/ticket?do=delete&id=" + pay)["message"]);
             Assert.True((bool)Post("/ticket?do=delete&id=" + pay)["success"]);
-            Assert.Contains("要查看的单据无效", Page("/ticket?id=" + pay));
+            Assert.Contains("要查看的单据无效", site.Page(admin, "/ticket?id=" + pay));
             Assert.Equal(0, (int)Post("/feeorder?do=pager&page=1&rows=10&ispay=-1&student=" + s.Students[0])["total"]);
         }
 
@@ -137,7 +136,7 @@ namespace App.Tests
             var paid = payer.PostAsync(site.ICenter + "/wxpay", new FormUrlEncodedContent(new Dictionary<string, string> { ["payid"] = url.Split("payid=")[1] })).Result;
             Assert.Contains("通知结果：SUCCESS", paid.Content.ReadAsStringAsync().Result);
             Assert.Equal("/ticket?id=" + pay, admin.PostAsync("/pay?do=check&id=" + pay, null).Result.Headers.Location.ToString());
-            var ticket = Page("/ticket?id=" + pay);
+            var ticket = site.Page(admin, "/ticket?id=" + pay);
             Assert.Contains("微信支付", ticket);
             Assert.Contains("捌拾元整", ticket);
             Assert.Equal(998, Times(s.Students[0]));
@@ -146,7 +145,7 @@ namespace App.Tests
             Assert.Contains("SUCCESS", payer.PostAsync(site.App + "/wx_notice/" + pay, null).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal("/ticket?id=" + pay, admin.GetAsync("/viewer?id=" + order).Result.Headers.Location.ToString());
             Assert.Equal(998, Times(s.Students[0]));
-            Assert.Equal(ticket, Page("/ticket?id=" + pay));
+            Assert.Equal(ticket, site.Page(admin, "/ticket?id=" + pay));
         }
 
         [Fact]
@@ -156,7 +155,7 @@ namespace App.Tests
             var order = Order(s, s.Students[0], s.FeeScale + "#3#2031-09-01 - 2031-11-30");
             Assert.Equal("操作无效，缴费清单未支付", (string)Post("/monthly?do=list&id=" + order)["message"]);
             PayCash(order, "300");
-            Assert.Contains("#scaleamount", Page("/monthly?id=" + order));
+            Assert.Contains("#scaleamount", site.Page(admin, "/monthly?id=" + order));
             var line = (string)Post("/monthly?do=details&id=" + order)[0]["id"];
             (string, string)[] month(string ym, string count) => new[] { ("yearmonth", ym), ("detail", line), ("scalecount", count), ("scaleamount", "100") };
             Assert.Equal("当前项目缴费期间为：2031-09-01至2031-11-30，扣费月份必须在此之间", (string)Post("/monthly?do=append&id=" + order, month("2031-12", "1"))["msg"]);

@@ -13,7 +13,6 @@ namespace App.Tests
         public MasterDataTests(Site site) { this.site = site; }
 
         private static string Key() => "M" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        private static JObject Ok(JObject result) { Assert.True((bool)result["success"], (string)result["message"]); return result; }
         private JArray Rows(HttpClient browser, string path) => (JArray)site.Json(browser, path + "&page=1&rows=50")["rows"];
 
         [Fact]
@@ -26,7 +25,7 @@ namespace App.Tests
                 Assert.Contains("<a href=\"/" + page + "\">", control);
                 Assert.Contains("?do=pager", site.Get(admin, "/" + page));
             }
-            Assert.Contains("缴费代码", System.Net.WebUtility.HtmlDecode(site.Get(admin, "/feescale")));
+            Assert.Contains("缴费代码", site.Page(admin, "/feescale"));
         }
 
         [Fact]
@@ -35,17 +34,17 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var key = Key();
             foreach (var (year, term) in new[] { (2031, 1), (2031, 3), (2032, 2), (2031, 2) })
-                Ok(site.Json(admin, "/term?do=set", ("year", year.ToString()), ("term", term.ToString()), ("remarks", key)));
+                Site.Ok(site.Json(admin, "/term?do=set", ("year", year.ToString()), ("term", term.ToString()), ("remarks", key)));
             var rows = Rows(admin, "/term?do=pager&key=" + key);
             Assert.Equal(new[] { "2032-2", "2031-3", "2031-2", "2031-1" }, rows.Select(r => r["year"] + "-" + r["term"]));
             var list = site.Json(admin, "/term?do=list")["list"].Where(t => (string)t["remarks"] == key).Select(t => (string)t["name"]);
             Assert.Equal(new[] { "2032年夏", "2031年秋", "2031年夏", "2031年春" }, list);
 
             string first = (string)rows[0]["id"], second = (string)rows[1]["id"];
-            Ok(site.Json(admin, "/term?do=use", ("id", first)));
+            Site.Ok(site.Json(admin, "/term?do=use", ("id", first)));
             Assert.Equal(first, (string)site.Json(admin, "/term?do=list")["value"]);
             Assert.Equal("不能删除已激活的学期", (string)site.Json(admin, "/term?do=del", ("id", first))["message"]);
-            Ok(site.Json(admin, "/term?do=del", ("id", second)));
+            Site.Ok(site.Json(admin, "/term?do=del", ("id", second)));
             Assert.Equal(3, Rows(admin, "/term?do=pager&key=" + key).Count);
         }
 
@@ -55,15 +54,15 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var key = Key();
             foreach (var (name, state, sort) in new[] { ("甲", 1, 1), ("乙", 1, 2), ("丙", 0, 0), ("丁", 1, 2) })
-                Ok(site.Json(admin, "/classes?do=set", ("name", key + name), ("organ", "organ1"), ("state", state.ToString()), ("sort", sort.ToString())));
+                Site.Ok(site.Json(admin, "/classes?do=set", ("name", key + name), ("organ", "organ1"), ("state", state.ToString()), ("sort", sort.ToString())));
             var rows = Rows(admin, "/classes?do=pager&school=organ1&key=" + key);
             Assert.Equal(new[] { "丙", "丁", "乙", "甲" }, rows.Select(r => ((string)r["name"]).Substring(key.Length)));
 
             var id = (string)rows[3]["id"];
             Assert.Equal("提交失败，禁止修改班级所属校园", (string)site.Json(admin, "/classes?do=set&id=" + id, ("name", key + "甲"), ("organ", "organ2"))["message"]);
-            Ok(site.Json(admin, "/classes?do=set&id=" + id, ("name", key + "戊"), ("organ", "organ1"), ("state", "1"), ("remarks", "改名")));
+            Site.Ok(site.Json(admin, "/classes?do=set&id=" + id, ("name", key + "戊"), ("organ", "organ1"), ("state", "1"), ("remarks", "改名")));
             Assert.Equal("改名", (string)site.Json(admin, "/classes?do=get&id=" + id)["remarks"]);
-            Ok(site.Json(admin, "/classes?do=del&id=" + id));
+            Site.Ok(site.Json(admin, "/classes?do=del&id=" + id));
             Assert.Equal(3, Rows(admin, "/classes?do=pager&school=organ1&key=" + key).Count);
         }
 
@@ -73,10 +72,10 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var school = site.Seed(admin);
             var key = Key();
-            Ok(site.Json(admin, "/term?do=set", ("year", "2031"), ("term", "1"), ("remarks", key)));
+            Site.Ok(site.Json(admin, "/term?do=set", ("year", "2031"), ("term", "1"), ("remarks", key)));
             var next = (string)Rows(admin, "/term?do=pager&key=" + key)[0]["id"];
             Thread.Sleep(1100);
-            Ok(site.Json(admin, "/grade?do=set", ("term", next), ("classes", school.Classes), ("grade", "Grade-2")));
+            Site.Ok(site.Json(admin, "/grade?do=set", ("term", next), ("classes", school.Classes), ("grade", "Grade-2")));
             var pager = site.Json(admin, "/grade?do=pager&page=1&rows=10&school=organ1&term=" + next);
             var row = pager["rows"].Single(r => (string)r["cid"] == school.Classes);
             Assert.Equal(school.Classes + ":Grade-2", (string)row["id"]);
@@ -90,14 +89,14 @@ namespace App.Tests
         {
             var admin = site.SignIn(Site.Super);
             var key = Key();
-            Ok(site.Json(admin, "/staff?do=set", ("name", key), ("sex", "2"), ("type", "StaffType-JS"), ("organ", "organ1"), ("position", "班主任")));
+            Site.Ok(site.Json(admin, "/staff?do=set", ("name", key), ("sex", "2"), ("type", "StaffType-JS"), ("organ", "organ1"), ("position", "班主任")));
             var row = Rows(admin, "/staff?do=pager&school=organ1&key=" + key).Single();
             Assert.Equal("教师", (string)row["type"]);
             Assert.Equal("女", (string)row["sex"]);
             var id = (string)row["id"];
-            Ok(site.Json(admin, "/staff?do=set&Id=" + id, ("name", key), ("sex", "1"), ("type", "StaffType-ZG"), ("organ", "organ1")));
+            Site.Ok(site.Json(admin, "/staff?do=set&Id=" + id, ("name", key), ("sex", "1"), ("type", "StaffType-ZG"), ("organ", "organ1")));
             Assert.Equal("StaffType-ZG", (string)site.Json(admin, "/staff?do=get&Id=" + id)["type"]);
-            Ok(site.Json(admin, "/staff?do=del&Id=" + id));
+            Site.Ok(site.Json(admin, "/staff?do=del&Id=" + id));
             Assert.Empty(Rows(admin, "/staff?do=pager&school=organ1&key=" + key));
         }
 
@@ -107,12 +106,12 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var key = Key();
             Assert.Equal("单价金额格式不对", (string)site.Json(admin, "/feescale?do=set", ("name", key), ("organ", "organ1"), ("price", "abc"))["message"]);
-            Ok(site.Json(admin, "/feescale?do=set", ("feenumber", "F1"), ("name", key), ("organ", "organ1"), ("price", "120")));
+            Site.Ok(site.Json(admin, "/feescale?do=set", ("feenumber", "F1"), ("name", key), ("organ", "organ1"), ("price", "120")));
             var id = (string)Rows(admin, "/feescale?do=pager&school=organ1&key=" + key).Single()["id"];
-            Ok(site.Json(admin, "/feescale?do=set&Id=" + id, ("feenumber", "F1"), ("name", key), ("organ", "organ1"), ("price", "150.5")));
+            Site.Ok(site.Json(admin, "/feescale?do=set&Id=" + id, ("feenumber", "F1"), ("name", key), ("organ", "organ1"), ("price", "150.5")));
             var item = site.Json(admin, "/feescale?do=get&Id=" + id);
             Assert.Equal(150.5, (double)item["price"]);
-            Ok(site.Json(admin, "/feescale?do=set", item.Properties().Where(p => p.Name != "id").Select(p => (p.Name, (string)p.Value)).ToArray()));
+            Site.Ok(site.Json(admin, "/feescale?do=set", item.Properties().Where(p => p.Name != "id").Select(p => (p.Name, (string)p.Value)).ToArray()));
             Assert.Equal(new[] { "150.50", "150.50" }, Rows(admin, "/feescale?do=pager&school=organ1&key=" + key).Select(r => (string)r["price"]));
             Assert.Contains(JArray.Parse(site.Get(admin, "/feescale?do=tree&organ=organ1")), t => (string)t["id"] == id);
 
@@ -128,9 +127,9 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var staff = site.SignIn(Site.Staff);
             var key = Key();
-            Ok(site.Json(admin, "/classes?do=set", ("name", key), ("organ", "organ2"), ("state", "1")));
-            Ok(site.Json(admin, "/staff?do=set", ("name", key), ("sex", "1"), ("type", "StaffType-JS"), ("organ", "organ2")));
-            Ok(site.Json(admin, "/feescale?do=set", ("name", key), ("organ", "organ2"), ("price", "1")));
+            Site.Ok(site.Json(admin, "/classes?do=set", ("name", key), ("organ", "organ2"), ("state", "1")));
+            Site.Ok(site.Json(admin, "/staff?do=set", ("name", key), ("sex", "1"), ("type", "StaffType-JS"), ("organ", "organ2")));
+            Site.Ok(site.Json(admin, "/feescale?do=set", ("name", key), ("organ", "organ2"), ("price", "1")));
             var classes = (string)Rows(admin, "/classes?do=pager&school=organ2&key=" + key).Single()["id"];
             var person = (string)Rows(admin, "/staff?do=pager&school=organ2&key=" + key).Single()["id"];
             var fee = (string)Rows(admin, "/feescale?do=pager&school=organ2&key=" + key).Single()["id"];
@@ -140,7 +139,7 @@ namespace App.Tests
             Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/classes?do=del&id=" + classes)["message"]);
             Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/staff?do=del&Id=" + person)["message"]);
             Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/feescale?do=del&Id=" + fee)["message"]);
-            Ok(site.Json(staff, "/classes?do=set", ("name", key), ("organ", "organ1"), ("state", "1")));
+            Site.Ok(site.Json(staff, "/classes?do=set", ("name", key), ("organ", "organ1"), ("state", "1")));
         }
 
         [Fact]
@@ -150,14 +149,14 @@ namespace App.Tests
             var key = Key();
             (string, string)[] student(string mobile) => new[] { ("name", key), ("sex", "2"), ("organ", "organ1"), ("idnumber", "110101201801021234"), ("studentid", key), ("relationship1", "Relationship-2"), ("telnumber1", mobile) };
             Assert.EndsWith("的手机号码格式错误，请返回修改", (string)site.Json(admin, "/student?do=set", student("1380000"))["message"]);
-            Ok(site.Json(admin, "/student?do=set", student("13800000001")));
+            Site.Ok(site.Json(admin, "/student?do=set", student("13800000001")));
             var row = Rows(admin, "/student?do=pager&school=organ1&state=-1&sex=-1&key=" + key).Single();
             Assert.Equal("妈妈", (string)row["relationship1"]);
             var id = (string)row["id"];
-            Ok(site.Json(admin, "/student?do=lock", ("Id", id)));
+            Site.Ok(site.Json(admin, "/student?do=lock", ("Id", id)));
             Assert.Equal("记录已上锁，禁止删除", (string)site.Json(admin, "/student?do=del", ("Id", id))["message"]);
-            Ok(site.Json(admin, "/student?do=lock", ("Id", id)));
-            Ok(site.Json(admin, "/student?do=del", ("Id", id)));
+            Site.Ok(site.Json(admin, "/student?do=lock", ("Id", id)));
+            Site.Ok(site.Json(admin, "/student?do=del", ("Id", id)));
             Assert.Empty(Rows(admin, "/student?do=pager&school=organ1&state=-1&sex=-1&key=" + key));
         }
 
@@ -171,7 +170,7 @@ namespace App.Tests
             Assert.Equal("1", state());
             foreach (var (action, expected) in new[] { ("stop", "0"), ("out", "2"), ("end", "3") })
             {
-                Ok(site.Json(admin, "/student?do=" + action, ("Id", id)));
+                Site.Ok(site.Json(admin, "/student?do=" + action, ("Id", id)));
                 Assert.Equal(expected, state());
             }
             Assert.DoesNotContain(JArray.Parse(site.Get(admin, "/entrance?do=query&organ=organ1")), s => (string)s["value"] == id);
@@ -183,7 +182,7 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var school = site.Seed(admin);
             var key = Key();
-            Ok(site.Json(admin, "/term?do=set", ("year", "2031"), ("term", "2"), ("remarks", key)));
+            Site.Ok(site.Json(admin, "/term?do=set", ("year", "2031"), ("term", "2"), ("remarks", key)));
             var term = (string)Rows(admin, "/term?do=pager&key=" + key)[0]["id"];
             string enrol(string ids, string time) => (string)site.Json(admin, "/entrance?do=set", ("ids", ids), ("term", term), ("classes", school.Classes), ("entertime", time))["message"];
             Assert.Equal("入学人员未选择，请选择", enrol("", "2031-09-01"));
@@ -193,9 +192,9 @@ namespace App.Tests
             Assert.Equal(new[] { "2031-10-01", "2031-09-01" }, rows.Select(r => (string)r["entertime"]));
 
             string first = (string)rows[0]["id"], second = (string)rows[1]["id"];
-            Ok(site.Json(admin, "/entrance?do=lock", ("id", first)));
+            Site.Ok(site.Json(admin, "/entrance?do=lock", ("id", first)));
             Assert.Equal("记录已上锁，禁止移除", (string)site.Json(admin, "/entrance?do=remove", ("Id", first))["message"]);
-            Ok(site.Json(admin, "/entrance?do=remove", ("Id", second)));
+            Site.Ok(site.Json(admin, "/entrance?do=remove", ("Id", second)));
             Assert.Single(Rows(admin, "/entrance?do=pager&classes=" + school.Classes + "&term=" + term));
         }
     }

@@ -60,7 +60,7 @@ namespace App.Tests
         [Fact]
         public void LauncherOffersPresetPeriodsAndEveryReport()
         {
-            var page = WebUtility.HtmlDecode(site.Get(site.SignIn(Site.Super, "/feechart"), "/feechart"));
+            var page = site.Page(site.SignIn(Site.Super, "/feechart"), "/feechart");
             var now = DateTime.Now;
             Assert.Contains("f.start.value='" + now.ToString("yyyy-MM-01") + "';f.end.value='" + new DateTime(now.Year, now.Month, 1).AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") + "'\">本月", page);
             Assert.Contains("f.start.value='" + now.AddYears(-1).ToString("yyyy-01-01") + "';f.end.value='" + now.AddYears(-1).ToString("yyyy-12-31") + "'\">去年", page);

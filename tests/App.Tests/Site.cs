@@ -85,6 +85,9 @@ namespace App.Tests
             return browser;
         }
         public string Get(HttpClient browser, string path) => browser.GetStringAsync(path).Result;
+        /// <summary>页面文字（Razor 把中文写成字符实体，先解码）</summary>
+        public string Page(HttpClient browser, string path) => WebUtility.HtmlDecode(Get(browser, path));
+        public static JObject Ok(JObject result) { Assert.True((bool?)result["success"] == true, (string)result["message"]); return result; }
         public JObject Json(HttpClient browser, string path, params (string, string)[] form)
         {
             var response = browser.PostAsync(path, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result;
@@ -98,21 +101,20 @@ namespace App.Tests
         public School Seed(HttpClient admin, string mobile = "13900000000")
         {
             var name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            void ok(JObject result) => Assert.True((bool)result["success"], (string)result["message"]);
             string find(string path, string key) => (string)Json(admin, path + "&page=1&rows=10&key=" + key)["rows"][0]["id"];
-            ok(Json(admin, "/term?do=set", ("year", "2030"), ("term", "1"), ("remarks", name)));
+            Ok(Json(admin, "/term?do=set", ("year", "2030"), ("term", "1"), ("remarks", name)));
             var school = new School { Term = find("/term?do=pager", name) };
-            ok(Json(admin, "/term?do=use&id=" + school.Term));
-            ok(Json(admin, "/classes?do=set", ("name", name), ("organ", "organ1"), ("state", "1")));
+            Ok(Json(admin, "/term?do=use&id=" + school.Term));
+            Ok(Json(admin, "/classes?do=set", ("name", name), ("organ", "organ1"), ("state", "1")));
             school.Classes = find("/classes?do=pager&school=organ1", name);
-            ok(Json(admin, "/grade?do=set", ("term", school.Term), ("classes", school.Classes), ("grade", "Grade-1")));
+            Ok(Json(admin, "/grade?do=set", ("term", school.Term), ("classes", school.Classes), ("grade", "Grade-1")));
             school.Students = new[] { "甲", "乙" }.Select(child =>
             {
-                ok(Json(admin, "/student?do=set", ("name", name + child), ("sex", "1"), ("organ", "organ1"), ("idnumber", name + child), ("studentid", name + child), ("parentname1", "李爸爸"), ("telnumber1", mobile)));
+                Ok(Json(admin, "/student?do=set", ("name", name + child), ("sex", "1"), ("organ", "organ1"), ("idnumber", name + child), ("studentid", name + child), ("parentname1", "李爸爸"), ("telnumber1", mobile)));
                 return find("/student?do=pager&school=organ1&state=-1&sex=-1", name + child);
             }).ToArray();
-            ok(Json(admin, "/student?do=entrance", ("ids", string.Join(",", school.Students)), ("classes", school.Classes), ("entertime", "2030-09-01 - 2031-01-31")));
-            ok(Json(admin, "/feescale?do=set", ("name", name + "保育费"), ("organ", "organ1"), ("price", "100")));
+            Ok(Json(admin, "/student?do=entrance", ("ids", string.Join(",", school.Students)), ("classes", school.Classes), ("entertime", "2030-09-01 - 2031-01-31")));
+            Ok(Json(admin, "/feescale?do=set", ("name", name + "保育费"), ("organ", "organ1"), ("price", "100")));
             school.FeeScale = find("/feescale?do=pager&school=organ1", name);
             return school;
         }

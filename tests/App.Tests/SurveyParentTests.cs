@@ -17,8 +17,6 @@ namespace App.Tests
         private readonly Site site;
         public SurveyParentTests(Site site) { this.site = site; }
 
-        private string Page(HttpClient browser, string path) => WebUtility.HtmlDecode(site.Get(browser, path));
-        private static void Ok(JObject result) => Assert.True((bool?)result["success"] == true, (string)result["message"]);
 
         /// <summary>
         /// 家长在首页点“用户中心登录”：到 iCenter 用户中心选家长账号，带 session 回到首页
@@ -26,7 +24,7 @@ namespace App.Tests
         private HttpClient Parent()
         {
             var browser = site.Browser();
-            var ucenter = Regex.Match(Page(browser, "/wx"), "href=\"(" + Regex.Escape(site.ICenter) + "/ucenter\\?back=clear[^\"]*)\"").Groups[1].Value;
+            var ucenter = Regex.Match(site.Page(browser, "/wx"), "href=\"(" + Regex.Escape(site.ICenter) + "/ucenter\\?back=clear[^\"]*)\"").Groups[1].Value;
             using var icenter = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             var link = Regex.Match(icenter.GetStringAsync(ucenter).Result, "href=\"(/login/" + ParentSid + "[^\"]*)\"").Groups[1].Value;
             var back = icenter.GetAsync(site.ICenter + WebUtility.HtmlDecode(link)).Result.Headers.Location;
@@ -41,15 +39,15 @@ namespace App.Tests
         private (string survey, JToken questions) Publish(HttpClient admin, Site.School school)
         {
             var name = "问卷" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Ok(site.Json(admin, "/questionary?do=set", ("name", name), ("categories", "教学,后勤")));
+            Site.Ok(site.Json(admin, "/questionary?do=set", ("name", name), ("categories", "教学,后勤")));
             var questionary = (string)site.Json(admin, "/questionary?do=pager&page=1&rows=10&key=" + name)["rows"][0]["id"];
             foreach (var (index, type, title) in new[] { ("10", "2", "建议"), ("2", "1", "喜欢哪些"), ("1", "0", "满意吗") })
-                Ok(site.Json(admin, "/question?do=set", ("questionary", questionary), ("index", index), ("type", type), ("title", title), ("category", "教学")));
+                Site.Ok(site.Json(admin, "/question?do=set", ("questionary", questionary), ("index", index), ("type", type), ("title", title), ("category", "教学")));
             var questions = site.Json(admin, "/question?do=pager&questionary=" + questionary)["rows"];
             foreach (var question in questions.Take(2))
                 foreach (var (flag, title) in new[] { ("A", "满意"), ("B", "不满意") })
-                    Ok(site.Json(admin, "/questionoption?do=set", ("question", (string)question["id"]), ("flag", flag), ("title", title)));
-            Ok(site.Json(admin, "/surveys?do=set", ("title", name), ("questionary", questionary), ("organ", "organ1"), ("classes", school.Classes), ("state", "1")));
+                    Site.Ok(site.Json(admin, "/questionoption?do=set", ("question", (string)question["id"]), ("flag", flag), ("title", title)));
+            Site.Ok(site.Json(admin, "/surveys?do=set", ("title", name), ("questionary", questionary), ("organ", "organ1"), ("classes", school.Classes), ("state", "1")));
             var survey = site.Json(admin, "/surveys?do=pager&page=1&rows=100")["rows"].First(r => (string)r["title"] == name);
             return ((string)survey["id"], questions);
         }
@@ -59,7 +57,7 @@ namespace App.Tests
         /// </summary>
         private JToken[] Orders(HttpClient admin, HttpClient parent, Site.School school, params string[] students)
         {
-            Ok(site.Json(admin, "/newfeeorder?do=create", ("organ", "organ1"), ("classes", school.Classes), ("students", string.Join(",", students)), ("data", school.FeeScale + "#2#2030-09-01 - 2030-10-31")));
+            Site.Ok(site.Json(admin, "/newfeeorder?do=create", ("organ", "organ1"), ("classes", school.Classes), ("students", string.Join(",", students)), ("data", school.FeeScale + "#2#2030-09-01 - 2030-10-31")));
             return site.Json(parent, "/wx/orderlist?do=list&page=1&rows=100&state=-1")["rows"].Where(r => students.Contains((string)r["student"])).ToArray();
         }
 
@@ -101,7 +99,7 @@ namespace App.Tests
             Assert.Equal(new[] { "1", "2", "10" }, questions.Select(q => (string)q["index"]));
             Assert.Equal(new[] { "单选", "多选", "填写" }, questions.Select(q => (string)q["typename"]));
             Assert.Equal(2, (int)site.Json(admin, "/questionoption?do=pager&question=" + questions[0]["id"])["total"]);
-            Assert.Contains("教学", Page(admin, "/question?questionary=" + site.Json(admin, "/surveys?do=get&id=" + survey)["questionary"]));
+            Assert.Contains("教学", site.Page(admin, "/question?questionary=" + site.Json(admin, "/surveys?do=get&id=" + survey)["questionary"]));
             var row = site.Json(admin, "/surveys?do=pager&page=1&rows=100")["rows"].First(r => (string)r["id"] == survey);
             Assert.Equal("阳光幼儿园", (string)row["organ"]);
             Assert.Equal(1, (int)row["state"]);
@@ -119,7 +117,7 @@ namespace App.Tests
             var admin = site.SignIn(Site.Super);
             var (survey, questions) = Publish(admin, site.Seed(admin, Mobile));
             var parent = Parent();
-            var page = Page(parent, "/wx/survey?surveyid=" + survey);
+            var page = site.Page(parent, "/wx/survey?surveyid=" + survey);
             Assert.Matches("Q1、.*Q2、.*Q10、", page);
             var save = "/wx/survey?do=save&surveyid=" + survey + "&submitid=" + Regex.Match(page, "submitid=([0-9a-f-]+)").Groups[1].Value;
             string option(int question, string flag) => Regex.Match(page, "id=\"([0-9a-f-]+)\" type=\"(radio|checkbox)\" name=\"group_" + questions[question]["id"] + "\"[^>]*>\\s*<label[^>]*>" + (flag == "A" ? "满意" : "不满意") + "<").Groups[1].Value;
@@ -149,12 +147,12 @@ namespace App.Tests
             Assert.Equal(2, orders.Length);
             Assert.All(orders, o => { Assert.Equal("200.00", (string)o["fullprice"]); Assert.Equal("待支付", (string)o["statetext"]); });
 
-            var child = Page(parent, "/wx/student?student=" + school.Students[0]);
+            var child = site.Page(parent, "/wx/student?student=" + school.Students[0]);
             Assert.Contains("小班", child);
             Assert.Contains("<b id=\"balance\">0.00</b>", child);
             Assert.Contains("Select('" + school.Students[1] + "')", child);
 
-            var view = Page(parent, "/wx/orderview?id=" + orders[0]["id"]);
+            var view = site.Page(parent, "/wx/orderview?id=" + orders[0]["id"]);
             Assert.Contains("保育费</td>", view);
             Assert.Contains("2030-09月 至 2030-10月", view);
             Assert.Matches("href=\"/wx/pay/[0-9a-f-]+\"", view);
@@ -168,10 +166,10 @@ namespace App.Tests
             var parent = Parent();
             var order = (string)Orders(admin, parent, school, school.Students[0]).Single()["id"];
             var pay = Regex.Match(site.Get(parent, "/wx/orderview?id=" + order), "href=\"(/wx/pay/[0-9a-f-]+)\"").Groups[1].Value;
-            Assert.Contains("请在微信内访问此页面", Page(parent, pay));
+            Assert.Contains("请在微信内访问此页面", site.Page(parent, pay));
             var paid = PayOnStandIn(parent, pay);
             Assert.Equal("/wx/orderview?id=" + order, (string)paid["url"]);
-            Assert.Contains("已支付 微信支付", Page(parent, "/wx/orderview?id=" + order));
+            Assert.Contains("已支付 微信支付", site.Page(parent, "/wx/orderview?id=" + order));
             var row = site.Json(parent, "/wx/orderlist?do=list&page=1&rows=100&state=1")["rows"].Single(r => (string)r["id"] == order);
             Assert.Equal("200.00", (string)row["paid"]);
         }
