@@ -76,10 +76,11 @@ namespace App.Tests
             var next = (string)Rows(admin, "/term?do=pager&key=" + key)[0]["id"];
             Thread.Sleep(1100);
             Site.Ok(site.Json(admin, "/grade?do=set", ("term", next), ("classes", school.Classes), ("grade", "Grade-2")));
+            Site.Ok(site.Json(admin, "/entrance?do=set", ("ids", school.Students[0]), ("term", next), ("classes", school.Classes), ("entertime", "2031-02-01 - 2031-07-31")));
             var pager = site.Json(admin, "/grade?do=pager&page=1&rows=10&school=organ1&term=" + next);
             var row = pager["rows"].Single(r => (string)r["cid"] == school.Classes);
             Assert.Equal(school.Classes + ":Grade-2", (string)row["id"]);
-            Assert.Equal("2", (string)row["pentrance"]);
+            Assert.Equal(("1", "2"), ((string)row["entrance"], (string)row["pentrance"]));
             Assert.Equal(school.Classes, (string)row["pcid"]);
             Assert.Equal(5, row["grades"].Count());
         }
@@ -174,6 +175,21 @@ namespace App.Tests
                 Assert.Equal(expected, state());
             }
             Assert.DoesNotContain(JArray.Parse(site.Get(admin, "/entrance?do=query&organ=organ1")), s => (string)s["value"] == id);
+        }
+
+        [Fact]
+        public void NewFeeOrderForAStudentTakesTheEnrolmentRangeOrLinksToPrepayment()
+        {
+            var admin = site.SignIn(Site.Super);
+            var school = site.Seed(admin);
+            var page = site.Page(admin, "/newfeeorder?student=" + school.Students[0]);
+            Assert.Contains("value=\"2030-09-01\"", page);
+            Assert.Contains("value=\"2031-01-31\"", page);
+            var key = Key();
+            Site.Ok(site.Json(admin, "/student?do=set", ("name", key), ("sex", "1"), ("organ", "organ1"), ("idnumber", key), ("studentid", key), ("telnumber1", "13900000000")));
+            var student = (string)Rows(admin, "/student?do=pager&school=organ1&state=-1&sex=-1&key=" + key).Single()["id"];
+            Assert.Contains("学员暂未入学，请使用 <a href=\"/retainer?student=" + student + "\"", site.Get(admin, "/newfeeorder?student=" + student));
+            Assert.Contains("/retainer?do=pager", site.Get(admin, "/retainer?student=" + student));
         }
 
         [Fact]

@@ -346,7 +346,7 @@ namespace App.Controllers
                                     id = row.id + ":" + (grade == null || string.IsNullOrEmpty(grade.grade) ? "null" : grade.grade),
                                     term = row_term.name,
                                     classes = row.name,
-                                    entrance = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id).Count(),
+                                    entrance = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id && a.term == term).Count(),
                                     cid = row.id,
                                     pentrance = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.classes && a.term == prev.term).Count().ToString(),
                                     pcid = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : prev.classes,

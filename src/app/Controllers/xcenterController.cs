@@ -146,7 +146,7 @@ namespace App.Controllers
                 enums.Add(new Wlniao.i.Enum() { key = "QuestionType-1", label = "教学工作", description = "" });
                 enums.Add(new Wlniao.i.Enum() { key = "QuestionType-2", label = "后勤管理", description = "" });
                 enums.Add(new Wlniao.i.Enum() { key = "QuestionType-3", label = "食堂管理", description = "" });
-                enums.Add(new Wlniao.i.Enum() { key = "Relationship-0", label = "其他", description = "" });
+                enums.Add(new Wlniao.i.Enum() { key = "QuestionType-4", label = "其他", description = "" });
                 #endregion
 
                 #region 可管理权限
