@@ -16,11 +16,11 @@ namespace Models
             optionsBuilder.UseMySql(ConnectionString, new MariaDbServerVersion(new Version(10, 11)));
         }
         /// <summary>
-        /// 新数据编号（含"-"，不会是纯数字）
+        /// 新数据编号（按创建时间排序；含"-"，不会是纯数字）
         /// </summary>
         public static string NewId()
         {
-            return Guid.NewGuid().ToString();
+            return DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 12);
         }
         public DbSet<Classes> Classes { get; set; }
         public DbSet<Discount> Discount { get; set; }

@@ -202,7 +202,7 @@ namespace Wlniao.i
             }
         }
         /// <summary>
-        /// 是否拥有权限（code 可为逗号分隔的多个，任一即可；"Super" 为超级管理员）
+        /// 是否拥有权限（code 可为逗号分隔的多个，任一即可；拥有 code_ 开头的子权限即拥有 code；"Super" 为超级管理员）
         /// </summary>
         protected bool Permission(string code, string sid = "")
         {
@@ -214,7 +214,7 @@ namespace Wlniao.i
             {
                 return account.super;
             }
-            return account.authorities.Contains("*") || code.Split(',').Any(c => account.authorities.Contains(c.Trim()));
+            return account.authorities.Contains("*") || code.Split(',').Any(c => account.authorities.Any(a => a == c.Trim() || a.StartsWith(c.Trim() + "_")));
         }
         /// <summary>
         /// 是否在指定机构拥有权限（organ 为 "organs" 时指任一机构）

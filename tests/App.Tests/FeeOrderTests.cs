@@ -89,24 +89,30 @@ namespace App.Tests
         public void CounterTakesCashOrThePrepaidBalanceAndPrintsTheReceipt()
         {
             var s = site.Seed(admin);
-            var cash = ToPay("feeorder", Order(s, s.Students[0], s.FeeScale + "#1.5#"));
+            var snack = site.FeeScale(admin, s.Term + "点心费", "12.55");
+            var cash = ToPay("feeorder", Order(s, s.Students[0], s.FeeScale + "#1.5#2030-09-01 - 2030-09-30##" + snack + "#2#2030-09-01 - 2030-09-30"));
+            // 王老师只有收款的子权限 School_Pay_Confirm 与缴费项目的 School_FeeScale_Editor，也可打开收款页与缴费项目页
             var staff = site.SignIn(Site.Staff);
-            Assert.Equal("您没有权限执行此操作", (string)Post(staff, "/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
-            Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "150"))["message"]);
+            Assert.Contains("/feescale?do=pager", site.Get(staff, "/feescale"));
+            Assert.Contains("应收 175.10 元", site.Page(staff, "/pay?id=" + cash));
+            Assert.Equal("支付成功", (string)Post(staff, "/pay?do=confirm&id=" + cash, ("payway", "1"), ("payamount", "175.10"))["message"]);
             var ticket = site.Page(admin, "/ticket?id=" + cash);
-            Assert.Contains("￥<span id=\"total\">150.00</span>", ticket);
-            Assert.Contains("壹佰伍拾元整", ticket);
+            Assert.Contains("￥<span id=\"total\">175.10</span>", ticket);
+            Assert.Contains("壹佰柒拾伍元壹角<", ticket);
             Assert.Contains("现金", ticket);
 
-            var order = Order(s, s.Students[1], s.FeeScale + "#1#");
+            var order = Order(s, s.Students[1], snack + "#1#");
             var pay = ToPay("feeorder", order);
             Assert.Contains("余额 0.00 元", site.Page(admin, "/pay?id=" + pay));
             Assert.Equal("预缴余额不足，请先充值或使用其它支付方式", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
             var topup = (string)Post("/retainer?do=set", ("student", s.Students[1]), ("amount", "120"), ("type", "1"), ("purpose", "学费"))["data"];
             Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + ToPay("retainer", topup), ("payway", "1"), ("payamount", "120"))["message"]);
             Assert.Equal("支付成功", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
-            Assert.Contains("预缴抵扣", site.Page(admin, "/ticket?id=" + pay));
-            Assert.Contains("余额 20.00 元", site.Page(admin, "/pay?id=" + ToPay("feeorder", Order(s, s.Students[1], s.FeeScale + "#1#"))));
+            ticket = site.Page(admin, "/ticket?id=" + pay);
+            Assert.Contains("预缴抵扣", ticket);
+            Assert.Contains("壹拾贰元伍角伍分<", ticket);
+            Assert.Equal("12.55", (string)Post("/feeorder?do=pager&page=1&rows=10&ispay=1&student=" + s.Students[1])["rows"][0]["paid"]);
+            Assert.Contains("余额 107.45 元", site.Page(admin, "/pay?id=" + ToPay("feeorder", Order(s, s.Students[1], s.FeeScale + "#1#"))));
         }
 
         [Fact]

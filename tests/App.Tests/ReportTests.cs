@@ -33,7 +33,7 @@ namespace App.Tests
                 return (string)ok("/topay?from=feeorder&fromid=" + id)["id"];
             }
             ok("/pay?do=confirm&id=" + order(0, 1, day + " - " + day), ("payway", "1"), ("payamount", "100"), ("paytime", day));
-            var retainer = (string)ok("/retainer?do=set", ("student", s.Students[1]), ("type", "1"), ("amount", "500"), ("purpose", "伙食费"))["data"];
+            var retainer = (string)ok("/retainer?do=set", ("student", s.Students[1]), ("type", "1"), ("amount", "500"), ("purpose", "Purpose-HSF"))["data"];
             ok("/pay?do=confirm&id=" + (string)ok("/topay?from=retainer&fromid=" + retainer)["id"], ("payway", "1"), ("payamount", "500"), ("paytime", day));
             ok("/pay?do=confirm&id=" + order(1, 2, year + "-06-01 - " + year + "-07-31"), ("payway", "6"), ("paytime", day));
             ok("/refund?do=set", ("organ", "organ1"), ("student", s.Students[0]), ("feescale", fee), ("price", "100"), ("count", "1"), ("amount", "100"), ("payway", "0"), ("create", day), ("reasons", "转园"));
@@ -71,14 +71,22 @@ namespace App.Tests
         [Fact]
         public void SummaryPutsEachPaywayInItsColumnAndCountsQuantities()
         {
-            var (admin, s, day, _) = Make(2);
+            var (admin, s, day, names) = Make(2);
+            // 甲另缴一张两项的缴费单（保育费 100×2 + 伙食费 50×1）现金 250，伙食费 50 经银行转账退回
+            var meal = site.FeeScale(admin, s.Term + "伙食费", "50");
+            var order = site.Json(admin, "/newfeeorder?do=create&student=" + s.Students[0], ("organ", "organ1"), ("classes", s.Classes), ("students", s.Students[0]), ("data", s.FeeScale + "#2#" + day + " - " + day + "##" + meal + "#1#" + day + " - " + day));
+            Site.Ok(site.Json(admin, "/pay?do=confirm&id=" + (string)site.Json(admin, "/topay?from=feeorder&fromid=" + (string)order["data"])["id"], ("payway", "1"), ("payamount", "250"), ("paytime", day)));
+            Site.Ok(site.Json(admin, "/refund?do=set", ("organ", "organ1"), ("student", s.Students[0]), ("feescale", meal), ("price", "50"), ("count", "1"), ("amount", "50"), ("payway", "1"), ("create", day), ("reasons", "停餐")));
+            var refund = (string)site.Json(admin, "/refund?do=pager&page=1&rows=10&key=停餐&student=" + s.Students[0])["rows"][0]["id"];
+            Site.Ok(site.Json(admin, "/refund?do=sendto&id=" + refund));
+            Site.Ok(site.Json(admin, "/refund?do=verify&id=" + refund));
+
             var rows = Report(admin, "skhzb", day, day);
             Assert.Equal(new[] { "现金", "刷卡", "在线支付", "现金余额", "银行转账", "总金额" }, rows[2].Skip(6).Take(6));
-            var items = rows.Where(r => int.TryParse(r[0], out _)).ToList();
-            Assert.Equal(2, items.Count);
-            Assert.Equal(new[] { "3", "100.00", "", "", "", "", "100.00" }, items[0].Skip(5).Take(7));
-            Assert.Equal(new[] { "-1", "", "", "", "-100.00", "", "-100.00" }, items[1].Skip(5).Take(7));
-            Assert.Equal(new[] { "2", "100.00", "", "", "-100.00", "", "" }, Total(rows).Skip(5).Take(7));
+            var items = rows.Where(r => int.TryParse(r[0], out _)).Select(r => string.Join(",", r.Skip(5).Take(7))).ToList();
+            Assert.Equal(new[] { "5,300.00,,,200.00,,500.00", "1,50.00,,,,,50.00", "-1,,,,-100.00,,-100.00", "-1,,,,,-50.00,-50.00" }, items);
+            Assert.Equal(new[] { "4", "350.00", "", "", "100.00", "-50.00", "400.00" }, Total(rows).Skip(5).Take(7));
+            Assert.Equal(new[] { "-1", "-50.00", "银行转账" }, Report(admin, "stkmx", day, day).Single(r => r.Contains(names[0]) && r.Contains("-50.00")).Skip(9).Take(3));
         }
 
         [Fact]
@@ -136,10 +144,8 @@ namespace App.Tests
         public void PrepaymentsShowPaymentsAndDeductions()
         {
             var (admin, s, day, names) = Make(8);
-            var rows = Report(admin, "yjfbb", day, day).Where(r => r.Contains(names[1])).ToList();
-            Assert.Equal(2, rows.Count);
-            Assert.Contains(rows, r => r.Skip(4).Take(3).SequenceEqual(new[] { "500.00", "", "500.00" }));
-            Assert.Contains(rows, r => r.Skip(4).Take(3).SequenceEqual(new[] { "", "-200.00", "300.00" }));
+            var rows = Report(admin, "yjfbb", day, day).Where(r => r.Contains(names[1])).Select(r => string.Join(",", r.Skip(4).Take(3)));
+            Assert.Equal(new[] { "500.00,,500.00", ",-200.00,300.00" }, rows);
             Assert.Equal(new[] { "500.00", "-200.00", "300.00" }, Total(Report(admin, "yjfbb", day, day)).Skip(4).Take(3));
         }
 
@@ -174,7 +180,8 @@ namespace App.Tests
             Assert.Contains("/chart/bar/feePayTypeChart", site.Get(admin, "/chart/index?organ=organ1&start=" + day + "&end=" + day));
             string series(string path) => string.Join(";", site.Json(admin, path + "organ=organ1&start=" + day + "&end=" + day)["data"]["data"].Select(v => string.Join(",", v["values"])).Order());
             Assert.Equal("现金,600;现金余额,200", series("/chart/bar/feePayTypeChart?"));
-            Assert.Equal(day + ",600,100", series("/chart/data/zlqs?field=2&"));
+            Assert.Equal("伙食费,500", series("/chart/bar/feePurposeChart?"));
+            Assert.Equal(day + ",800,100", series("/chart/data/zlqs?field=2&"));
             Assert.Equal("未知的报表代码", (string)site.Json(admin, "/chart/pie/nothing?organ=organ1&start=" + day + "&end=" + day)["message"]);
         }
     }

@@ -114,9 +114,14 @@ namespace App.Tests
                 return find("/student?do=pager&school=organ1&state=-1&sex=-1", name + child);
             }).ToArray();
             Ok(Json(admin, "/student?do=entrance", ("ids", string.Join(",", school.Students)), ("classes", school.Classes), ("entertime", "2030-09-01 - 2031-01-31")));
-            Ok(Json(admin, "/feescale?do=set", ("name", name + "保育费"), ("organ", "organ1"), ("price", "100")));
-            school.FeeScale = find("/feescale?do=pager&school=organ1", name);
+            school.FeeScale = FeeScale(admin, name + "保育费", "100");
             return school;
+        }
+        /// <summary>在阳光幼儿园加一个缴费项目，返回其编号</summary>
+        public string FeeScale(HttpClient admin, string name, string price)
+        {
+            Ok(Json(admin, "/feescale?do=set", ("name", name), ("organ", "organ1"), ("price", price)));
+            return (string)Json(admin, "/feescale?do=pager&school=organ1&page=1&rows=10&key=" + name)["rows"][0]["id"];
         }
 
         public void Dispose()

@@ -105,6 +105,7 @@ namespace App.Controllers
                             {
                                 return Json(new q<string>("预缴余额不足，请先充值或使用其它支付方式"));
                             }
+                            row.payamount = Math.Round(row.amount, 2);
                             // The deduction is written as a new negative ledger entry with the
                             // running balance after it, e.g. balance 500.00 and amount 320.50 give
                             // amount -320.50 and balance 179.50, linked to the order through

@@ -271,8 +271,11 @@ namespace App.Controllers
                 }
                 else
                 {
-                    chntotalprice += "零";
-                    chntotalprice += StringUtil.ConvertToCHNNumber(Wlniao.Convert.ToInt(totallist[1]), false) + "分";
+                    chntotalprice += StringUtil.ConvertToCHNNumber(totallist[1][0] - '0', false) + "角";
+                    if (totallist[1][1] != '0')
+                    {
+                        chntotalprice += StringUtil.ConvertToCHNNumber(totallist[1][1] - '0', false) + "分";
+                    }
                 }
                 this.ViewBag.CHNTotalPrice = chntotalprice;
             }

@@ -103,7 +103,7 @@ namespace App.Controllers
                 payid = a.payid,
                 paytime = c.paytime,
                 payway = c.payway,
-                payamount = c.payamount,
+                payamount = a.amount - a.discount,
                 price = ((a.amount - a.discount) / a.count).ToString("F2")
             }).Where(a => a.paytime >= Wlniao.DateTools.GetUnix(start) && a.paytime <= Wlniao.DateTools.GetUnix(end)).ToList();
             foreach (var _item in datalist.Select(a => a.feescale).OrderBy(a => a).Distinct())

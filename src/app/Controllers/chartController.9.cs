@@ -181,7 +181,8 @@ namespace App.Controllers
             }
             else if (id == "feePurposeChart")
             {
-                pairs = db.RetainerFee.Where(a => a.wkey == _wkey && a.ispay == 1 && a.amount > 0 && a.paytime >= t0 && a.paytime <= t1 && (organ == "" || a.organ == organ)).Select(a => new { a.purpose, a.amount }).ToList().Select(a => (a.purpose, a.amount));
+                var names = Wlniao.i.Enum.GetList(icommon, "Purpose").ToDictionary(e => e.key, e => e.label);
+                pairs = db.RetainerFee.Where(a => a.wkey == _wkey && a.ispay == 1 && a.amount > 0 && a.paytime >= t0 && a.paytime <= t1 && (organ == "" || a.organ == organ)).Select(a => new { a.purpose, a.amount }).ToList().Select(a => (names.GetValueOrDefault(a.purpose ?? "") ?? "其他", a.amount));
             }
             else if (id == "feeGradeChart")
             {
