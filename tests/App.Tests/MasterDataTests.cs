@@ -140,6 +140,9 @@ namespace App.Tests
             Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/classes?do=del&id=" + classes)["message"]);
             Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/staff?do=del&Id=" + person)["message"]);
             Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/feescale?do=del&Id=" + fee)["message"]);
+            Site.Ok(site.Json(admin, "/term?do=set", ("year", "2031"), ("term", "1"), ("remarks", key)));
+            var term = (string)Rows(admin, "/term?do=pager&key=" + key).Single()["id"];
+            Assert.Equal("您暂无进行当前操作的权限", (string)site.Json(staff, "/grade?do=set", ("term", term), ("classes", classes), ("grade", "Grade-1"))["message"]);
             Site.Ok(site.Json(staff, "/classes?do=set", ("name", key), ("organ", "organ1"), ("state", "1")));
         }
 
@@ -208,6 +211,7 @@ namespace App.Tests
             Assert.Equal(new[] { "2031-10-01", "2031-09-01" }, rows.Select(r => (string)r["entertime"]));
 
             string first = (string)rows[0]["id"], second = (string)rows[1]["id"];
+            Assert.Equal("您没有权限执行此操作", (string)site.Json(site.SignIn(Site.Viewer), "/entrance?do=lock", ("id", second))["message"]);
             Site.Ok(site.Json(admin, "/entrance?do=lock", ("id", first)));
             Assert.Equal("记录已上锁，禁止移除", (string)site.Json(admin, "/entrance?do=remove", ("Id", first))["message"]);
             Site.Ok(site.Json(admin, "/entrance?do=remove", ("Id", second)));

@@ -13,7 +13,7 @@ namespace App.Tests
     public class Site : IDisposable
     {
         public const string Token = "icenter-demo-token";
-        public const string Super = "a1000000000000001", Staff = "a1000000000000002";
+        public const string Super = "a1000000000000001", Staff = "a1000000000000002", Viewer = "a1000000000000003";
         public string ICenter { get; }
         public string App { get; }
         public string FirstCheck { get; }

@@ -177,7 +177,7 @@ namespace App.Controllers
                     return NoPermission(false);
                 }
                 #region entrance
-                var ids = GetRequest("ids", "").Split(',');
+                var ids = GetRequest("ids", "").Split(',', StringSplitOptions.RemoveEmptyEntries);
                 var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).Select(a => a.id).FirstOrDefault();
                 var classes = GetRequest("classes", "");
                 var entertime = GetRequest("entertime", "");

@@ -141,6 +141,10 @@ namespace App.Controllers
             }
             else if (method == "lock")
             {
+                if (!PermissionOrgan("organs", "School_Student_Entrance"))
+                {
+                    return NoPermission(fullscreen: false);
+                }
                 var id = GetRequest("id");
                 var record = db.Entrance.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
                 if (record == null)

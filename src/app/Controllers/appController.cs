@@ -258,6 +258,10 @@ namespace App.Controllers
                 {
                     return Json(new { message = "所选班级无效，请重新选择" });
                 }
+                if (!PermissionOrgan(_classes.organ, "School_Control_School", _sid))
+                {
+                    return Json(new { message = "您暂无进行当前操作的权限" });
+                }
                 if (string.IsNullOrEmpty(grade) || grade == "null")
                 {
                     grade = "";
