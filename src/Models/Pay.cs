@@ -156,6 +156,10 @@ namespace Models
                     }
                 }
             }
+            if (newdb)
+            {
+                db.Dispose();
+            }
         }
         /// <summary>
         /// 生成交易单号
@@ -174,7 +178,7 @@ namespace Models
                 var orderResult = icommon.QueryWxPay(this.payid);
                 if (orderResult.success && orderResult.data != null && !string.IsNullOrEmpty(orderResult.data.transaction_id))
                 {
-                    var db = new MyContext();
+                    using var db = new MyContext();
                     this.payway = 3;
                     this.paytime = orderResult.data.PayTime;
                     this.payamount = Math.Round((orderResult.data.total_fee / 100.00), 2);
@@ -200,7 +204,7 @@ namespace Models
             }
 
             var isnew = false;
-            var db = new Models.MyContext();
+            using var db = new Models.MyContext();
             result.data = db.Pay.Where(a => a.wkey == wkey && a.from == from && a.fromid == fromid).FirstOrDefault();
             if (result.data == null || string.IsNullOrEmpty(result.data.id))
             {
@@ -230,6 +234,11 @@ namespace Models
                 if (result.data.from == "retainer")
                 {
                     var order = db.RetainerFee.Where(a => a.wkey == wkey && a.id == fromid).FirstOrDefault();
+                    if (order == null)
+                    {
+                        result.message = "要支付的订单无效";
+                        return result;
+                    }
                     result.data.organ = order.organ;
                     result.data.student = order.student;
                     if (order.type == 1)
@@ -249,6 +258,11 @@ namespace Models
                 else if (result.data.from == "feeorder")
                 {
                     var order = db.FeeOrder.Where(a => a.wkey == wkey && a.id == fromid).FirstOrDefault();
+                    if (order == null)
+                    {
+                        result.message = "要支付的订单无效";
+                        return result;
+                    }
                     result.data.organ = order.organ;
                     result.data.student = order.student;
                     studentname = order.content;

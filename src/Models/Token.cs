@@ -45,6 +45,7 @@ namespace Models
         /// </summary>
         public static void Init(MyContext db = null)
         {
+            var newdb = db == null;
             if(db == null){
                 db = new MyContext();
             }
@@ -55,6 +56,10 @@ namespace Models
                 set.Add(new KeyValuePair<string, string>(m.key, m.token));
             }
             Wlniao.i.iCommon.SetToken(set.ToArray());
+            if (newdb)
+            {
+                db.Dispose();
+            }
         }
         /// <summary>
         /// 设置token
@@ -64,7 +69,7 @@ namespace Models
             if (!string.IsNullOrEmpty(key))
             {
                 if (save){
-                    var db = new MyContext();
+                    using var db = new MyContext();
                     var model = db.Token.Where(a => a.key == key).FirstOrDefault();
                     if (model == null){
                         model = new Token() { key = key, wkey = wkey, token = token, https = https, update = DateTools.GetUnix() };
@@ -100,7 +105,8 @@ namespace Models
         public static string GetHost(string wkey, MyContext db = null) {
             if (!string.IsNullOrEmpty(wkey))
             {
-                if (db == null) { db = new Models.MyContext(); }
+                using var newdb = db == null ? new Models.MyContext() : null;
+                if (db == null) { db = newdb; }
                 var model = db.Token.Where(a => a.wkey == wkey && !string.IsNullOrEmpty(a.token)).OrderByDescending(a => a.update).FirstOrDefault();
                 if (model == null) {
                     model = db.Token.Where(a => a.wkey == wkey).OrderByDescending(a => a.update).FirstOrDefault();

@@ -129,6 +129,8 @@ namespace App.Tests
             var row = Rows(admin, "/retainer?do=pager&student=" + student)[0];
             Assert.Equal("预缴 + 500.00 ￥ 500.00 保教费", row["type"] + " " + row["amount"] + " " + row["balance"] + " " + row["purpose"]);
             Assert.Equal("禁止删除已缴费的记录", Message(admin, "/retainer?do=del", ("id", paid)));
+            Assert.Contains("要查看的单据无效", site.Page(admin, "/ticket?id=none&retainer=" + paid));
+            Assert.Equal(before + 500, Balance(admin), 2);
             var unpaid = set("2", "300");
             topay(unpaid);
             Assert.Equal("提交成功，记录已删除", Message(admin, "/retainer?do=del", ("id", unpaid)));

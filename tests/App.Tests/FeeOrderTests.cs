@@ -83,6 +83,11 @@ namespace App.Tests
             line = Post("/viewer?do=list&id=" + order)[0];
             Assert.Equal(("0.00", "200.00", ""), ((string)line["discount"], (string)line["amount"], (string)line["remark"]));
             Assert.Contains("￥<span id=\"total\">200.00</span>", site.Page(admin, "/ticket?id=" + PayCash(order, "200")));
+
+            // 已缴费的缴费单不再按新的优惠重算
+            Discount(s.Students[0], s.FeeScale, "0.5");
+            Post("/viewer?do=list&first=true&id=" + order);
+            Assert.Equal("200.00", (string)Post("/feeorder?do=pager&page=1&rows=10&ispay=1&student=" + s.Students[0])["rows"][0]["need"]);
         }
 
         [Fact]
@@ -125,6 +130,20 @@ namespace App.Tests
             Assert.True((bool)Post("/ticket?do=delete&id=" + pay)["success"]);
             Assert.Contains("要查看的单据无效", site.Page(admin, "/ticket?id=" + pay));
             Assert.Equal(0, (int)Post("/feeorder?do=pager&page=1&rows=10&ispay=-1&student=" + s.Students[0])["total"]);
+            Assert.Equal("要支付的订单无效", (string)Post("/topay?from=feeorder&fromid=" + order)["message"]);
+        }
+
+        [Fact]
+        public void OrderPagesStillOpenWhenTheStudentRecordIsGone()
+        {
+            var s = site.Seed(admin);
+            var paid = Order(s, s.Students[0], s.FeeScale + "#1#");
+            var pay = PayCash(paid, "100");
+            var unpaid = Order(s, s.Students[0], s.FeeScale + "#2#");
+            site.DeleteStudents(s.Students[0]);
+            Assert.Contains("单据生成失败，请稍后再试", site.Page(admin, "/ticket?id=" + pay));
+            Assert.Contains("#scaleamount", site.Page(admin, "/monthly?id=" + paid));
+            Assert.Contains("value=\"2030-09-01\"", site.Page(admin, "/viewer?id=" + unpaid));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -122,6 +123,19 @@ namespace App.Tests
         {
             Ok(Json(admin, "/feescale?do=set", ("name", name), ("organ", "organ1"), ("price", price)));
             return (string)Json(admin, "/feescale?do=pager&school=organ1&page=1&rows=10&key=" + name)["rows"][0]["id"];
+        }
+
+        /// <summary>从测试库直接删去学员记录（应用自己只做软删除）</summary>
+        public void DeleteStudents(params string[] ids)
+        {
+            using var db = new MySqlConnection(Database);
+            db.Open();
+            foreach (var id in ids)
+            {
+                var command = new MySqlCommand("DELETE FROM Student WHERE id = @id", db);
+                command.Parameters.AddWithValue("@id", id);
+                Assert.Equal(1, command.ExecuteNonQuery());
+            }
         }
 
         public void Dispose()

@@ -49,7 +49,7 @@ namespace App.Controllers
                     IQueryable<FeeOrderDetail> details = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id);
                     // With first=true the totals are rebuilt from zero rather than adjusted, so
                     // any drift in fullprice or discount is cleared before listing.
-                    if (GetRequest("first", "").ToLower() == "true")
+                    if (GetRequest("first", "").ToLower() == "true" && row.ispay == 0)
                     {
                         row.fullprice = 0;
                         row.discount = 0;
@@ -413,8 +413,8 @@ namespace App.Controllers
                     ViewBag.Organ = row.organ;
                     ViewBag.IsPay = (row.ispay > 0);
                     ViewBag.Classes = row.classes;
-                    ViewBag.StudentId = student.studentid;
-                    ViewBag.StudentName = student.name;
+                    ViewBag.StudentId = student?.studentid;
+                    ViewBag.StudentName = student?.name;
                     // Looks up the student's Entrance in the bill's classes, taking the latest
                     // entertime first.
                     Entrance ent = db.Entrance.Where(a => a.wkey == _wkey && a.classes == row.classes && a.student == row.student).OrderByDescending(c => c.entertime).FirstOrDefault();

@@ -39,7 +39,7 @@ namespace App.Controllers
             else if (method == "list")
             {
                 var list = new List<object>();
-                var monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.create).ThenBy(a => a.year).ThenBy(a => a.month).ToList();
+                var monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.year).ThenBy(a => a.month).ThenBy(a => a.create).ToList();
                 var orders = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new { a.id, a.feescale, a.feescalename, a.amount, a.discount }).ToList();
                 var ops = new Dictionary<string, double>();
                 // Maps each fee item id to its net amount (amount minus discount), which is then
@@ -232,8 +232,8 @@ namespace App.Controllers
                 ViewBag.Organ = row.organ;
                 ViewBag.Monthly = row.monthly;
                 ViewBag.Classes = row.classes;
-                ViewBag.StudentId = student.studentid;
-                ViewBag.StudentName = student.name;
+                ViewBag.StudentId = student?.studentid;
+                ViewBag.StudentName = student?.name;
                 ViewBag.Label_StudentId = icommon.GetLabel("studentid", "学号");
                 // Uses the current year and month as the page's default charge month.
                 ViewBag.YearMonth = DateTools.Format("yyyy-MM");

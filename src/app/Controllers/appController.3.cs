@@ -49,7 +49,7 @@ namespace App.Controllers
             {
                 var retainerId = GetRequest("retainer", "");
                 Models.RetainerFee rt = string.IsNullOrEmpty(retainerId) ? null : db.RetainerFee.Where(a => a.id == retainerId && a.wkey == _wkey).FirstOrDefault();
-                if (rt != null && !rt.wkey.StartsWith("del"))
+                if (rt != null && !rt.wkey.StartsWith("del") && rt.ispay == 0 && PermissionOrgan(rt.organ, "School_Retainer_Delete", _sid))
                 {
                     rt.wkey = "del|" + rt.wkey;
                     db.Update(rt);
@@ -130,7 +130,7 @@ namespace App.Controllers
                 if (order != null)
                 {
                     Models.Student student = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).FirstOrDefault();
-                    username = student.name;
+                    username = student?.name;
                     foreach (Models.FeeOrderDetail item in db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderByDescending(a => a.count).ThenBy(a => a.feescale))
                     {
                         var time = "";

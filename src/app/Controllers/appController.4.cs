@@ -263,8 +263,9 @@ namespace App.Controllers
                             });
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Wlniao.Log.Loger.Error(ex.Message);
                     }
                 }
                 return Json(list);

@@ -25,7 +25,7 @@ namespace App.Controllers
             {
                 if (Permission("School_FeeOrder_Create", ""))
                 {
-                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.term).ThenByDescending(c => c.year).FirstOrDefault();
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.year).ThenByDescending(c => c.term).FirstOrDefault();
                     if (term == null || string.IsNullOrEmpty(term.name))
                     {
                         return Json(new { message = "暂未设置当前学期，请先设置" });
@@ -192,7 +192,7 @@ namespace App.Controllers
             {
                 if (Permission("School_FeeOrder_Create", ""))
                 {
-                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.term).ThenByDescending(c => c.year).FirstOrDefault();
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.year).ThenByDescending(c => c.term).FirstOrDefault();
                     if (term == null || string.IsNullOrEmpty(term.name))
                     {
                         errorMsg = "暂未设置当前学期 <a href=\"/term\" style=\"color:#03A9F4;text-decoration:none\">立即设置</a>";

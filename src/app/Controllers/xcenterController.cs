@@ -226,7 +226,7 @@ namespace App.Controllers
         {
             if (!string.IsNullOrEmpty(id))
             {
-                var ctx = new Models.MyContext();
+                using var ctx = new Models.MyContext();
                 var pay = ctx.Pay.Where(m => m.id == id).FirstOrDefault();
                 if (pay != null)
                 {
