@@ -150,6 +150,16 @@ namespace App.Tests
         }
 
         [Fact]
+        public void ReportsStillRenderRowsWhoseStudentRecordIsGone()
+        {
+            var (admin, s, day, _) = Make(10);
+            site.DeleteStudents(s.Students);
+            foreach (var report in new[] { "skmxb", "stkmx", "tfmxb", "yjfbb" })
+                Assert.NotEmpty(Total(Report(admin, report, day, day)));
+            Assert.Equal(new[] { "150.00", "50.00" }, Total(Report(admin, "yskdk", "2020-07-01", "2020-07-31")).Skip(7).Take(2));
+        }
+
+        [Fact]
         public void ReportNeedsStartAndEndAndTheOrgansReportAuthority()
         {
             var admin = site.SignIn(Site.Super);
@@ -171,6 +181,9 @@ namespace App.Tests
             Assert.Equal("application/ms-excel", file.Content.Headers.ContentType.MediaType);
             Assert.Contains(Uri.EscapeDataString("收款汇总表") + ".xls", file.Content.Headers.ContentDisposition?.ToString() ?? file.Headers.GetValues("Content-Disposition").First());
             Assert.Contains(table, file.Content.ReadAsStringAsync().Result);
+            // 另一账号取不到这张表；无报表权限的账号不能导出
+            Assert.DoesNotContain(table, site.Get(site.SignIn(Site.Staff), "/chart/export2xls?name=x"));
+            Assert.Contains("您没有权限执行此操作", site.Get(site.SignIn(Site.Viewer), "/chart/export2xls?name=x"));
         }
 
         [Fact]

@@ -135,8 +135,8 @@ namespace App.Controllers
                 line += "<td style=\"border:" + borderStyle + "\">" + (++num) + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s2.feenumber)) + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s2.name)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1.name)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1.studentid)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1?.name)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1?.studentid)) + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(item.begintime + " - " + item.endtime) + "</td>";
                 // Price is printed only when it is positive.
                 line += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (s2.price > 0 ? s2.price.ToString("F2") : "") + "</td>";

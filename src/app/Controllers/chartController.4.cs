@@ -123,8 +123,8 @@ namespace App.Controllers
                 str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(fs.feenumber) + "</td>";
                 str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(fs.product) + "</td>";
                 str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(fs.name) + "</td>";
-                str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.name) + "</td>";
-                str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.studentid) + "</td>";
+                str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu?.name) + "</td>";
+                str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu?.studentid) + "</td>";
                 str = str + "<td style=\"border:" + borderStyle + "\">&nbsp;" + HtmlText(item.payid) + "&nbsp;</td>";
                 str = str + "<td style=\"border:" + borderStyle + "\">" + HtmlText(item.begintime) + " - " + HtmlText(item.endtime) + "</td>";
                 str = str + "<td style=\"text-align:right;border:" + borderStyle + "\">" + str_price + "</td>";

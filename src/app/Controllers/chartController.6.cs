@@ -85,8 +85,8 @@ namespace App.Controllers
                 tr += "<td style=\"border:" + borderStyle + "\">" + (++index) + "</td>";
                 tr += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(feeScale.feenumber) + "</td>";
                 tr += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(feeScale.name) + "</td>";
-                tr += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student.name) + "</td>";
-                tr += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student.studentid) + "</td>";
+                tr += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.name) + "</td>";
+                tr += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.studentid) + "</td>";
                 tr += "<td style=\"border:" + borderStyle + "\">" + (obj.count.ToString("F2") == "0.00" ? "" : obj.count.ToString("F2")) + "</td>";
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + obj.amount.ToString("F2") + "</td>";
                 tr += "<td style=\"border:" + borderStyle + "\">" + Wlniao.DateTools.FormatUnix(obj.create, "yyyy-MM-dd") + "</td>";

@@ -106,8 +106,8 @@ namespace App.Controllers
                 }
                 string row = "<tr>";
                 row += "<td style=\"border:" + borderStyle + "\">" + (++idx) + "</td>";
-                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(stu.studentid) + "</td>";
-                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(stu.name) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(stu?.studentid) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(stu?.name) + "</td>";
                 row += "<td style=\"border:" + borderStyle + "\">&nbsp;" + WebUtility.HtmlEncode(pays.Where(a => a.id == item.payid).Select(a => a.payid).FirstOrDefault()) + "&nbsp;</td>";
                 row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(fm.feenumber) + "</td>";
                 row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(fm.name) + "</td>";

@@ -9,7 +9,7 @@ namespace App.Controllers
         private DateTime start = DateTime.MinValue;
         private DateTime end = DateTime.MinValue;
         private string organ = "";
-        private static string exportCache = "";
+        private static System.Collections.Concurrent.ConcurrentDictionary<string, string> exportCache = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
         private static string borderStyle = "0.5pt solid #111111";
         private static string summarStyle = "background-color:#D3D3D3;";
         protected Models.MyContext db = new Models.MyContext();

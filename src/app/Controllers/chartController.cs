@@ -20,6 +20,10 @@ namespace App.Controllers
             if(filterContext.ActionDescriptor.RouteValues["action"].ToLower().StartsWith("export"))
             {
                 base.OnActionExecuting(filterContext);
+                if (!base.PermissionOrgan("organs", "School_Report", ""))
+                {
+                    filterContext.Result = base.NoPermission(false);
+                }
                 return;
             }
             organ = GetRequest("organ","");
@@ -66,10 +70,10 @@ namespace App.Controllers
         {
             if (Request.Method == "POST" && Request.Form.ContainsKey("table"))
             {
-                exportCache = (string)Request.Form["table"];
-                return Json(new { success = true, data = exportCache.Length });
+                exportCache[_sid] = (string)Request.Form["table"];
+                return Json(new { success = true, data = exportCache[_sid].Length });
             }
-            else if (!string.IsNullOrEmpty(exportCache))
+            else if (exportCache.TryGetValue(_sid, out var table) && !string.IsNullOrEmpty(table))
             {
                 string name = GetRequest("name", "");
                 if (string.IsNullOrEmpty(name))
@@ -81,7 +85,7 @@ namespace App.Controllers
                 strHtml += "table{margin:0 auto;border-collapse:collapse;border:none;}";
                 strHtml += "td{border-collapse:collapse;font-family:宋体;font-size:10pt;padding:2pt;text-align:center;border:" + borderStyle + "}";
                 strHtml += "</style></head>\n<body>\n";
-                strHtml += exportCache.Replace("<br>", "").Replace("<br >", "").Replace("<br/>", "");
+                strHtml += table.Replace("<br>", "").Replace("<br >", "").Replace("<br/>", "");
                 strHtml += "\n</body>\n</html>";
                 Response.Headers.Add("strLength", strHtml.Length.ToString());
                 Response.Headers.Add("Content-Disposition", "attachment;filename=" + StringUtil.UrlEncode(name) + ".xls");
@@ -163,8 +167,8 @@ namespace App.Controllers
                 var student = db.Student.Where(a => a.wkey == this._wkey && a.id == item.student).FirstOrDefault();
                 string tr = "<tr>";
                 tr += "<td style=\"border:" + borderStyle + "\">" + (++index) + "</td>";
-                tr += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(student.name) + "</td>";
-                tr += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(student.studentid) + "</td>";
+                tr += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(student?.name) + "</td>";
+                tr += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(student?.studentid) + "</td>";
                 tr += "<td style=\"text-align:center;border:" + borderStyle + "\">" + DateTools.FormatUnix(item.paytime, "yyyy-MM-dd") + "</td>";
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (item.amount > 0 ? item.amount.ToString("F2") : "") + "</td>";
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (item.amount < 0 ? item.amount.ToString("F2") : "") + "</td>";
