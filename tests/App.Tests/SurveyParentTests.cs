@@ -43,7 +43,7 @@ namespace App.Tests
             var questionary = (string)site.Json(admin, "/questionary?do=pager&page=1&rows=10&key=" + name)["rows"][0]["id"];
             foreach (var (index, type, title) in new[] { ("10", "2", "建议"), ("2", "1", "喜欢哪些"), ("1", "0", "满意吗") })
                 Site.Ok(site.Json(admin, "/question?do=set", ("questionary", questionary), ("index", index), ("type", type), ("title", title), ("category", "教学")));
-            var questions = site.Json(admin, "/question?do=pager&questionary=" + questionary)["rows"];
+            var questions = site.Json(admin, "/question?do=pager&page=1&rows=10&questionary=" + questionary)["rows"];
             foreach (var question in questions.Take(2))
                 foreach (var (flag, title) in new[] { ("A", "满意"), ("B", "不满意") })
                     Site.Ok(site.Json(admin, "/questionoption?do=set", ("question", (string)question["id"]), ("flag", flag), ("title", title)));
@@ -98,7 +98,7 @@ namespace App.Tests
             var (survey, questions) = Publish(admin, school);
             Assert.Equal(new[] { "1", "2", "10" }, questions.Select(q => (string)q["index"]));
             Assert.Equal(new[] { "单选", "多选", "填写" }, questions.Select(q => (string)q["typename"]));
-            Assert.Equal(2, (int)site.Json(admin, "/questionoption?do=pager&question=" + questions[0]["id"])["total"]);
+            Assert.Equal(2, (int)site.Json(admin, "/questionoption?do=pager&page=1&rows=10&question=" + questions[0]["id"])["total"]);
             Assert.Contains("教学", site.Page(admin, "/question?questionary=" + site.Json(admin, "/surveys?do=get&id=" + survey)["questionary"]));
             var row = site.Json(admin, "/surveys?do=pager&page=1&rows=100")["rows"].First(r => (string)r["id"] == survey);
             Assert.Equal("阳光幼儿园", (string)row["organ"]);
@@ -115,7 +115,8 @@ namespace App.Tests
         public void ParentOfAStudentInTheClassAnswersTheSurvey()
         {
             var admin = site.SignIn(Site.Super);
-            var (survey, questions) = Publish(admin, site.Seed(admin, Mobile));
+            var school = site.Seed(admin, Mobile);
+            var (survey, questions) = Publish(admin, school);
             var parent = Parent();
             var page = site.Page(parent, "/wx/survey?surveyid=" + survey);
             Assert.Matches("Q1、.*Q2、.*Q10、", page);
@@ -135,6 +136,15 @@ namespace App.Tests
             Assert.Equal("B", answers["1"]);
             Assert.Equal(new[] { "A", "B" }, answers["2"].Split('|').OrderBy(f => f));
             Assert.Equal("多组织户外活动", answers["10"]);
+
+            // 另一孩子的答卷：孩子改为别家家长的电话后，原家长不能再提交
+            save = "/wx/survey?do=save&surveyid=" + survey + "&submitid=" + Regex.Match(site.Page(parent, "/wx/survey?surveyid=" + survey), "submitid=([0-9a-f-]+)").Groups[1].Value;
+            foreach (var id in school.Students)
+            {
+                var student = site.Json(admin, "/student?do=get&id=" + id);
+                Site.Ok(site.Json(admin, "/student?do=set", ("Id", id), ("name", (string)student["name"]), ("sex", "1"), ("organ", "organ1"), ("idnumber", (string)student["idnumber"]), ("studentid", (string)student["studentid"]), ("telnumber1", "13900000000")));
+            }
+            Assert.Equal("您暂未受邀参与当前调查，请稍后再来", (string)post(option(0, "A"))["message"]);
         }
 
         [Fact]
@@ -156,6 +166,12 @@ namespace App.Tests
             Assert.Contains("保育费</td>", view);
             Assert.Contains("2030-09月 至 2030-10月", view);
             Assert.Matches("href=\"/wx/pay/[0-9a-f-]+\"", view);
+
+            // 别家孩子的缴费单不向这位家长显示
+            var other = site.Seed(admin);
+            Site.Ok(site.Json(admin, "/newfeeorder?do=create", ("organ", "organ1"), ("classes", other.Classes), ("students", other.Students[0]), ("data", other.FeeScale + "#1#2030-09-01 - 2030-09-30")));
+            var foreign = (string)site.Json(admin, "/feeorder?do=pager&page=1&rows=10&student=" + other.Students[0])["rows"][0]["id"];
+            Assert.Contains("缴费清单无效", site.Page(parent, "/wx/orderview?id=" + foreign));
         }
 
         [Fact]

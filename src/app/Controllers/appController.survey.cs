@@ -143,7 +143,7 @@ namespace App.Controllers
                 pager.size = GetRequestInt("rows");
                 var ToDos = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary);
                 pager.total = ToDos.Count();
-                var listm = ToDos.OrderBy(c => c.index).ToList().OrderBy(c => c.index.ToInt()).ToList();
+                var listm = ToDos.OrderBy(c => c.index).ToList().OrderBy(c => c.index.ToInt()).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                 foreach (var row in listm)
                 {
                     var typename = "";
@@ -310,7 +310,7 @@ namespace App.Controllers
                 pager.size = GetRequestInt("rows");
                 var ToDos = db.QuestionOption.Where(a => a.wkey == _wkey && a.isdel == 0 && a.question == question);
                 pager.total = ToDos.Count();
-                var listm = ToDos.OrderBy(c => c.flag).ToList();
+                var listm = ToDos.OrderBy(c => c.flag).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                 foreach (var row in listm)
                 {
                     pager.rows.Add(new

@@ -99,7 +99,7 @@ namespace App.Controllers
                     {
                         return Json(new { message = "您提交的数据无效，请稍后再试" });
                     }
-                    if (submit == null || questionary == null)
+                    if (submit == null || questionary == null || !students.Any(a => a.id == submit.student))
                     {
                         return Json(new { message = "您暂未受邀参与当前调查，请稍后再来" });
                     }
@@ -244,7 +244,7 @@ namespace App.Controllers
                         if (row.type == 2)
                         {
                             html += "    <div class=\"card_input\">";
-                            html += "       <textarea id=\"" + row.id + "\" placeholder=\"请在此输入，150字以内\" maxlength=\"150\">" + (qdata == null || string.IsNullOrEmpty(qdata.input) ? "" : qdata.input) + "</textarea>";
+                            html += "       <textarea id=\"" + row.id + "\" placeholder=\"请在此输入，150字以内\" maxlength=\"150\">" + (qdata == null || string.IsNullOrEmpty(qdata.input) ? "" : System.Net.WebUtility.HtmlEncode(qdata.input)) + "</textarea>";
                             html += "    </div>";
                             if (num < questions.Count)
                                 html += "    <div class=\"card_next\"><button class=\"next\">下一题</button></div>";
@@ -375,6 +375,10 @@ namespace App.Controllers
             if(method == "check")
             {
                 Models.Pay mp = db.Pay.Where(a => a.wkey == _wkey && a.id == payid).FirstOrDefault();
+                if (mp == null)
+                {
+                    return Json(new { success = false, message = "要支付的订单无效" });
+                }
                 mp.PayCheck(iCommon.Create(Token.GetHost(mp.wkey, db), true));
                 if (mp.paytime > 0)
                 {
@@ -678,7 +682,8 @@ namespace App.Controllers
                 errorMsg = "未选择要查看的缴费清单";
                 return View();
             }
-            FeeOrder Model = db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+            var user = Wlniao.i.User.Get(icommon, _sid, "sid");
+            FeeOrder Model = user == null || string.IsNullOrEmpty(user.mobile) ? null : db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id && db.Student.Any(s => s.wkey == _wkey && s.id == a.student && s.del == 0 && (s.telnumber1 == user.mobile || s.telnumber2 == user.mobile))).FirstOrDefault();
             if (Model == null)
             {
                 errorMsg = "缴费清单无效";
@@ -695,7 +700,7 @@ namespace App.Controllers
                 if (Pay.paytime == 0 || Model.ispay == 0)
                 {
                     Pay.PayCheck(icommon);
-                    Model = (new MyContext()).FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                    db.Entry(Model).Reload();
                 }
             }
 
