@@ -131,6 +131,9 @@ namespace App.Tests
             Assert.Equal("禁止删除已缴费的记录", Message(admin, "/retainer?do=del", ("id", paid)));
             Assert.Contains("要查看的单据无效", site.Page(admin, "/ticket?id=none&retainer=" + paid));
             Assert.Equal(before + 500, Balance(admin), 2);
+            var staff = site.SignIn(Site.Staff);
+            Assert.Equal("您没有权限执行此操作", Message(staff, "/retainer?do=pager&page=1&rows=10&school=organ2"));
+            Assert.Equal("您没有权限执行此操作", Message(staff, "/retainer?do=total"));
             var unpaid = set("2", "300");
             topay(unpaid);
             Assert.Equal("提交成功，记录已删除", Message(admin, "/retainer?do=del", ("id", unpaid)));

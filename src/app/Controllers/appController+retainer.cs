@@ -202,6 +202,8 @@ namespace App.Controllers
                 if(string.IsNullOrEmpty(_student) && string.IsNullOrEmpty(_school))
                 {
                     pager.message = "请选择需要管理的校园";
+                }else if (!PermissionOrgan(string.IsNullOrEmpty(_school) ? db.Student.Where(a => a.wkey == _wkey && a.id == _student).Select(a => a.organ).FirstOrDefault() : _school, "School_Retainer", _sid)){
+                    return NoPermission(false);
                 }else{
                     try
                     {
@@ -263,6 +265,10 @@ namespace App.Controllers
             if(method == "total")
             {
                 string _school = GetRequest("school","");
+                if (!PermissionOrgan(_school, "School_Retainer", _sid))
+                {
+                    return NoPermission(false);
+                }
                 System.Linq.Expressions.Expression<Func<Models.RetainerFee, bool>> _express = c => c.wkey == _wkey && c.ispay == 1;
                 if (!string.IsNullOrEmpty(_school))
                 {

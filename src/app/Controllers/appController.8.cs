@@ -60,7 +60,7 @@ namespace App.Controllers
                     return Json(new myJson.Error("退费金额未填写，请填写"));
                 if (!double.TryParse(p_amount, out amount))
                     return Json(new myJson.Error("退费金额格式不对"));
-                if (!Request.Query.ContainsKey("create") && (DateTime.TryParse(GetRequest("create"), out create)) == false)
+                if (!string.IsNullOrEmpty(GetRequest("create")) && (DateTime.TryParse(GetRequest("create"), out create)) == false)
                     return Json(new myJson.Error("你选择的退费时间无效"));
                 if (string.IsNullOrEmpty(reasons))
                     return Json(new myJson.Error("申请原因未填写，请填写"));
