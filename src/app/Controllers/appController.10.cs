@@ -47,8 +47,8 @@ namespace App.Controllers
                     // Kept as a query rather than a list. It runs again for the Count and the
                     // ordered read below, so those reads see what the recompute saved.
                     IQueryable<FeeOrderDetail> details = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id);
-                    // With first=true the totals are rebuilt from zero rather than adjusted, so
-                    // any drift in fullprice or discount is cleared before listing.
+                    // With first=true an unpaid bill's totals are rebuilt from zero rather than
+                    // adjusted, so any drift in fullprice or discount is cleared before listing.
                     if (GetRequest("first", "").ToLower() == "true" && row.ispay == 0)
                     {
                         row.fullprice = 0;
