@@ -112,9 +112,9 @@ namespace Models
                     var discounts = db.Discount.Where(a => a.wkey == this.wkey && a.times > 0 && a.student == this.student && discountIds.Contains(a.id)).ToList();
                     if (discounts != null && discounts.Count > 0)
                     {
-                        foreach (var my in discounts)
+                        foreach (var discount in discounts)
                         {
-                            my.times--;
+                            discount.times--;
                         }
                         db.UpdateRange(discounts);
                     }
@@ -227,7 +227,7 @@ namespace Models
                     create = DateTools.GetUnix()
                 };
             }
-            var studentname = "";
+            var title = "";
             var amount = 0.00;
             if (result.data.paytime == 0)
             {
@@ -243,15 +243,15 @@ namespace Models
                     result.data.student = order.student;
                     if (order.type == 1)
                     {
-                        studentname = "预缴充值";
+                        title = "预缴充值";
                     }
                     else if (order.type == 2)
                     {
-                        studentname = "预缴定金";
+                        title = "预缴定金";
                     }
                     else
                     {
-                        studentname = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).Select(a => a.name).FirstOrDefault();
+                        title = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).Select(a => a.name).FirstOrDefault();
                     }
                     amount = order.amount;
                 }
@@ -265,7 +265,7 @@ namespace Models
                     }
                     result.data.organ = order.organ;
                     result.data.student = order.student;
-                    studentname = order.content;
+                    title = order.content;
                     amount = order.fullprice - order.discount;
                 }
                 if (string.IsNullOrEmpty(result.data.payid) || (amount > 0 && result.data.amount.ToString("F2") != amount.ToString("F2")))

@@ -28,7 +28,7 @@ namespace App.Controllers
                 var key = GetRequest("key", "");
                 var organ = GetRequest("organ", "");
                 var classes = GetRequest("classes", "");
-                var cio = GetRequest("balance", "") == "true";
+                var withBalance = GetRequest("balance", "") == "true";
                 if (string.IsNullOrEmpty(organ) && string.IsNullOrEmpty(classes))
                 {
                     return Json(new q<string>("未指定要获取的Organ"));
@@ -58,8 +58,8 @@ namespace App.Controllers
                     {
                         var sum = db.FeeOrder.Where(a => a.wkey == _wkey && a.student == row.id && a.ispay > 0 && a.monthly > 0).Sum(a => a.fullprice - a.discount);
                         var csum = db.FeeOrderMonthly.Join(db.FeeOrder, a => a.orderid, b => b.id, (a, b) => new { a, b }).Where(a => a.a.wkey == _wkey && a.b.wkey == _wkey && a.b.student == row.id && a.b.ispay > 0 && a.b.monthly > 0).Sum(a => a.a.amount);
-                        var rsum = cio ? db.RetainerFee.Where(a => a.student == row.id && a.ispay == 1 && a.wkey == _wkey).Sum(a => a.amount).ToString("F2") : "";//定金
-                        var classanme = _classes.Where(a => a.id == row.classes).Select(a => a.name).FirstOrDefault();
+                        var rsum = withBalance ? db.RetainerFee.Where(a => a.student == row.id && a.ispay == 1 && a.wkey == _wkey).Sum(a => a.amount).ToString("F2") : "";//定金
+                        var className = _classes.Where(a => a.id == row.classes).Select(a => a.name).FirstOrDefault();
                         pager.rows.Add(new
                         {
                             _id = row.id,
@@ -67,7 +67,7 @@ namespace App.Controllers
                             studentname = row.name,
                             namepinying = row.pinying,
                             studentid = row.studentid,
-                            classes = classanme,
+                            classes = className,
                             realy = csum <= 0 ? "-" : csum.ToString("F2"),
                             diaoy = (sum <= 0 || sum < csum) ? "-" : (sum - csum).ToString("F2"),
                             dingjin = rsum
@@ -106,7 +106,7 @@ namespace App.Controllers
                         }
                         var sum = db.FeeOrder.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay > 0 && a.monthly > 0).Sum(a => a.fullprice - a.discount);
                         var csum = db.FeeOrderMonthly.Join(db.FeeOrder, a => a.orderid, b => b.id, (a, b) => new { a, b }).Where(a => a.a.wkey == _wkey && a.b.wkey == _wkey && a.b.student == row.student && a.b.ispay > 0 && a.b.monthly > 0).Sum(a => a.a.amount);
-                        var rsum = cio ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";//定金
+                        var rsum = withBalance ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";//定金
                         pager.rows.Add(new
                         {
                             _id = student.id,

@@ -131,10 +131,10 @@ namespace App.Controllers
                     }
                     row.state = 1;
                     db.Update(row);
-                    foreach (var __row in db.Term.Where(a => a.wkey == _wkey && a.state > 0 && a.id != id))
+                    foreach (var other in db.Term.Where(a => a.wkey == _wkey && a.state > 0 && a.id != id))
                     {
-                        __row.state = 0;
-                        db.Update(__row);
+                        other.state = 0;
+                        db.Update(other);
                     }
                     if (db.SaveChanges() > 0)
                     {
@@ -205,13 +205,13 @@ namespace App.Controllers
             }
             else if (method == "list")
             {
-                string organ = "";
+                string current = "";
                 List<object> list = new List<object>();
                 foreach (var row in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
                 {
                     if (row.state == 1)
                     {
-                        organ = row.id;
+                        current = row.id;
                     }
                     list.Add(new
                     {
@@ -222,7 +222,7 @@ namespace App.Controllers
                         remarks = row.remarks,
                     });
                 }
-                return Json(new { list = list, value = organ });
+                return Json(new { list = list, value = current });
             }
             else if (Permission("School_Control_Term"))
             {
@@ -331,10 +331,10 @@ namespace App.Controllers
                             foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort).ToList())
                             {
                                 List<Hashtable> list = new List<Hashtable>();
-                                Hashtable item6 = new Hashtable();
-                                item6.Add("value", row.id + ":null");
-                                item6.Add("label", "未开班");
-                                list.Add(item6);
+                                Hashtable notOpened = new Hashtable();
+                                notOpened.Add("value", row.id + ":null");
+                                notOpened.Add("label", "未开班");
+                                list.Add(notOpened);
 
                                 foreach (var item in grades)
                                 {

@@ -98,8 +98,7 @@ namespace App.Controllers
                         }
                     }
                     db.Add<Discount>(row);
-                    var result = db.SaveChanges();
-                    if (result > 0)
+                    if (db.SaveChanges() > 0)
                     {
                         Response.Cookies.Append("select_organ", row.organ);
                         return Json(new XRet<bool, string>(true, "提交成功，优惠申请已添加，请尽快提交审核"));
@@ -116,17 +115,17 @@ namespace App.Controllers
             if (method == "pager")
             {
                 string key = GetRequest("key", "");
-                string by = GetRequest("term", "");
+                string term = GetRequest("term", "");
                 string school = GetRequest("school", "");
                 string student = GetRequest("student", "");
-                var page = new Pager<object>
+                var pager = new Pager<object>
                 {
                     page = GetRequestInt("page"),
                     size = GetRequestInt("rows")
                 };
                 if (string.IsNullOrEmpty(student) && string.IsNullOrEmpty(school))
                 {
-                    page.message = "请选择需要管理的校园";
+                    pager.message = "请选择需要管理的校园";
                 }
                 else
                 {
@@ -145,8 +144,8 @@ namespace App.Controllers
                         {
                             expression = expression.And(c => c.studentname.Contains(key) || c.reasons.Contains(key));
                         }
-                        page.total = db.Discount.Where(expression).Count();
-                        var list = db.Discount.Where(expression).OrderByDescending(c => c.create).Skip((page.index - 1) * page.size).Take(page.size).ToList();
+                        pager.total = db.Discount.Where(expression).Count();
+                        var list = db.Discount.Where(expression).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         var ids = list.Select(a => a.feescale).Distinct().ToArray();
                         var feelist = db.FeeScale.Where(c => c.wkey == _wkey && ids.Contains(c.id)).ToList();
                         foreach (var row in list)
@@ -168,7 +167,7 @@ namespace App.Controllers
                                 quotiety = row.quotiety.ToString("F2") + "元";
                             }
                             var feescale = feelist.Where(c => c.id == row.feescale).FirstOrDefault();
-                            page.rows.Add(new
+                            pager.rows.Add(new
                             {
                                 id = row.id,
                                 student = row.student,
@@ -188,10 +187,10 @@ namespace App.Controllers
                     catch (Exception e)
                     {
                         Loger.Error(e.Message);
-                        page.message = e.Message;
+                        pager.message = e.Message;
                     }
                 }
-                return Json(page);
+                return Json(pager);
             }
             #endregion
 
@@ -211,8 +210,7 @@ namespace App.Controllers
                 if (icommon.Setting("DiscountVerify", "") == "true")
                 {
                     row.state = 2;
-                    int result = db.SaveChanges();
-                    if (result > 0)
+                    if (db.SaveChanges() > 0)
                     {
                         return Json(new XRet<bool, string>(true, "送审成功，请等候相关人员审核"));
                     }
@@ -220,8 +218,7 @@ namespace App.Controllers
                 else
                 {
                     row.state = 3;
-                    int result = db.SaveChanges();
-                    if (result > 0)
+                    if (db.SaveChanges() > 0)
                     {
                         return Json(new XRet<bool, string>(true, "送审成功，申请已自动审核"));
                     }
@@ -244,8 +241,7 @@ namespace App.Controllers
                     return Json(new XError<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 1;
-                int result = db.SaveChanges();
-                if (result > 0)
+                if (db.SaveChanges() > 0)
                 {
                     return Json(new XRet<bool, string>(true, "优惠申请驳回成功"));
                 }
@@ -267,8 +263,7 @@ namespace App.Controllers
                     return Json(new XError<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 3;
-                int result = db.SaveChanges();
-                if (result > 0)
+                if (db.SaveChanges() > 0)
                 {
                     return Json(new XRet<bool, string>(true, "优惠申请审核成功"));
                 }
@@ -280,22 +275,21 @@ namespace App.Controllers
             if (method == "delete")
             {
                 string id = GetRequest("id", "");
-                Discount part = db.Discount.Where(a => a.id == id).FirstOrDefault();
-                if (part == null)
+                Discount row = db.Discount.Where(a => a.id == id).FirstOrDefault();
+                if (row == null)
                 {
                     return Json(new XError<string>("要删除的记录无效"));
                 }
-                if (part.times < 1)
+                if (row.times < 1)
                 {
                     return Json(new XError<string>("禁止删除已使用的优惠"));
                 }
-                if (!PermissionOrgan(part.organ, "School_Discount_Delete", _sid))
+                if (!PermissionOrgan(row.organ, "School_Discount_Delete", _sid))
                 {
                     return Json(new XError<string>("您暂无进行当前操作的权限"));
                 }
-                db.Remove<Discount>(part);
-                int ret = db.SaveChanges();
-                if (ret > 0)
+                db.Remove<Discount>(row);
+                if (db.SaveChanges() > 0)
                 {
                     return Json(new XRet<bool, string>(true, "提交成功，记录已删除"));
                 }
@@ -310,12 +304,12 @@ namespace App.Controllers
             if (method == "deleteverify")
             {
                 string id = GetRequest("id", "");
-                Discount part = db.Discount.Where(a => a.id == id).FirstOrDefault();
-                if (part == null)
+                Discount row = db.Discount.Where(a => a.id == id).FirstOrDefault();
+                if (row == null)
                 {
                     return Json(new XError<string>("要删除的记录无效"));
                 }
-                if (part.times < 1)
+                if (row.times < 1)
                 {
                     return Json(new XError<string>("禁止删除已使用的优惠"));
                 }
@@ -323,9 +317,8 @@ namespace App.Controllers
                 {
                     return Json(new XError<string>("您暂无进行当前操作的权限"));
                 }
-                db.Remove<Discount>(part);
-                int ret = db.SaveChanges();
-                if (ret > 0)
+                db.Remove<Discount>(row);
+                if (db.SaveChanges() > 0)
                 {
                     return Json(new XRet<bool, string>(true, "提交成功，记录已删除"));
                 }

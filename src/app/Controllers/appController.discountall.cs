@@ -31,11 +31,11 @@ namespace App.Controllers
                         predicate = predicate.And(c => c.studentname.Contains(key) || c.reasons.Contains(key));
                     }
                     pager.total = db.Discount.Count(predicate);
-                    List<Discount> disremissions = db.Discount.Where(predicate).OrderByDescending(c => c.create).
+                    List<Discount> discounts = db.Discount.Where(predicate).OrderByDescending(c => c.create).
                         Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
-                    string[] ids = disremissions.Select(a => a.feescale).Distinct().ToArray();
+                    string[] ids = discounts.Select(a => a.feescale).Distinct().ToArray();
                     List<FeeScale> feescales = db.FeeScale.Where(c => c.wkey == _wkey && ids.Contains(c.id)).ToList();
-                    foreach (Discount row in disremissions)
+                    foreach (Discount row in discounts)
                     {
                         string mode = "", quota = "";
                         if (row.mode == 0)

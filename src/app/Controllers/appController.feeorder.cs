@@ -74,20 +74,20 @@ namespace App.Controllers
                         pager.rows = new List<Object>();
                         foreach (var row in query.OrderBy(c=>c.ispay).ThenByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
-                            var item = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
-                            var retainer = row.ispay > 0 && row.monthly > 0 ? db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id).Sum(a => a.amount) : 0;
+                            var student = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
+                            var monthlySum = row.ispay > 0 && row.monthly > 0 ? db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id).Sum(a => a.amount) : 0;
                             pager.rows.Add(new
                             {
                                 id = row.id,
                                 student = row.student,
-                                studentid = item == null ? "" : item.studentid,
-                                name = item == null ? "" : item.name,
+                                studentid = student == null ? "" : student.studentid,
+                                name = student == null ? "" : student.name,
                                 fullprice = row.fullprice.ToString("F2"),
                                 discount = row.discount.ToString("F2"),
                                 need = (row.fullprice - row.discount).ToString("F2"),
                                 paid = row.ispay == 0 ? "" : row.paid.ToString("F2"),
-                                monthly = row.ispay > 0 ? row.monthly > 0 ? retainer.ToString("F2") : "-" : "",
-                                refund = row.ispay > 0 ? row.monthly > 0 ? (row.fullprice - row.discount - retainer).ToString("F2") : "-" : "",
+                                monthly = row.ispay > 0 ? row.monthly > 0 ? monthlySum.ToString("F2") : "-" : "",
+                                refund = row.ispay > 0 ? row.monthly > 0 ? (row.fullprice - row.discount - monthlySum).ToString("F2") : "-" : "",
                                 paystate = row.ispay,
                                 payway = row.payid,
                                 remarks = row.remarks,
@@ -149,12 +149,12 @@ namespace App.Controllers
                 {
                     return Json(new { message = "禁止推送已缴费的记录" });
                 }
-                var _r = row.WxPush(icommon, db);
-                if (_r.success)
+                var result = row.WxPush(icommon, db);
+                if (result.success)
                 {
                     return Json(new { success = true, message = "缴费单推送成功" });
                 }
-                return Json(new { message = _r.message });
+                return Json(new { message = result.message });
             }
             else if (Permission("School_Charge,School_FeeOrder,School_Retainer,School_Refund", ""))
             {

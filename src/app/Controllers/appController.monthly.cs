@@ -40,12 +40,12 @@ namespace App.Controllers
             {
                 var list = new List<object>();
                 var monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.year).ThenBy(a => a.month).ThenBy(a => a.create).ToList();
-                var orders = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new { a.id, a.feescale, a.feescalename, a.amount, a.discount }).ToList();
-                var ops = new Dictionary<string, double>();
+                var details = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new { a.id, a.feescale, a.feescalename, a.amount, a.discount }).ToList();
+                var balances = new Dictionary<string, double>();
                 // Maps each fee item id to its net amount (amount minus discount), which is then
                 // used as a per-item remaining balance while the charges are walked.
-                foreach (var op in orders) { ops.Add(op.id, op.amount - op.discount); }
-                var total = orders.Sum(a => a.amount - a.discount);
+                foreach (var detail in details) { balances.Add(detail.id, detail.amount - detail.discount); }
+                var total = details.Sum(a => a.amount - a.discount);
                 var termName = string.IsNullOrEmpty(row.term) ? "" : db.Term.Where(a => a.wkey == _wkey && a.id == row.term).Select(a => a.name).FirstOrDefault();
                 // The first row is a summary whose amount is the order's net total; the charge
                 // rows that follow show the balance left after each one.
@@ -55,13 +55,13 @@ namespace App.Controllers
                     // Running balance: with a total of 1000 and charges of 200 then 300, the rows
                     // show 800.00 and then 500.00.
                     total -= m.amount;
-                    var n = orders.Where(a => a.feescale == m.feescale).Select(a => a.feescalename).FirstOrDefault();
+                    var scaleName = details.Where(a => a.feescale == m.feescale).Select(a => a.feescalename).FirstOrDefault();
                     // feedetailid shows the item's remaining amount before this charge, because
-                    // ops is reduced only after the row is added. For an item of 600 with a 200
+                    // balances is reduced only after the row is added. For an item of 600 with a 200
                     // charge, the row shows 600.00 and the next charge on that item sees 400.
                     // Charges whose item is gone show "-".
-                    list.Add(new { id = m.id, year = m.year, month = m.month, ym = m.year + "-" + m.month.ToString().PadLeft(2, '0'), feescalename = n, feedetailid = (ops.ContainsKey(m.detailid) ? ops[m.detailid].ToString("F2") : "-"), price = m.price.ToString("F2") + "×" + m.count.ToString("F2"), sum = m.amount.ToString("F2"), amount = total.ToString("F2"), islock = m.islock, create = DateTools.FormatUnix(m.create, "yyyy-MM-dd") });
-                    if (ops.ContainsKey(m.detailid)) { ops[m.detailid] = ops[m.detailid] - m.amount; }
+                    list.Add(new { id = m.id, year = m.year, month = m.month, ym = m.year + "-" + m.month.ToString().PadLeft(2, '0'), feescalename = scaleName, feedetailid = (balances.ContainsKey(m.detailid) ? balances[m.detailid].ToString("F2") : "-"), price = m.price.ToString("F2") + "×" + m.count.ToString("F2"), sum = m.amount.ToString("F2"), amount = total.ToString("F2"), islock = m.islock, create = DateTools.FormatUnix(m.create, "yyyy-MM-dd") });
+                    if (balances.ContainsKey(m.detailid)) { balances[m.detailid] = balances[m.detailid] - m.amount; }
                 }
                 return Json(list);
             }
@@ -104,30 +104,30 @@ namespace App.Controllers
                         return Json(new { msg = "当前项目缴费期间为：" + detail.begintime + "至" + detail.endtime + "，扣费月份必须在此之间" });
                     }
                 }
-                var add = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && a.year == _year && a.month == _month).FirstOrDefault();
-                if (add == null)
+                var entry = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && a.year == _year && a.month == _month).FirstOrDefault();
+                if (entry == null)
                 {
-                    add = new FeeOrderMonthly { id = MyContext.NewId(), wkey = _wkey, orderid = row.id, detailid = detailid, year = _year, month = _month, create = DateTools.GetUnix() };
+                    entry = new FeeOrderMonthly { id = MyContext.NewId(), wkey = _wkey, orderid = row.id, detailid = detailid, year = _year, month = _month, create = DateTools.GetUnix() };
                     // The unit price is always recomputed from the item as net amount divided by
                     // count; it does not come from the request.
-                    add.price = (detail.amount - detail.discount) / detail.count;
-                    add.count = scalecount;
-                    add.amount = scaleamount;
-                    add.feescale = detail.feescale;
-                    add.sid = _sid;
-                    db.Add<FeeOrderMonthly>(add);
+                    entry.price = (detail.amount - detail.discount) / detail.count;
+                    entry.count = scalecount;
+                    entry.amount = scaleamount;
+                    entry.feescale = detail.feescale;
+                    entry.sid = _sid;
+                    db.Add<FeeOrderMonthly>(entry);
                 }
                 else
                 {
                     // A locked charge for this month blocks the update; it has to be unlocked
                     // through the lock action first.
-                    if (add.islock > 0) { return Json(new { msg = "此项目本月已有扣费记录，请先解锁后再修改" }); }
-                    add.price = (detail.amount - detail.discount) / detail.count;
-                    add.count = scalecount;
-                    add.amount = scaleamount;
-                    add.feescale = detail.feescale;
-                    add.sid = _sid;
-                    db.Update<FeeOrderMonthly>(add);
+                    if (entry.islock > 0) { return Json(new { msg = "此项目本月已有扣费记录，请先解锁后再修改" }); }
+                    entry.price = (detail.amount - detail.discount) / detail.count;
+                    entry.count = scalecount;
+                    entry.amount = scaleamount;
+                    entry.feescale = detail.feescale;
+                    entry.sid = _sid;
+                    db.Update<FeeOrderMonthly>(entry);
                 }
                 // Marks the order as having monthly charges, and is saved in the same SaveChanges
                 // as the charge.
@@ -151,19 +151,19 @@ namespace App.Controllers
                 var rowid = GetRequest("rowid");
                 // row.wkey equals _wkey because the order was loaded with that filter, and orderid
                 // keeps the lookup inside this order.
-                var rr = db.FeeOrderMonthly.Where(a => a.wkey == row.wkey && a.orderid == row.id && a.id == rowid).FirstOrDefault();
-                if (rr == null)
+                var entry = db.FeeOrderMonthly.Where(a => a.wkey == row.wkey && a.orderid == row.id && a.id == rowid).FirstOrDefault();
+                if (entry == null)
                 {
                     return Json(new { msg = "操作失败，要删除的记录无效" });
                 }
-                else if (rr.islock > 0)
+                else if (entry.islock > 0)
                 {
                     // Locked charges cannot be deleted.
                     return Json(new { msg = "操作失败，禁止已审核的记录" });
                 }
                 else
                 {
-                    db.Remove(rr);
+                    db.Remove(entry);
                     if (db.SaveChanges() > 0)
                     {
                         return Json(new { result = true, msg = "操作成功，记录已删除" });
@@ -191,8 +191,8 @@ namespace App.Controllers
             else if (method == "lock")
             {
                 var rowid = GetRequest("rowid");
-                var rr = db.FeeOrderMonthly.Where(a => a.wkey == row.wkey && a.orderid == row.id && a.id == rowid).FirstOrDefault();
-                if (rr == null)
+                var entry = db.FeeOrderMonthly.Where(a => a.wkey == row.wkey && a.orderid == row.id && a.id == rowid).FirstOrDefault();
+                if (entry == null)
                 {
                     return Json(new { msg = "操作失败，要操作的记录无效" });
                 }
@@ -200,8 +200,8 @@ namespace App.Controllers
                 {
                     // Toggles the lock: 1 means locked, which blocks removal and same-month
                     // replacement; 0 allows both again.
-                    if (rr.islock > 0) { rr.islock = 0; } else { rr.islock = 1; }
-                    db.Update(rr);
+                    if (entry.islock > 0) { entry.islock = 0; } else { entry.islock = 1; }
+                    db.Update(entry);
                     if (db.SaveChanges() > 0)
                     {
                         return Json(new { result = true, msg = "操作成功，结果已保存" });
@@ -215,11 +215,11 @@ namespace App.Controllers
             else if (method == "details")
             {
                 var list = new List<object>();
-                foreach (var rr in db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).ToList())
+                foreach (var detail in db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).ToList())
                 {
                     // Amounts are net of discount, price is the net amount divided by count, and
                     // rate is always "1.00".
-                    list.Add(new { id = rr.id, feeorder = rr.feeorder, feescale = rr.feescale, feescalename = rr.feescalename, amount = (rr.amount - rr.discount).ToString("F2"), price = ((rr.amount - rr.discount) / rr.count).ToString("F2"), count = rr.count.ToString("F2"), rate = "1.00" });
+                    list.Add(new { id = detail.id, feeorder = detail.feeorder, feescale = detail.feescale, feescalename = detail.feescalename, amount = (detail.amount - detail.discount).ToString("F2"), price = ((detail.amount - detail.discount) / detail.count).ToString("F2"), count = detail.count.ToString("F2"), rate = "1.00" });
                 }
                 return Json(list);
             }

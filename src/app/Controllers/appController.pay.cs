@@ -197,7 +197,7 @@ namespace App.Controllers
                     return NoPermission(false);
                 }
                 var username = Account.GetName(icommon, _sid);
-                ViewBag.Id = row.id.ToString();
+                ViewBag.Id = row.id;
                 ViewBag.Student = row.student.ToString();
                 ViewBag.Amount = row.amount.ToString("F2");
                 ViewBag.Paid = row.payamount.ToString("F2");

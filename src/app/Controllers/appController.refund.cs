@@ -102,8 +102,8 @@ namespace App.Controllers
                     }
                     row.state = 0;
                     row.createsid = _sid;
-                    var pay = db.FeeScale.Where(a => a.wkey == _wkey && a.organ == row.organ && a.id == row.feescale).FirstOrDefault();
-                    if (pay == null || pay.state < 1)
+                    var scale = db.FeeScale.Where(a => a.wkey == _wkey && a.organ == row.organ && a.id == row.feescale).FirstOrDefault();
+                    if (scale == null || scale.state < 1)
                     {
                         return Json(new myJson.Error("您选择的收费项目无效，请重新选择"));
                     }
@@ -117,7 +117,7 @@ namespace App.Controllers
                     }
                     else
                     {
-                        row.feescalename = pay.name;
+                        row.feescalename = scale.name;
                         db.Add(row);
                         if (db.SaveChanges() > 0)
                         {
@@ -135,7 +135,7 @@ namespace App.Controllers
             if (method == "pager")
             {
                 var key = GetRequest("key");
-                var state = GetRequest("term");
+                var term = GetRequest("term");
                 var school = GetRequest("school");
                 var student = GetRequest("student");
                 var page = new Pager<dynamic>()

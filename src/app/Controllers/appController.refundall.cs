@@ -43,13 +43,13 @@ namespace App.Controllers
                     pager.rows = new List<object>();
                     foreach (var row in db.Refund.Where(chk).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                     {
-                        var m = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
+                        var st = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         pager.rows.Add(new
                         {
                             row.id,
                             organ = Wlniao.i.Organ.GetName(icommon, row.organ),
                             row.student,
-                            studentname = m == null ? "失效学员" : m.name,
+                            studentname = st == null ? "失效学员" : st.name,
                             scale = row.feescale,
                             feescalename = row.feescalename,
                             row.price,

@@ -274,17 +274,17 @@ namespace App.Controllers
                 {
                     _express = _express.And(c => c.organ == _school);
                 }
-                double money1 = db.RetainerFee.Where(_express.And(a=>a.type==0)).Sum(a => a.amount);
-                double money2 = db.RetainerFee.Where(_express.And(a=>a.type==-1 || a.type==1)).Sum(a => a.amount);
-                double money3 = db.RetainerFee.Where(_express.And(a=>a.type==2)).Sum(a => a.amount);
-                double money4 = db.RetainerFee.Where(_express.And(a=>a.type==3)).Sum(a => a.amount);
-                double money5 = db.RetainerFee.Where(_express.And(a=>a.type==4)).Sum(a => a.amount);
+                double deductTotal = db.RetainerFee.Where(_express.And(a=>a.type==0)).Sum(a => a.amount);
+                double rechargeTotal = db.RetainerFee.Where(_express.And(a=>a.type==-1 || a.type==1)).Sum(a => a.amount);
+                double depositTotal = db.RetainerFee.Where(_express.And(a=>a.type==2)).Sum(a => a.amount);
+                double refundRechargeTotal = db.RetainerFee.Where(_express.And(a=>a.type==3)).Sum(a => a.amount);
+                double refundTotal = db.RetainerFee.Where(_express.And(a=>a.type==4)).Sum(a => a.amount);
                 double money = db.RetainerFee.Where(_express).Sum(a => a.amount);
-                return Json(new Suc<bool, string>(true, (string.IsNullOrEmpty(_school) ? "全校" : "") + "定金￥" + (money3.ToString("F2")) 
-                                                                                                        + "，充值￥" + (money2.ToString("F2"))
-                                                                                                        + "，退费充值￥" + (money4.ToString("F2"))
-                                                                                                        + "，抵扣￥" + (money1.ToString("F2"))
-                                                                                                        + "，退款￥" + (money5.ToString("F2"))
+                return Json(new Suc<bool, string>(true, (string.IsNullOrEmpty(_school) ? "全校" : "") + "定金￥" + (depositTotal.ToString("F2")) 
+                                                                                                        + "，充值￥" + (rechargeTotal.ToString("F2"))
+                                                                                                        + "，退费充值￥" + (refundRechargeTotal.ToString("F2"))
+                                                                                                        + "，抵扣￥" + (deductTotal.ToString("F2"))
+                                                                                                        + "，退款￥" + (refundTotal.ToString("F2"))
                                                                                                         + "，总余额￥" + (money.ToString("F2"))));
             }
             if(method == "del")
@@ -336,7 +336,7 @@ namespace App.Controllers
                 ViewBag.Student = row_stu == null ? "" : _student;
                 ViewBag.StudentName = row_stu == null ? "" : row_stu.name.ToString();
                 ViewBag.StudentShow = row_stu == null ? "" : row_stu.name.ToString()
-                    + (row_stu.studentid == null || string.IsNullOrEmpty(row_stu.studentid.ToString()) ? "" : (":" + row_stu.studentid.ToString()));
+                    + (row_stu.studentid == null || string.IsNullOrEmpty(row_stu.studentid) ? "" : (":" + row_stu.studentid));
                 return View("~/Views/charge/retainer.cshtml");
             }
             return NoPermission(false);

@@ -141,9 +141,9 @@ namespace App.Controllers
                 Pager<object> pager = new Pager<object>();
                 pager.page = GetRequestInt("page");
                 pager.size = GetRequestInt("rows");
-                var ToDos = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary);
-                pager.total = ToDos.Count();
-                var listm = ToDos.OrderBy(c => c.index).ToList().OrderBy(c => c.index.ToInt()).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                var query = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary);
+                pager.total = query.Count();
+                var listm = query.OrderBy(c => c.index).ToList().OrderBy(c => c.index.ToInt()).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                 foreach (var row in listm)
                 {
                     var typename = "";
@@ -308,9 +308,9 @@ namespace App.Controllers
                 Pager<object> pager = new Pager<object>();
                 pager.page = GetRequestInt("page");
                 pager.size = GetRequestInt("rows");
-                var ToDos = db.QuestionOption.Where(a => a.wkey == _wkey && a.isdel == 0 && a.question == question);
-                pager.total = ToDos.Count();
-                var listm = ToDos.OrderBy(c => c.flag).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                var query = db.QuestionOption.Where(a => a.wkey == _wkey && a.isdel == 0 && a.question == question);
+                pager.total = query.Count();
+                var listm = query.OrderBy(c => c.flag).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                 foreach (var row in listm)
                 {
                     pager.rows.Add(new

@@ -120,7 +120,7 @@ namespace App.Controllers
             DateTime paytime = DateTools.Convert(pay.paytime);
             var organ = Wlniao.i.Organ.GetFullName(icommon, pay.organ);
             var payee = pay.payee.Length < 15 ? "" : Wlniao.i.Account.GetName(icommon, pay.payee);
-            var username = "";
+            var studentName = "";
             var htmllist = "";
             var index = 0;
             double amount = 0;
@@ -130,7 +130,7 @@ namespace App.Controllers
                 if (order != null)
                 {
                     Models.Student student = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).FirstOrDefault();
-                    username = student?.name;
+                    studentName = student?.name;
                     foreach (Models.FeeOrderDetail item in db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderByDescending(a => a.count).ThenBy(a => a.feescale))
                     {
                         var time = "";
@@ -165,30 +165,30 @@ namespace App.Controllers
             }
             else if (pay.from == "retainer")
             {
-                var order = db.RetainerFee.Where(a => a.wkey == pay.wkey && a.id == pay.fromid).FirstOrDefault();
-                if (order != null)
+                var retainer = db.RetainerFee.Where(a => a.wkey == pay.wkey && a.id == pay.fromid).FirstOrDefault();
+                if (retainer != null)
                 {
                     index++;
-                    username = db.Student.Where(a => a.wkey == _wkey && a.id == order.student).Select(a => a.name).FirstOrDefault();
+                    studentName = db.Student.Where(a => a.wkey == _wkey && a.id == retainer.student).Select(a => a.name).FirstOrDefault();
                     htmllist += "<tr>";
                     htmllist += "  <td style=\"border:" + bd + ";border-top:none\">" + index + "</td>";
-                    if (order.type == 0)
+                    if (retainer.type == 0)
                     {
                         htmllist += "  <td style=\"border:" + bd + ";border-top:none;border-left:none\">费用抵扣</td>";
                     }
-                    else if (order.type == 1)
+                    else if (retainer.type == 1)
                     {
                         htmllist += "  <td style=\"border:" + bd + ";border-top:none;border-left:none\">预缴费用</td>";
                     }
-                    else if (order.type == 2)
+                    else if (retainer.type == 2)
                     {
                         htmllist += "  <td style=\"border:" + bd + ";border-top:none;border-left:none\">预缴定金</td>";
                     }
-                    else if (order.type == 3)
+                    else if (retainer.type == 3)
                     {
                         htmllist += "  <td style=\"border:" + bd + ";border-top:none;border-left:none\">退费入账</td>";
                     }
-                    else if (order.type == 4)
+                    else if (retainer.type == 4)
                     {
                         htmllist += "  <td style=\"border:" + bd + ";border-top:none;border-left:none\">退款提现</td>";
                     }
@@ -202,7 +202,7 @@ namespace App.Controllers
                     htmllist += "<td style=\"border:" + bd + ";border-top:none;border-left:none\">" + pay.amount.ToString("F2") + "</td>";
                     htmllist += "<td style=\"border:" + bd + ";border-top:none;border-left:none\"></td>";
                     htmllist += "</tr>";
-                    amount += order.amount;
+                    amount += retainer.amount;
                 }
                 else
                 {
@@ -221,7 +221,7 @@ namespace App.Controllers
                 htmllist += "<td style=\"border:" + bd + ";border-top:none;border-left:none\"></td></tr>";
             }
             var totalprice = amount.ToString("F2");
-            if (string.IsNullOrEmpty(organ) || string.IsNullOrEmpty(username) || totalprice != pay.amount.ToString("F2"))
+            if (string.IsNullOrEmpty(organ) || string.IsNullOrEmpty(studentName) || totalprice != pay.amount.ToString("F2"))
             {
                 errorMsg = "单据生成失败，请稍后再试";
             }
@@ -231,7 +231,7 @@ namespace App.Controllers
                 this.ViewBag.Border = bd;
                 this.ViewBag.HtmlList = htmllist;
                 this.ViewBag.OrganName = organ;
-                this.ViewBag.StudentName = username;
+                this.ViewBag.StudentName = studentName;
                 this.ViewBag.Id = pay.id;
                 this.ViewBag.PayId = pay.payid;
                 this.ViewBag.PayOrder = string.IsNullOrEmpty(pay.payorder) ? "无" : pay.payorder;

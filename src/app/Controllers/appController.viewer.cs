@@ -128,22 +128,22 @@ namespace App.Controllers
                     {
                         List<object> items = new List<object>();
                         // Items with the largest payable sum (amount minus discount) come first.
-                        foreach (var d in details.OrderByDescending(a => a.amount - a.discount))
+                        foreach (var detail in details.OrderByDescending(a => a.amount - a.discount))
                         {
                             // count is shown with one decimal and a trailing .0 dropped, so 2
                             // shows as 2 and 1.5 as 1.5. amount here is the payable sum after
                             // discount, not the stored amount.
                             items.Add(new
                             {
-                                rowid = d.id,
-                                name = d.feescalename,
-                                price = d.price.ToString("F2"),
-                                count = d.count.ToString("F1").Replace(".0", ""),
-                                discountid = d.discountid,
-                                discount = d.discount.ToString("F2"),
-                                amount = (d.amount - d.discount).ToString("F2"),
-                                times = new string[] { d.begintime, d.endtime },
-                                remark = d.remark
+                                rowid = detail.id,
+                                name = detail.feescalename,
+                                price = detail.price.ToString("F2"),
+                                count = detail.count.ToString("F1").Replace(".0", ""),
+                                discountid = detail.discountid,
+                                discount = detail.discount.ToString("F2"),
+                                amount = (detail.amount - detail.discount).ToString("F2"),
+                                times = new string[] { detail.begintime, detail.endtime },
+                                remark = detail.remark
                             });
                         }
                         return Json(items);
