@@ -104,13 +104,12 @@ namespace App.Controllers
         {
             int cells = 8, index = 0;
             string _html = "", date;
-            string orgname = System.Net.WebUtility.HtmlEncode(Wlniao.i.Organ.GetFullName(icommon, organ) + "预缴费报表");
-            _html += "<tr><td colspan=\"" + cells + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + orgname + "</td></tr>";
+            string title = System.Net.WebUtility.HtmlEncode(Wlniao.i.Organ.GetFullName(icommon, organ) + "预缴费报表");
+            _html += "<tr><td colspan=\"" + cells + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             date = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
-                DateTime tmp = new DateTime();
-                tmp = start.AddMonths(1);
+                DateTime tmp = start.AddMonths(1);
                 tmp = tmp.AddDays(-1);
                 if (tmp.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {

@@ -123,7 +123,7 @@ namespace App.Controllers
                 {
                     var _list = datalist.Where(a => a.feescale == _item && a.price == price).ToList();
                     var sumamountcash = 0.0;
-                    var sumamountwx = 0.0;
+                    var sumamountcard = 0.0;
 
                     var row = "<tr>";
                     row += "<td style=\"border:" + borderStyle + "\">" + ++i + "</td>";
@@ -134,19 +134,19 @@ namespace App.Controllers
                     row += "<td style=\"border:" + borderStyle + "\">" + _list.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
                     if (isPay1)
                     {
-                        sumamountcash = _list.Where(a => a.payway == 1).Sum(a => a.payamount);
+                        sumamountcash = _list.Where(a => a.payway == (int)PaywayEnum.manual).Sum(a => a.payamount);
                         row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountcash.ToString("F2") + "</td>";
                     }
                     if (isPay2)
                     {
-                        sumamountwx = _list.Where(a => a.payway == 2).Sum(a => a.payamount);
-                        row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountwx.ToString("F2") + "</td>";
+                        sumamountcard = _list.Where(a => a.payway == (int)PaywayEnum.manual_bank).Sum(a => a.payamount);
+                        row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountcard.ToString("F2") + "</td>";
                     }
-                    var sumamountzf = _list.Where(a => a.payway == 3).Sum(a => a.payamount);
+                    var sumamountzf = _list.Where(a => a.payway == (int)PaywayEnum.weixin).Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountzf.ToString("F2") + "</td>";
-                    var sumamountbalance = _list.Where(a => a.payway == 6).Sum(a => a.payamount);
+                    var sumamountbalance = _list.Where(a => a.payway == (int)PaywayEnum.retainer).Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamountbalance.ToString("F2") + "</td>";
-                    var sumamounttrans = _list.Where(a => a.payway == 5).Sum(a => a.payamount);
+                    var sumamounttrans = _list.Where(a => a.payway == (int)PaywayEnum.bank).Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamounttrans.ToString("F2") + "</td>";
                     var sumamount = _list.Sum(a => a.payamount);
                     row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + sumamount.ToString("F2") + "</td>";
@@ -238,7 +238,6 @@ namespace App.Controllers
             }
             if (i > 0)
             {
-                var summarSum = datalist.Sum(a => a.payamount);
                 var summartr = "<tr>";
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
@@ -248,15 +247,15 @@ namespace App.Controllers
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + (datalist.Sum(a => a.count) + refundSumExit).ToString("F2").Replace(".00", "") + "</td>";
                 if (isPay1)
                 {
-                    summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 1).Sum(a => a.payamount).ToString("F2") + "</td>";
+                    summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == (int)PaywayEnum.manual).Sum(a => a.payamount).ToString("F2") + "</td>";
                 }
                 if (isPay2)
                 {
-                    summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 2).Sum(a => a.payamount).ToString("F2") + "</td>";
+                    summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == (int)PaywayEnum.manual_bank).Sum(a => a.payamount).ToString("F2") + "</td>";
                 }
-                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == 3).Sum(a => a.payamount).ToString("F2") + "</td>";
-                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == 6).Sum(a => a.payamount) + refundSumSave).ToString("F2") + "</td>";
-                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == 5).Sum(a => a.payamount) + refundSumOut).ToString("F2") + "</td>";
+                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + datalist.Where(a => a.payway == (int)PaywayEnum.weixin).Sum(a => a.payamount).ToString("F2") + "</td>";
+                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == (int)PaywayEnum.retainer).Sum(a => a.payamount) + refundSumSave).ToString("F2") + "</td>";
+                summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Where(a => a.payway == (int)PaywayEnum.bank).Sum(a => a.payamount) + refundSumOut).ToString("F2") + "</td>";
                 summartr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (datalist.Sum(a => a.payamount) + refundSumSave + refundSumOut).ToString("F2") + "</td>";
                 summartr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 summartr += "</tr>";

@@ -29,7 +29,7 @@ namespace App.Controllers
 
             // The organ's full name is HTML-encoded because the table is assembled as HTML text
             // and the name goes straight into it.
-            var title = WebUtility.HtmlEncode(System.Convert.ToString(Wlniao.i.Organ.GetFullName(icommon, organ))) + "收款明细表";
+            var title = WebUtility.HtmlEncode(Wlniao.i.Organ.GetFullName(icommon, organ)) + "收款明细表";
             table += "<tr><td colspan=\"" + imax + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             // Default label for a single day; it is replaced below when start and end fall on
             // different days.
@@ -85,30 +85,30 @@ namespace App.Controllers
             // Ids of this workspace's fee scales whose number starts with TEST. The filter below
             // excludes any detail pointing at one of them by testing membership in this array
             // inside the query.
-            var m = db.FeeScale.Where(w => w.wkey == _wkey && w.feenumber.StartsWith("TEST")).Select(s => s.id).ToArray();
-            Expression<Func<Models.FeeOrderDetail, bool>> w1 = c => c.wkey == _wkey && !Enumerable.Contains(m, c.feescale);
+            var testIds = db.FeeScale.Where(w => w.wkey == _wkey && w.feenumber.StartsWith("TEST")).Select(s => s.id).ToArray();
+            Expression<Func<Models.FeeOrderDetail, bool>> where = c => c.wkey == _wkey && !Enumerable.Contains(testIds, c.feescale);
             if (!string.IsNullOrEmpty(organ))
             {
                 // The organ condition is added only when an organ is given; otherwise every organ
                 // of the workspace is included.
-                w1 = w1.And(a => a.organ == organ);
+                where = where.And(a => a.organ == organ);
             }
 
             int num = 0;
             // All fee scales of the workspace are loaded once, so each row looks up its scale in
             // memory instead of querying per row.
-            var s15 = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
-            var l1 = db.FeeOrderDetail.Where(w1);
+            var feescales = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
+            var details = db.FeeOrderDetail.Where(where);
             // Details are joined to their orders and kept only where ispay is 1. They are then
             // joined to the order again to carry the student id alongside payid.
-            var l2 = l1.Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feescale, l.feeorder, l.count, l.amount, l.discount, l.begintime, l.endtime, r.ispay, r.payid }).Where(a => a.ispay == 1)
+            var paid = details.Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feescale, l.feeorder, l.count, l.amount, l.discount, l.begintime, l.endtime, r.ispay, r.payid }).Where(a => a.ispay == 1)
                 .Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feeorder, l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.ispay, l.payid, r.student });
             // Joining to Pay supplies the payment time and way. The window compares paytime
             // against the Unix values of start and end inclusively. ToList runs the query once, so
             // the loop and the totals read the same materialised list.
-            var l3 = l2.Join(db.Pay, l => l.payid, r => r.id, (l, r) => new { l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.student, paytime = r.paytime, payway = r.payway, payamount = r.payamount }).Where(a => a.paytime >= DateTools.GetUnix(this.start) && a.paytime <= DateTools.GetUnix(this.end)).ToList();
+            var list = paid.Join(db.Pay, l => l.payid, r => r.id, (l, r) => new { l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.student, paytime = r.paytime, payway = r.payway, payamount = r.payamount }).Where(a => a.paytime >= DateTools.GetUnix(this.start) && a.paytime <= DateTools.GetUnix(this.end)).ToList();
             // Sorting by payment time makes the running number num follow payment order.
-            foreach (var item in l3.OrderBy(a => a.paytime))
+            foreach (var item in list.OrderBy(a => a.paytime))
             {
                 var payway = "";
                 // Payment-way codes 1 to 6 map to fixed labels; any other code shows as 其他.
@@ -123,23 +123,23 @@ namespace App.Controllers
                     default: payway = "其他"; break;
                 }
                 // The student is fetched with a separate query for every row.
-                var s1 = db.Student.FirstOrDefault(a => a.wkey == _wkey && a.id == item.student);
-                var s2 = s15.Where(a => a.id == item.feescale).FirstOrDefault();
+                var student = db.Student.FirstOrDefault(a => a.wkey == _wkey && a.id == item.student);
+                var feescale = feescales.Where(a => a.id == item.feescale).FirstOrDefault();
                 // A detail whose scale is not in the loaded list gets a placeholder named 其他 with
                 // an empty number and zero price, so its price cell comes out blank.
-                if (s2 == null)
+                if (feescale == null)
                 {
-                    s2 = new Models.FeeScale { name = "其他", feenumber = "", price = 0 };
+                    feescale = new Models.FeeScale { name = "其他", feenumber = "", price = 0 };
                 }
                 var line = "<tr>";
                 line += "<td style=\"border:" + borderStyle + "\">" + (++num) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s2.feenumber)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s2.name)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1?.name)) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(System.Convert.ToString(s1?.studentid)) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(feescale.feenumber) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(feescale.name) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.name) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.studentid) + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(item.begintime + " - " + item.endtime) + "</td>";
                 // Price is printed only when it is positive.
-                line += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (s2.price > 0 ? s2.price.ToString("F2") : "") + "</td>";
+                line += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (feescale.price > 0 ? feescale.price.ToString("F2") : "") + "</td>";
                 // Whole counts drop their decimals: 3 formats as 3.00 and becomes 3, while 2.5
                 // stays 2.50.
                 line += "<td style=\"border:" + borderStyle + "\">" + item.count.ToString("F2").Replace(".00", "") + "</td>";
@@ -169,9 +169,9 @@ namespace App.Controllers
                 line += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 // Totals sum the same list the rows came from, using the same count formatting and
                 // the same amount-minus-discount rule, so they agree with the column values.
-                line += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + l3.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
-                line += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + l3.Sum(a => a.discount).ToString("F2") + "</td>";
-                line += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + l3.Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
+                line += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + list.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
+                line += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Sum(a => a.discount).ToString("F2") + "</td>";
+                line += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 line += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 line += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 line += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";

@@ -46,23 +46,23 @@ namespace App.Controllers
 
 
             //设置table标题
-            string h1 = "<tr style=\"\">";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:53pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:53pt;border:" + borderStyle + "\">" + icommon.GetLabel("scaleproduct", "产品名称") + "</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:53pt;border:" + borderStyle + "\">费用名称</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:63pt;border:" + borderStyle + "\">缴款人姓名</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:118pt;border:" + borderStyle + "\">收据编号</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:140pt;border:" + borderStyle + "\">缴费期间</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">单价（元）</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:40pt;border:" + borderStyle + "\">数量</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">实收（元）</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">缴费方式</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:68pt;border:" + borderStyle + "\">缴费日期</td>";
-            h1 = h1 + "<td style=\"font-weight:bolder;width:78pt;border:" + borderStyle + "\">备注</td>";
-            h1 = h1 + "</tr>";
-            tab = tab + h1;
+            string thead = "<tr style=\"\">";
+            thead = thead + "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:53pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:53pt;border:" + borderStyle + "\">" + icommon.GetLabel("scaleproduct", "产品名称") + "</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:53pt;border:" + borderStyle + "\">费用名称</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:63pt;border:" + borderStyle + "\">缴款人姓名</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:118pt;border:" + borderStyle + "\">收据编号</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:140pt;border:" + borderStyle + "\">缴费期间</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">单价（元）</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:40pt;border:" + borderStyle + "\">数量</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">实收（元）</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">缴费方式</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:68pt;border:" + borderStyle + "\">缴费日期</td>";
+            thead = thead + "<td style=\"font-weight:bolder;width:78pt;border:" + borderStyle + "\">备注</td>";
+            thead = thead + "</tr>";
+            tab = tab + thead;
 
             int i = 0;
             string[] testIds = db.FeeScale.Where(w => w.wkey == _wkey && w.feenumber.StartsWith("TEST")).Select(s => s.id).ToArray();
@@ -71,7 +71,7 @@ namespace App.Controllers
             {
                 chk = chk.And(a => a.organ == organ);
             }
-            var feescale = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
+            var feescales = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
             var list = db.FeeOrderDetail.Where(chk).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feescale, l.feeorder, l.price, l.count, l.amount, l.discount, l.begintime, l.endtime, r.ispay, r.payid })
                 .Where(a => a.ispay == 1).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feeorder, l.feescale, l.price, l.count, l.amount, l.discount, l.begintime, l.endtime, l.payid, r.student })
                 .Join(db.Pay, l => l.payid, r => r.id, (l, r) => new { l.feescale, l.price, l.count, l.amount, l.discount, l.begintime, l.endtime, l.student, r.paytime, r.payway, r.payid })
@@ -83,7 +83,7 @@ namespace App.Controllers
             }
             foreach (var refund in db.Refund.Where(chkRefund).ToList())
             {
-                list.Add(new { student = refund.student, feescale = refund.feescale, price = refund.price, count = 0 - refund.count, amount = (0 - refund.amount), discount = 0d, begintime = "", endtime = "", payid = "", paytime = refund.create, payway = refund.payway == 1 ? 5 : 6 });
+                list.Add(new { student = refund.student, feescale = refund.feescale, price = refund.price, count = 0 - refund.count, amount = (0 - refund.amount), discount = 0d, begintime = "", endtime = "", payid = "", paytime = refund.create, payway = refund.payway == 1 ? (int)PaywayEnum.bank : (int)PaywayEnum.retainer });
             }
             foreach (var item in list.OrderBy(a => a.paytime))
             {
@@ -101,7 +101,7 @@ namespace App.Controllers
                 }
                 string student = item.student;
                 Student stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
-                var fs = feescale.Where(a => a.id == item.feescale).FirstOrDefault();
+                var fs = feescales.Where(a => a.id == item.feescale).FirstOrDefault();
                 if (fs == null)
                 {
                     fs = new FeeScale() { name = "其他", feenumber = "", price = 0 };
@@ -159,23 +159,23 @@ namespace App.Controllers
             }
 
             //加页脚信息
-            string hide = "<tr>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0;text-align:left;\">制表：</td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0;text-align:left;\">审核：</td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0;text-align:left;\">财务：</td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "<td style=\"border:0\"></td>";
-            hide = hide + "</tr>";
-            tab = tab + hide;
+            string foot = "<tr>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0;text-align:left;\">制表：</td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0;text-align:left;\">审核：</td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0;text-align:left;\">财务：</td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "<td style=\"border:0\"></td>";
+            foot = foot + "</tr>";
+            tab = tab + foot;
             ViewBag.Table = tab;
             return View("~/Views/_chart.cshtml");
         }

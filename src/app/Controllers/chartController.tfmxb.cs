@@ -23,9 +23,9 @@ namespace App.Controllers
         {
             int maxColumn = 9;
             string tbody = "";
-            string organName = icommon.GetFullName(organ) + "退费明细表";
+            string title = icommon.GetFullName(organ) + "退费明细表";
             #region 表格头部              
-            tbody += "<tr><td colspan=\"" + maxColumn + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + WebUtility.HtmlEncode(organName) + "</td></tr>";
+            tbody += "<tr><td colspan=\"" + maxColumn + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + WebUtility.HtmlEncode(title) + "</td></tr>";
             string dateSpan = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
@@ -48,18 +48,18 @@ namespace App.Controllers
                 }
             }
             tbody += "<tr><td colspan=\"" + maxColumn + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + dateSpan + "</td></tr>";
-            string table = "<tr style=\"\">";
-            table += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
-            table += "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
-            table += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">费用名称</td>";
-            table += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">退款人姓名</td>";
-            table += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
-            table += "<td style=\"font-weight:bolder;width:38pt;border:" + borderStyle + "\">数量</td>";
-            table += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">金额（元）</td>";
-            table += "<td style=\"font-weight:bolder;width:60pt;border:" + borderStyle + "\">退费日期</td>";
-            table += "<td style=\"font-weight:bolder;width:168pt;border:" + borderStyle + "\">退费原因</td>";
-            table += "</tr>";
-            tbody += table;
+            string thead = "<tr style=\"\">";
+            thead += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
+            thead += "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
+            thead += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">费用名称</td>";
+            thead += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">退款人姓名</td>";
+            thead += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
+            thead += "<td style=\"font-weight:bolder;width:38pt;border:" + borderStyle + "\">数量</td>";
+            thead += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">金额（元）</td>";
+            thead += "<td style=\"font-weight:bolder;width:60pt;border:" + borderStyle + "\">退费日期</td>";
+            thead += "<td style=\"font-weight:bolder;width:168pt;border:" + borderStyle + "\">退费原因</td>";
+            thead += "</tr>";
+            tbody += thead;
             #endregion
             var testIds = db.FeeScale.Where(w => w.wkey == _wkey && w.feenumber.StartsWith("TEST")).Select(s => s.id).ToArray();
             Expression<Func<Models.Refund, bool>> where = c => c.wkey == _wkey && c.state == 3
@@ -71,11 +71,11 @@ namespace App.Controllers
             }
             #region 表格数据
             int index = 0;
-            var chargeIems = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
+            var feeScales = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
             var list = db.Refund.Where(where).ToList();
             foreach (var obj in list.OrderBy(a => a.create))
             {
-                var feeScale = chargeIems.Where(a => a.id == obj.feescale).FirstOrDefault();
+                var feeScale = feeScales.Where(a => a.id == obj.feescale).FirstOrDefault();
                 if (feeScale == null)
                 {
                     feeScale = new Models.FeeScale { name = "其他", feenumber = "", price = 0 };
@@ -99,33 +99,33 @@ namespace App.Controllers
             {
                 #region 合计
                 double sumCount = list.Sum(a => a.count), sumAmount = list.Sum(a => a.amount);
-                string tr2 = "<tr>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + sumCount.ToString("F2").Replace(".00", "") + "</td>";
-                tr2 += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + sumAmount.ToString("F2") + "</td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                tr2 += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                tr2 += "</tr>";
-                tbody += tr2.Replace(">0.00</td>", "></td>");
+                string tr = "<tr>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + sumCount.ToString("F2").Replace(".00", "") + "</td>";
+                tr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + sumAmount.ToString("F2") + "</td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                tr += "</tr>";
+                tbody += tr.Replace(">0.00</td>", "></td>");
                 #endregion
             }
             #region 尾部
-            string numbername = "<tr>";
-            numbername += "<td style=\"border:0\"></td>";
-            numbername += "<td style=\"border:0;text-align:left;\">制表：</td>";
-            numbername += "<td style=\"border:0\"></td>";
-            numbername += "<td style=\"border:0\"></td>";
-            numbername += "<td style=\"border:0;text-align:left;\">审核：</td>";
-            numbername += "<td style=\"border:0\"></td>";
-            numbername += "<td style=\"border:0\"></td>";
-            numbername += "<td style=\"border:0;text-align:left;\">财务：</td>";
-            numbername += "<td style=\"border:0\"></td>";
-            numbername += "</tr>";
-            tbody += numbername;
+            string sign = "<tr>";
+            sign += "<td style=\"border:0\"></td>";
+            sign += "<td style=\"border:0;text-align:left;\">制表：</td>";
+            sign += "<td style=\"border:0\"></td>";
+            sign += "<td style=\"border:0\"></td>";
+            sign += "<td style=\"border:0;text-align:left;\">审核：</td>";
+            sign += "<td style=\"border:0\"></td>";
+            sign += "<td style=\"border:0\"></td>";
+            sign += "<td style=\"border:0;text-align:left;\">财务：</td>";
+            sign += "<td style=\"border:0\"></td>";
+            sign += "</tr>";
+            tbody += sign;
             ViewBag.Table = tbody;
             return View("~/Views/_chart.cshtml");
             #endregion

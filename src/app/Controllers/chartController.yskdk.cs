@@ -17,8 +17,8 @@ namespace App.Controllers
         {
             int col = 10;
             string Table = "";
-            string tilte = Wlniao.i.Organ.GetFullName(icommon, organ) + "预收款抵扣报表";
-            Table += "<tr><td colspan=\"" + col + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + WebUtility.HtmlEncode(tilte) + "</td></tr>";
+            string title = Wlniao.i.Organ.GetFullName(icommon, organ) + "预收款抵扣报表";
+            Table += "<tr><td colspan=\"" + col + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + WebUtility.HtmlEncode(title) + "</td></tr>";
 
             string date = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
@@ -66,7 +66,7 @@ namespace App.Controllers
             }
             int idx = 0;
             var list = details.OrderBy(o => o.year).ThenBy(o => o.month).ThenBy(o => o.create).ToList();
-            var fss = db.FeeScale.Where(a => a.wkey == _wkey)
+            var feescales = db.FeeScale.Where(a => a.wkey == _wkey)
                 .ToList();
             string[] payids = list
                 .Select(a => a.payid)
@@ -74,13 +74,12 @@ namespace App.Controllers
             var pays = db.Pay
                 .Where(a => payids.Contains(a.id))
                 .ToList();
-            Dictionary<string, double> keyValues = new Dictionary<string, double>();
-            double totalAmount = 0;
+            Dictionary<string, double> balances = new Dictionary<string, double>();
             foreach (var item in list)
             {
-                if (keyValues.ContainsKey(item.detailid))
+                if (balances.ContainsKey(item.detailid))
                 {
-                    keyValues[item.detailid] = keyValues[item.detailid] - item.amount;
+                    balances[item.detailid] = balances[item.detailid] - item.amount;
                 }
                 else
                 {
@@ -89,15 +88,15 @@ namespace App.Controllers
                     double usedMonthAmount = db.FeeOrderMonthly
                         .Where(a => a.wkey == _wkey && a.detailid == item.detailid && (a.year < item.year || (a.year == item.year && a.month <= item.month)))
                         .Sum(a => a.amount);
-                    keyValues.Add(item.detailid, detailAmount - usedMonthAmount);
+                    balances.Add(item.detailid, detailAmount - usedMonthAmount);
                 }
                 var stu = db.Student.Where(a => a.wkey == _wkey && a.id == item.student)
                     .FirstOrDefault();
-                var fm = fss.Where(s => s.id == item.feescale)
+                var feescale = feescales.Where(s => s.id == item.feescale)
                     .FirstOrDefault();
-                if (fm == null)
+                if (feescale == null)
                 {
-                    fm = new FeeScale()
+                    feescale = new FeeScale()
                     {
                         name = "其他",
                         feenumber = "",
@@ -109,11 +108,11 @@ namespace App.Controllers
                 row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(stu?.studentid) + "</td>";
                 row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(stu?.name) + "</td>";
                 row += "<td style=\"border:" + borderStyle + "\">&nbsp;" + WebUtility.HtmlEncode(pays.Where(a => a.id == item.payid).Select(a => a.payid).FirstOrDefault()) + "&nbsp;</td>";
-                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(fm.feenumber) + "</td>";
-                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(fm.name) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(feescale.feenumber) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(feescale.name) + "</td>";
                 row += "<td style=\"border:" + borderStyle + "\">" + item.year + "年" + item.month.ToString().PadLeft(2, '0') + "月</td>";
                 row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (item.amount > 0 ? item.amount.ToString("F2") : "") + "</td>";
-                row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + keyValues[item.detailid].ToString("F2") + "</td>";
+                row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + balances[item.detailid].ToString("F2") + "</td>";
                 row += "<td style=\"border:" + borderStyle + "\"></td>";
                 row += "</tr>";
                 Table += row;
@@ -129,7 +128,7 @@ namespace App.Controllers
                 row += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 row += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 row += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Sum(a => a.amount).ToString("F2") + "</td>";
-                row += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + keyValues.Sum(a => a.Value).ToString("F2") + "</td>";
+                row += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + balances.Sum(a => a.Value).ToString("F2") + "</td>";
                 row += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 row += "</tr>";
                 Table += row;
