@@ -228,8 +228,6 @@ namespace App.Controllers
                     ViewBag.SubmitId = submit.id;
                     ViewBag.Questionary = questionary.name;
                     Hashtable subject = new Hashtable();
-                    List<int> Subs = new List<int>();
-                    List<int> select = new List<int>();
                     int num = 0;
                     string cards = "";
                     var questions = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary.id).OrderBy(c => c.index).ToList().OrderBy(c => Wlniao.Convert.ToInt(c.index)).ToList();
@@ -480,7 +478,7 @@ namespace App.Controllers
                     }
                     string html = "";
                     string student = GetRequest("student", "");
-                    string studentid = icommon.GetLabel("studentid", "学号");
+                    string studentidLabel = icommon.GetLabel("studentid", "学号");
                     if (string.IsNullOrEmpty(student))
                     {
                         student = GetCookies("student");
@@ -495,7 +493,7 @@ namespace App.Controllers
                             ViewBag.Avatar = stuav;
                             ViewBag.Student = sm.id;
                             ViewBag.StudentName = sm.name;
-                            ViewBag.StudentId = studentid + "：" + sm.studentid;
+                            ViewBag.StudentId = studentidLabel + "：" + sm.studentid;
                             ViewBag.SchoolName = Wlniao.i.Organ.GetName(icommon, sm.organ);
                             var grade = db.Grade.Where(a => a.wkey == sm.wkey && a.classes == sm.classes && db.Term.Any(t => t.wkey == a.wkey && t.id == a.term && t.state == 1)).Select(a => a.grade).FirstOrDefault();
                             ViewBag.GradeName = string.IsNullOrEmpty(grade) ? "" : Wlniao.i.Enum.GetName(icommon, grade);
@@ -507,7 +505,7 @@ namespace App.Controllers
                             html += "<div class=\"student\" onclick=\"Select('" + sm.id + "')\">";
                             html += "  <div class=\"avatar\"><img src=\"" + stuav + "\" /></div>";
                             html += "  <div>";
-                            html += "      <h3>" + sm.name + "<em>" + studentid + "：" + sm.studentid + "</em></h3>";
+                            html += "      <h3>" + sm.name + "<em>" + studentidLabel + "：" + sm.studentid + "</em></h3>";
                             html += "      <p>" + Wlniao.i.Organ.GetName(icommon, sm.organ) + (cm == null || string.IsNullOrEmpty(cm.name) ? "" : cm.name) + "</p>";
                             html += "  </div>";
                             html += "</div>";

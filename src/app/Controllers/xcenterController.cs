@@ -22,8 +22,8 @@ namespace App.Controllers
         public IActionResult verify(string filename)
         {
             var path = Request.Path.Value;
-            var f = path.Substring(path.IndexOf("verify_") + 7).Replace(".txt", "");
-            return Content(f);
+            var code = path.Substring(path.IndexOf("verify_") + 7).Replace(".txt", "");
+            return Content(code);
         }
 
         /// <summary>
@@ -102,7 +102,6 @@ namespace App.Controllers
             {
                 //可以直接执行应用安装
                 Models.Token.Set(icommon.Host, icommon.wKey, icommon.iToken, icommon.Https ? 1 : 0, true);
-                var result = new ApiResult<string>();
                 var menus = new List<AppMenu>();
                 var enums = new List<Wlniao.i.Enum>();
                 var auths = new List<Authority>();
@@ -187,7 +186,7 @@ namespace App.Controllers
                 #endregion
 
                 #region 执行安装
-                result = icommon.Post<string>("app", "enroll", Newtonsoft.Json.JsonConvert.SerializeObject(new { menus, enums, auths }), new KeyValuePair<string, string>[]
+                var result = icommon.Post<string>("app", "enroll", Newtonsoft.Json.JsonConvert.SerializeObject(new { menus, enums, auths }), new KeyValuePair<string, string>[]
                 {
                     new KeyValuePair<string, string>("app", iCommon.iApp),
                     new KeyValuePair<string, string>("name", "校园缴费"),
