@@ -26,13 +26,6 @@ namespace App.Tests
             return id;
         }
         private int Times(string student) => (int)Post("/discount?do=pager&page=1&rows=10&student=" + student)["rows"][0]["times"];
-        /// <summary>为一名学员生成缴费单，返回缴费单编号</summary>
-        private string Order(Site.School school, string student, string data)
-        {
-            var made = Post("/newfeeorder?do=create&student=" + student, ("organ", "organ1"), ("classes", school.Classes), ("students", student), ("data", data));
-            Assert.True((bool)made["success"], made.ToString());
-            return (string)made["data"];
-        }
         private string ToPay(string from, string id) => (string)Post("/topay?from=" + from + "&fromid=" + id)["id"];
         private string PayCash(string order, string amount)
         {
@@ -66,7 +59,7 @@ namespace App.Tests
         {
             var s = site.Seed(admin);
             var discount = Discount(s.Students[0], s.FeeScale, "0.8");
-            var order = Order(s, s.Students[0], s.FeeScale + "#2#");
+            var order = site.Order(admin, s, s.Students[0], s.FeeScale + "#2#");
             Assert.Contains("value=\"2030-09-01\"", site.Page(admin, "/viewer?id=" + order));
             var line = Post("/viewer?do=list&first=true&id=" + order)[0];
             Assert.Equal(("40.00", "160.00"), ((string)line["discount"], (string)line["amount"]));
@@ -95,7 +88,7 @@ namespace App.Tests
         {
             var s = site.Seed(admin);
             var snack = site.FeeScale(admin, s.Term + "点心费", "12.55");
-            var cash = ToPay("feeorder", Order(s, s.Students[0], s.FeeScale + "#1.5#2030-09-01 - 2030-09-30##" + snack + "#2#2030-09-01 - 2030-09-30"));
+            var cash = ToPay("feeorder", site.Order(admin, s, s.Students[0], s.FeeScale + "#1.5#2030-09-01 - 2030-09-30##" + snack + "#2#2030-09-01 - 2030-09-30"));
             // 王老师只有收款的子权限 School_Pay_Confirm 与缴费项目的 School_FeeScale_Editor，也可打开收款页与缴费项目页
             var staff = site.SignIn(Site.Staff);
             Assert.Contains("/feescale?do=pager", site.Get(staff, "/feescale"));
@@ -106,7 +99,7 @@ namespace App.Tests
             Assert.Contains("壹佰柒拾伍元壹角<", ticket);
             Assert.Contains("现金", ticket);
 
-            var order = Order(s, s.Students[1], snack + "#1#");
+            var order = site.Order(admin, s, s.Students[1], snack + "#1#");
             var pay = ToPay("feeorder", order);
             Assert.Contains("余额 0.00 元", site.Page(admin, "/pay?id=" + pay));
             Assert.Equal("预缴余额不足，请先充值或使用其它支付方式", (string)Post("/pay?do=confirm&id=" + pay, ("payway", "6"))["message"]);
@@ -117,14 +110,14 @@ namespace App.Tests
             Assert.Contains("预缴抵扣", ticket);
             Assert.Contains("壹拾贰元伍角伍分<", ticket);
             Assert.Equal("12.55", (string)Post("/feeorder?do=pager&page=1&rows=10&ispay=1&student=" + s.Students[1])["rows"][0]["paid"]);
-            Assert.Contains("余额 107.45 元", site.Page(admin, "/pay?id=" + ToPay("feeorder", Order(s, s.Students[1], s.FeeScale + "#1#"))));
+            Assert.Contains("余额 107.45 元", site.Page(admin, "/pay?id=" + ToPay("feeorder", site.Order(admin, s, s.Students[1], s.FeeScale + "#1#"))));
         }
 
         [Fact]
         public void OnlyTheSuperAdminVoidsAReceipt()
         {
             var s = site.Seed(admin);
-            var order = Order(s, s.Students[0], s.FeeScale + "#1#");
+            var order = site.Order(admin, s, s.Students[0], s.FeeScale + "#1#");
             var pay = PayCash(order, "100");
             Assert.Equal("身份验证失败，请使用管理员账号删除", (string)Post(site.SignIn(Site.Staff), "/ticket?do=delete&id=" + pay)["message"]);
             Assert.True((bool)Post("/ticket?do=delete&id=" + pay)["success"]);
@@ -137,9 +130,9 @@ namespace App.Tests
         public void OrderPagesStillOpenWhenTheStudentRecordIsGone()
         {
             var s = site.Seed(admin);
-            var paid = Order(s, s.Students[0], s.FeeScale + "#1#");
+            var paid = site.Order(admin, s, s.Students[0], s.FeeScale + "#1#");
             var pay = PayCash(paid, "100");
-            var unpaid = Order(s, s.Students[0], s.FeeScale + "#2#");
+            var unpaid = site.Order(admin, s, s.Students[0], s.FeeScale + "#2#");
             site.DeleteStudents(s.Students[0]);
             Assert.Contains("单据生成失败，请稍后再试", site.Page(admin, "/ticket?id=" + pay));
             Assert.Contains("#scaleamount", site.Page(admin, "/monthly?id=" + paid));
@@ -151,7 +144,7 @@ namespace App.Tests
         {
             var s = site.Seed(admin);
             Discount(s.Students[0], s.FeeScale, "0.8");
-            var order = Order(s, s.Students[0], s.FeeScale + "#1#");
+            var order = site.Order(admin, s, s.Students[0], s.FeeScale + "#1#");
             var pay = ToPay("feeorder", order);
             var url = (string)Post("/pay?do=wx_qrpay&id=" + pay)["data"]["code_url"];
             Assert.Equal("订单暂未支付，请稍后再查询", (string)Post("/pay?do=check&id=" + pay)["message"]);
@@ -177,7 +170,7 @@ namespace App.Tests
         public void MonthlyDeductionStaysInsideTheLinePeriodAndCount()
         {
             var s = site.Seed(admin);
-            var order = Order(s, s.Students[0], s.FeeScale + "#3#2031-09-01 - 2031-11-30");
+            var order = site.Order(admin, s, s.Students[0], s.FeeScale + "#3#2031-09-01 - 2031-11-30");
             Assert.Equal("操作无效，缴费清单未支付", (string)Post("/monthly?do=list&id=" + order)["message"]);
             PayCash(order, "300");
             Assert.Contains("#scaleamount", site.Page(admin, "/monthly?id=" + order));

@@ -28,9 +28,7 @@ namespace App.Tests
             JObject ok(string path, params (string, string)[] form) { var r = site.Json(admin, path, form); Assert.True((bool?)(r["success"] ?? r["result"]) == true, path + " " + r.ToString()); return r; }
             string order(int student, int count, string period)
             {
-                ok("/newfeeorder?do=create", ("organ", "organ1"), ("classes", s.Classes), ("students", s.Students[student]), ("data", fee + "#" + count + "#" + period));
-                var id = (string)site.Json(admin, "/feeorder?do=pager&page=1&rows=10&ispay=0&student=" + s.Students[student])["rows"][0]["id"];
-                return (string)ok("/topay?from=feeorder&fromid=" + id)["id"];
+                return (string)ok("/topay?from=feeorder&fromid=" + site.Order(admin, s, s.Students[student], fee + "#" + count + "#" + period))["id"];
             }
             ok("/pay?do=confirm&id=" + order(0, 1, day + " - " + day), ("payway", "1"), ("payamount", "100"), ("paytime", day));
             var retainer = (string)ok("/retainer?do=set", ("student", s.Students[1]), ("type", "1"), ("amount", "500"), ("purpose", "Purpose-HSF"))["data"];
@@ -74,8 +72,8 @@ namespace App.Tests
             var (admin, s, day, names) = Make(2);
             // 甲另缴一张两项的缴费单（保育费 100×2 + 伙食费 50×1）现金 250，伙食费 50 经银行转账退回
             var meal = site.FeeScale(admin, s.Term + "伙食费", "50");
-            var order = site.Json(admin, "/newfeeorder?do=create&student=" + s.Students[0], ("organ", "organ1"), ("classes", s.Classes), ("students", s.Students[0]), ("data", s.FeeScale + "#2#" + day + " - " + day + "##" + meal + "#1#" + day + " - " + day));
-            Site.Ok(site.Json(admin, "/pay?do=confirm&id=" + (string)site.Json(admin, "/topay?from=feeorder&fromid=" + (string)order["data"])["id"], ("payway", "1"), ("payamount", "250"), ("paytime", day)));
+            var order = site.Order(admin, s, s.Students[0], s.FeeScale + "#2#" + day + " - " + day + "##" + meal + "#1#" + day + " - " + day);
+            Site.Ok(site.Json(admin, "/pay?do=confirm&id=" + (string)site.Json(admin, "/topay?from=feeorder&fromid=" + order)["id"], ("payway", "1"), ("payamount", "250"), ("paytime", day)));
             Site.Ok(site.Json(admin, "/refund?do=set", ("organ", "organ1"), ("student", s.Students[0]), ("feescale", meal), ("price", "50"), ("count", "1"), ("amount", "50"), ("payway", "1"), ("create", day), ("reasons", "停餐")));
             var refund = (string)site.Json(admin, "/refund?do=pager&page=1&rows=10&key=停餐&student=" + s.Students[0])["rows"][0]["id"];
             Site.Ok(site.Json(admin, "/refund?do=sendto&id=" + refund));

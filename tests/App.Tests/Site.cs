@@ -125,6 +125,12 @@ namespace App.Tests
             return (string)Json(admin, "/feescale?do=pager&school=organ1&page=1&rows=10&key=" + name)["rows"][0]["id"];
         }
 
+        /// <summary>为一名学员生成缴费单（data 为“项目#数量#期间”，多项以 ## 相连），返回缴费单编号</summary>
+        public string Order(HttpClient admin, School school, string student, string data)
+        {
+            return (string)Ok(Json(admin, "/newfeeorder?do=create&student=" + student, ("organ", "organ1"), ("classes", school.Classes), ("students", student), ("data", data)))["data"];
+        }
+
         /// <summary>从测试库直接删去学员记录（应用自己只做软删除）</summary>
         public void DeleteStudents(params string[] ids)
         {

@@ -169,8 +169,7 @@ namespace App.Tests
 
             // 别家孩子的缴费单不向这位家长显示
             var other = site.Seed(admin);
-            Site.Ok(site.Json(admin, "/newfeeorder?do=create", ("organ", "organ1"), ("classes", other.Classes), ("students", other.Students[0]), ("data", other.FeeScale + "#1#2030-09-01 - 2030-09-30")));
-            var foreign = (string)site.Json(admin, "/feeorder?do=pager&page=1&rows=10&student=" + other.Students[0])["rows"][0]["id"];
+            var foreign = site.Order(admin, other, other.Students[0], other.FeeScale + "#1#2030-09-01 - 2030-09-30");
             Assert.Contains("缴费清单无效", site.Page(parent, "/wx/orderview?id=" + foreign));
         }
 
